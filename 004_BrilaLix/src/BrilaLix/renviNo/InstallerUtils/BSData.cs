@@ -500,11 +500,11 @@ namespace BrilaLix.renviNo.InstallerUtils
                     }
 
                     // Both modes reach this point with the final name. The validity check reads
-                    // directoryName joined with that name, and the file is copied under the name
+                    // the source file itself, and the file is copied under the name
                     // apps_Android.json, overwriting any existing file.
                     if (fileName.Equals("apps.json"))
                     {
-                        string sfileToBeCopied = Path.Combine(directoryName, fileName);
+                        string sfileToBeCopied = fi.FullName;
                         Logger.Info("Source apps json file path to be moved/copied : " + sfileToBeCopied);
                         if (!CheckIfValidJsonFile(sfileToBeCopied))
                         {

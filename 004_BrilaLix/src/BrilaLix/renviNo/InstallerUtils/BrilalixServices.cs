@@ -418,7 +418,7 @@ namespace BrilaLix.renviNo.InstallerUtils
             {
                 Logger.Error(String.Format("No File : {0}", driverPath));
                 Logger.Info("Ignoring this case as will switch to hd build");
-                return (int)InstallerCodes.ERROR_HD_PLUS_NOT_SUPPORTED;
+                return (int)InstallerCodes.BS_PLUS_DRIVER_DOESNT_EXIST;
             }
             Logger.Info("the driver name is {0} and driverDisplayName is {1}", driverPath, driverDisplayName);
 
@@ -430,7 +430,7 @@ namespace BrilaLix.renviNo.InstallerUtils
                 if (!InstallDriver(driverName, driverPath, driverDisplayName))
                 {
                     Logger.Info("Failed to install plus driver");
-                    return (int)InstallerCodes.ERROR_DRIVER_INSTALL_FAILED;
+                    return (int)InstallerCodes.BS_INSTALL_DRIVER_FAILED;
                 }
             }
 
@@ -443,7 +443,7 @@ namespace BrilaLix.renviNo.InstallerUtils
                 if (!InstallVirtualBoxConfig(dataDir))
                 {
                     Logger.Info("Throwing error cannot create bstkglobal from in file");
-                    return (int)InstallerCodes.ERROR_BSTK_GLOBAL;
+                    return (int)InstallerCodes.BS_FAILED_TO_CREATE_BSTKGLOBAL;
                 }
             }
 
@@ -453,7 +453,7 @@ namespace BrilaLix.renviNo.InstallerUtils
                 if (!InstallVmConfig(installDir, dataDir))
                 {
                     Logger.Info("Throwing error cannot create android.bstk from in file");
-                    return (int)InstallerCodes.ERROR_ANDROID_BSTK;
+                    return (int)InstallerCodes.BS_FAILED_TO_CREATE_VMCONFIG;
                 }
             }
 
@@ -604,7 +604,7 @@ namespace BrilaLix.renviNo.InstallerUtils
         }
 
         /// <summary>
-        /// Returns ERROR_PLUS_DRIVER_NEEDS_REBOOT if the HD-Plus driver or the log rotator is still
+        /// Returns BS_SERVICE_MARKED_FOR_DELETION if the HD-Plus driver or the log rotator is still
         /// marked for deletion, or 0 otherwise. It stops at the first hit, and both cases return
         /// the same code. The method is static, so it can run without InstallerProperties.
         /// </summary>
@@ -614,12 +614,12 @@ namespace BrilaLix.renviNo.InstallerUtils
             
             if (CheckIfServiceHasBeenMarkedForDeletion(Strings.BstHDPlusDrvName))
             {
-                return (int)InstallerCodes.ERROR_PLUS_DRIVER_NEEDS_REBOOT;
+                return (int)InstallerCodes.BS_SERVICE_MARKED_FOR_DELETION;
             }
             
             if(CheckIfServiceHasBeenMarkedForDeletion(Strings.BstLogRotatorServiceName))
             {
-                return (int)InstallerCodes.ERROR_PLUS_DRIVER_NEEDS_REBOOT;
+                return (int)InstallerCodes.BS_SERVICE_MARKED_FOR_DELETION;
             }
             Logger.Info("CheckForBrilaLixServicesMarkForDeletion end");
             return 0;

@@ -116,7 +116,7 @@ namespace BrilaLix.renviNo.InstallerUtils
                     keyValues.Add("install_type", type);
                 }
 
-                if (installerProperties.PreInstallCheckResults != PreInstallCheckResults.OK)
+                if (installerProperties.PreInstallCheckResults != (int)InstallerCodes.SUCCESS)
                 {
                     keyValues.Add("failure_reason", string.Format("{0} , {1}", retCode, installerProperties.PreInstallCheckResults));
                 }

@@ -1,0 +1,49 @@
+using System;
+
+namespace BrilaLix.renviNo.Common
+{
+    /// <summary>
+    /// Fixed names the programs share: services and drivers, registry paths, stats URLs and the
+    /// names of the backup files left in the temp folder between an uninstall and the next install.
+    /// </summary>
+    public static class Strings
+    {
+        public const string BstHDPlusDrvName = "BstHdPlusDrv";
+        public const string BstHDPlusDrvDisplayName = "BrilaLix Hypervisor";
+        public const string BstHypervisorDrvName = "BstHdDrv";
+        public const string BstLogRotatorServiceName = "BstHdLogRotatorSvc";
+        public const string OldBstUpdaterServiceName = "BstHdUpdaterSvc";
+        public const string CloudHost = "https://cloud-service.example";
+        public const string CloudHost2 = "https://203.0.113.10";
+        public const string BsInstallStatsUrl = "stats/installstats";
+        public const string ClientRegistry32BitPath = @"Software\BrilaLix\BrilaLixGameManager";
+
+        public const string CaCodeBackUpFileName = "BstCaCode.txt";
+        public const string PCodeBackUpFileName = "BstPCode.txt";
+        public const string CaSelectorBackUpFileName = "BstCaSelector.txt";
+        public const string UserInfoBackupFileName = "BstUserInfo.txt";
+
+        public const string DataVdiUUID = "{a8d2f6c1-3b7e-4d19-9c52-6e0f4b8a1d27}";
+        public const string SDCardVdiUUID = "{5c1e9b74-08a3-4f6d-b2e5-91d7c3a60f48}";
+
+        // The names BSData.PreserveAndroidUserData gives its backups in the temp folder.
+        public const string TmpSparseDataBackUpName = "BST_Data.sparsefs_backup";
+        public const string TmpSparseSDCardBackUpName = "BST_SDCard.sparsefs_backup";
+        public const string TmpVdiData = "Data.vdi_backup";
+        public const string TmpVdiSDCard = "SDCard.vdi_backup";
+
+        public static string GetHDPlusAndroidServiceName(string vmName)
+        {
+            return "BstHdPlus" + vmName + "Svc";
+        }
+
+        /// <summary>
+        /// The suffix of the product's registry key: empty for the default OEM, "_&lt;oem&gt;" for another.
+        /// </summary>
+        public static string GetOemTag()
+        {
+            string oem = Oem.Instance.OEM;
+            return oem.Equals(Oem.DefaultOem, StringComparison.OrdinalIgnoreCase) ? "" : "_" + oem;
+        }
+    }
+}

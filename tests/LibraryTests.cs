@@ -1,0 +1,49 @@
+using System.IO;
+using System.Linq;
+using BrilaLix.renviNo.Common;
+using BrilaLix.renviNo.InstallerUtils;
+using Microsoft.Win32;
+using Xunit;
+
+namespace BrilaLix.Tests
+{
+    public class LibraryTests : TestEnv
+    {
+        [Fact]
+        public void LegacyModeAnswersThroughTheFrontendLibrary()
+        {
+            IMode mode = new LegacyMode();
+            Assert.Equal("HD-Frontend-Native.dll", mode.FrontendDllName());
+            bool hypervisor = File.ReadAllText("/proc/cpuinfo").Split('\n').First(l => l.StartsWith("flags")).Split(' ').Contains("hypervisor");
+            Assert.Equal(hypervisor ? 1 : 0, mode.CheckHyperV());
+        }
+
+        [Fact]
+        public void DotnetCheckerChainHandsOnUntilOneIsSatisfied()
+        {
+            string ndp = @"Software\BrilaLix\NDP";
+            RegistryKey key = Registry.LocalMachine.CreateSubKey(ndp);
+            DotnetCheckerBase chain = new CheckDotnet45Full();
+            chain.SetSuccessor(new CheckDotnet35Full());
+
+            Assert.False(chain.CheckDotnetSetup(key));
+
+            RegistryKey v4 = key.CreateSubKey(@"v4\Full");
+            v4.SetValue("Install", 1);
+            v4.SetValue("Version", "4.8.03761");
+            Assert.True(chain.CheckDotnetSetup(key));
+
+            v4.SetValue("Version", "4.0.30319");
+            RegistryKey v35 = key.CreateSubKey("v3.5");
+            v35.SetValue("Install", 1);
+            v35.SetValue("SP", 0);
+            Assert.False(chain.CheckDotnetSetup(key));
+
+            v35.SetValue("SP", 1);
+            Assert.True(chain.CheckDotnetSetup(key));
+
+            DotnetCheckerBase dotnet4 = new CheckDotnet4Full();
+            Assert.True(dotnet4.CheckDotnetSetup(key));
+        }
+    }
+}

@@ -1,0 +1,80 @@
+using System;
+using System.IO;
+using BrilaLix.renviNo.Common;
+using Microsoft.Win32;
+using Xunit;
+
+// The programs share the registry and the temp folder, so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BrilaLix.Tests
+{
+    /// <summary>
+    /// Gives each test a clean product registry, no services, no backups in the temp folder and a
+    /// fresh work folder; puts the stand-in tools built beside the tests on PATH.
+    /// </summary>
+    public abstract class TestEnv : IDisposable
+    {
+        protected readonly string Work;
+        protected static readonly string Temp = Path.GetTempPath();
+        protected static readonly string BinDir = AppDomain.CurrentDomain.BaseDirectory;
+
+        protected TestEnv()
+        {
+            string path = Environment.GetEnvironmentVariable("PATH");
+            if (!path.StartsWith(BinDir))
+            {
+                Environment.SetEnvironmentVariable("PATH", BinDir + Path.PathSeparator + path);
+            }
+            Registry.LocalMachine.DeleteSubKeyTree(@"Software\BrilaLix", false);
+            Registry.LocalMachine.DeleteSubKeyTree(@"SYSTEM\CurrentControlSet\Services", false);
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\BrilaLix", false);
+            RegistryManager.Instance = null;
+            foreach (string entry in Directory.GetFileSystemEntries(Temp))
+            {
+                string name = Path.GetFileName(entry);
+                if (name.StartsWith("BST_") || name.EndsWith("_backup") || name.StartsWith("InstallFailData"))
+                {
+                    Delete(entry);
+                }
+            }
+            Work = Path.Combine(Temp, "test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Work);
+        }
+
+        public void Dispose()
+        {
+            Delete(Work);
+        }
+
+        private static void Delete(string entry)
+        {
+            if (Directory.Exists(entry))
+            {
+                Directory.Delete(entry, true);
+            }
+            else
+            {
+                File.Delete(entry);
+            }
+        }
+
+        /// <summary>
+        /// Writes text into the file at the path under Work made of parts, creating its folders.
+        /// </summary>
+        protected string Write(string text, params string[] parts)
+        {
+            string path = Path.Combine(Work, Path.Combine(parts));
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
+            return path;
+        }
+
+        protected string Dir(params string[] parts)
+        {
+            string path = Path.Combine(Work, Path.Combine(parts));
+            Directory.CreateDirectory(path);
+            return path;
+        }
+    }
+}
