@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using BrilaLix.renviNo.Common;
 using Microsoft.Win32;
@@ -29,6 +30,8 @@ namespace BrilaLix.Tests
             Registry.LocalMachine.DeleteSubKeyTree(@"Software\BrilaLix", false);
             Registry.LocalMachine.DeleteSubKeyTree(@"SYSTEM\CurrentControlSet\Services", false);
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\BrilaLix", false);
+            Registry.LocalMachine.DeleteSubKeyTree(@"Software\Microsoft", false);
+            Registry.ClassesRoot.DeleteSubKeyTree(Strings.ApkHandlerBaseKeyName, false);
             RegistryManager.Instance = null;
             foreach (string entry in Directory.GetFileSystemEntries(Temp))
             {
@@ -44,6 +47,11 @@ namespace BrilaLix.Tests
 
         public void Dispose()
         {
+            foreach (Process player in Process.GetProcessesByName("BrilaLix"))
+            {
+                player.Kill();
+            }
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\BrilaLix", false);
             Delete(Work);
         }
 

@@ -64,7 +64,7 @@ namespace BrilaLix.renviNo.Common
         public bool IsSendInstallationStats { get { return Get("IsSendInstallationStats", true); } }
         public bool IsShowUIDuringInstallationUninstallation { get { return Get("IsShowUIDuringInstallationUninstallation", true); } }
         public bool IsInstallationForBGP { get { return Get("IsInstallationForBGP", false); } }
-        public bool IsUseProgramFilesAsInstallDir { get { return Get("IsUseProgramFilesAsInstallDir", true); } }
+        public bool IsUseProgramFilesAsInstallDir { get { return Get("IsUseProgramFilesAsInstallDir", false); } }
         public bool IsAddMessagingSupport { get { return Get("IsAddMessagingSupport", false); } }
         public bool IsRestoreDataFailureUpgradeFailure { get { return Get("IsRestoreDataFailureUpgradeFailure", false); } }
         public bool IsRestoreAndSaveAndroidData { get { return Get("IsRestoreAndSaveAndroidData", true); } }

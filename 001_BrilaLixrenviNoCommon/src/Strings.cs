@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 
 namespace BrilaLix.renviNo.Common
 {
@@ -13,6 +14,16 @@ namespace BrilaLix.renviNo.Common
         public const string BstHypervisorDrvName = "BstHdDrv";
         public const string BstLogRotatorServiceName = "BstHdLogRotatorSvc";
         public const string OldBstUpdaterServiceName = "BstHdUpdaterSvc";
+        public const string ProductDisplayName = "BrilaLix";
+        public const string InstallerLockName = "BrilaLixInstallerLock";
+        public const string DataManagerLock = "BrilaLixDataManagerLock";
+        public const string BrilalixUninstallerExeName = "BrilaLixUninstaller.exe";
+        public const string BrilalixUninstallerExeConfigName = "BrilaLixUninstaller.exe.config";
+        public const string BrilalixServiceString = "BrilaLix Service";
+        public const string ApkHandlerBaseKeyName = "BrilaLix.Apk";
+        public const string LAST_NONUNIFIED_ENGINE_VERSION = "2.0.0.0";
+        public const string UpgradeNotSupported = "Upgrading from this version of BrilaLix is not supported. Please uninstall it first and then run this installer again.";
+        public const string UserGuidBackupFileName = "BstUserGuid.txt";
         public const string CloudHost = "https://cloud-service.example";
         public const string CloudHost2 = "https://203.0.113.10";
         public const string BsInstallStatsUrl = "stats/installstats";
@@ -31,6 +42,27 @@ namespace BrilaLix.renviNo.Common
         public const string TmpSparseSDCardBackUpName = "BST_SDCard.sparsefs_backup";
         public const string TmpVdiData = "Data.vdi_backup";
         public const string TmpVdiSDCard = "SDCard.vdi_backup";
+
+        /// <summary>
+        /// The product's icon in the install folder.
+        /// </summary>
+        public static string ProductIconCompletePath
+        {
+            get { return Path.Combine(RegistryManager.Instance.InstallDir ?? "", "ProductLogo.ico"); }
+        }
+
+        /// <summary>
+        /// The folder of the VM vmName in the data folder.
+        /// </summary>
+        public static string GetBstAndroidDir(string vmName)
+        {
+            return Path.Combine(RegistryManager.Instance.DataDir ?? "", vmName);
+        }
+
+        public static string GetAndroidPlusServiceDisplayName(string vmName)
+        {
+            return "BrilaLix Android Service (" + vmName + ")";
+        }
 
         public static string GetHDPlusAndroidServiceName(string vmName)
         {

@@ -1,7 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
+using System.Globalization;
 using System.IO;
+using System.Security.Principal;
+using System.Threading;
+using System.Windows.Forms;
 using Microsoft.VisualBasic.Devices;
 using Microsoft.Win32;
 
@@ -186,6 +191,122 @@ namespace BrilaLix.renviNo.Common
             {
                 Logger.Error("Could not run {0} {1}: {2}", exe, args, e.Message);
                 return -1;
+            }
+        }
+
+        public static bool IsAdministrator()
+        {
+            return new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator);
+        }
+
+        /// <summary>
+        /// Takes the named mutex; true when another process (or an earlier call) already holds it.
+        /// </summary>
+        public static bool IsAlreadyRunning(string name, out Mutex mutex)
+        {
+            bool createdNew;
+            mutex = new Mutex(true, name, out createdNew);
+            return !createdNew;
+        }
+
+        public static bool IsOSWinXP()
+        {
+            Version version = Environment.OSVersion.Version;
+            return Environment.OSVersion.Platform == PlatformID.Win32NT && version.Major == 5 && version.Minor >= 1;
+        }
+
+        public static bool IsOs64Bit()
+        {
+            return Environment.Is64BitOperatingSystem;
+        }
+
+        /// <summary>
+        /// True when the registry names an installed version of the product.
+        /// </summary>
+        public static bool IsBrilaLixInstalled()
+        {
+            return !string.IsNullOrEmpty(RegistryManager.Instance.Version);
+        }
+
+        /// <summary>
+        /// True when a file can be created in folder (which is created when missing).
+        /// </summary>
+        public static bool CheckWritePermissionForFolder(string folder)
+        {
+            try
+            {
+                Directory.CreateDirectory(folder);
+                string probe = Path.Combine(folder, Guid.NewGuid().ToString("N") + ".tmp");
+                File.WriteAllText(probe, "");
+                File.Delete(probe);
+                return true;
+            }
+            catch (Exception e)
+            {
+                Logger.Info("No write permission for {0}: {1}", folder, e.Message);
+                return false;
+            }
+        }
+
+        public static Icon GetApplicationIcon()
+        {
+            return Icon.ExtractAssociatedIcon(Application.ExecutablePath);
+        }
+
+        public static int GetSystemHeight()
+        {
+            return Screen.PrimaryScreen.Bounds.Height;
+        }
+
+        /// <summary>
+        /// The codes the guest boots with: those an earlier install backed up in the temp folder
+        /// (empty where none), and the user's country.
+        /// </summary>
+        public static void GetCodesAndCountryInfo(out string caCode, out string pCode, out string country, out string caSelector,
+            out string noDroidG, string lang, string referralString, string enginePref)
+        {
+            caCode = ReadTempBackup(Strings.CaCodeBackUpFileName);
+            pCode = ReadTempBackup(Strings.PCodeBackUpFileName);
+            caSelector = ReadTempBackup(Strings.CaSelectorBackUpFileName);
+            noDroidG = "";
+            country = RegionInfo.CurrentRegion.TwoLetterISORegionName;
+            Logger.Info("Codes for lang {0}, referral '{1}', engine '{2}': caCode '{3}', pcode '{4}', country {5}",
+                lang, referralString, enginePref, caCode, pCode, country);
+        }
+
+        private static string ReadTempBackup(string fileName)
+        {
+            string path = Path.Combine(Path.GetTempPath(), fileName);
+            return File.Exists(path) ? File.ReadAllText(path).Trim() : "";
+        }
+
+        /// <summary>
+        /// Reserves the HTTP URLs of the product's local servers for every user (netsh http add urlacl).
+        /// </summary>
+        public static bool ReserveHTTPPorts()
+        {
+            int[] ports = { RegistryManager.Instance.AgentServerPort, RegistryManager.Instance.PartnerServerPort };
+            foreach (int port in ports)
+            {
+                string url = string.Format("http://*:{0}/", port);
+                RunCmd("netsh.exe", string.Format("http delete urlacl url={0}", url));
+                if (RunCmd("netsh.exe", string.Format("http add urlacl url={0} user=Everyone", url)) != 0)
+                {
+                    Logger.Error("Could not reserve {0}", url);
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Unregisters the COM servers among the libraries of installDir.
+        /// </summary>
+        public static void DeregisterComComponents(string installDir)
+        {
+            foreach (string dll in Directory.GetFiles(installDir, "Bstk*.dll"))
+            {
+                RunCmd("regsvr32.exe", string.Format("/s /u \"{0}\"", dll));
             }
         }
     }

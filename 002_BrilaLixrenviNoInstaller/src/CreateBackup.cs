@@ -36,20 +36,20 @@ namespace BrilaLix.renviNo.Installer
             Logger.Info("CreateProductBackUpAndUninstall start");
 
             //Step 1) Make a backup of the installed files and folders.
-            bwInstallProduct.ReportProgress((int)InstallerStages.CREATING_BACKUP, InstallerStages.CREATING_BACKUP.ToString());
+            bwInstallProduct.ReportProgress((int)InstallerStages.CREATE_BACKUP, InstallerStages.CREATE_BACKUP.ToString());
             InstallerUtils.QuitBrilalixHard();
             BSData bsData = new BSData();
             bsData.BackUpCaCodePCodeNCaSelector();
             bsData.BackUpUserInfo();
             if (!CreateRegFileBackup())
-                return (int)ReturnCodes.REGFILE_BACKUP_FAILED;
+                return (int)InstallerCodes.BS_CREATE_REGISTRY_BACKUP_FAILED;
             if (!bsData.BackUpPreviousFoldersDuringUpgrade(installerProperties.InstallDir, installerProperties.BackupInstallDir))
-                return (int)ReturnCodes.BACKUP_INSTALL_FOLDERS_FAILED;
+                return (int)InstallerCodes.BS_CREATE_INSTALLDIR_BACKUP_FAILED;
             if (!bsData.BackUpPreviousFoldersDuringUpgrade(installerProperties.DataDir, installerProperties.BackupDataDir))
-                return (int)ReturnCodes.BACKUP_DATA_FOLDERS_FAILED;
+                return (int)InstallerCodes.BS_CREATE_DATADIR_BACKUP_FAILED;
 
             Logger.Info("CreateProductBackUpAndUninstall end");
-            return (int) ReturnCodes.SUCCESS;
+            return (int) InstallerCodes.SUCCESS;
         }
     }
 }

@@ -32,13 +32,13 @@ namespace BrilaLix.renviNo.Installer
                 InstallerUtils.InstallerUtils.AddMessagingSupport();
             }
 
-            bwInstallProduct.ReportProgress(35, InstallerStages.CopyingFiles.ToString());
+            bwInstallProduct.ReportProgress(35, InstallerStages.COPY_BRILALIX_FILES_FOLDERS.ToString());
             if (!CopyBrilalixFilesAndData())
             {
                 return -2;
             }
 
-            bwInstallProduct.ReportProgress(50, InstallerStages.CreateRegistries.ToString());
+            bwInstallProduct.ReportProgress(50, InstallerStages.CREATE_BRILALIX_REGISTRY.ToString());
 
             InstallerUtils.InstallerUtils.DeleteBrilalixRegistry();
             RegistryManager.Instance.ReInit(installerProperties.VmList);
@@ -72,7 +72,7 @@ namespace BrilaLix.renviNo.Installer
                 // Ignoring this and proceeding with installation.
             }
 
-            bwInstallProduct.ReportProgress(55, InstallerStages.AddPlusFirewallRule.ToString());
+            bwInstallProduct.ReportProgress(55, InstallerStages.CREATE_BRILALIX_SERVICES.ToString());
             InstallerUtils.InstallerUtils.RemoveFirewallRule(Common.Strings.BrilalixServiceString);
             InstallerUtils.InstallerUtils.AddFirewallRuleForPlusService(Common.Strings.BrilalixServiceString,
                 Path.Combine(installerProperties.InstallDir, "HD-Player.exe"));
@@ -126,7 +126,7 @@ namespace BrilaLix.renviNo.Installer
                 Logger.Error("Failed to execute process unregregcom... Err : " + e.ToString());
             }
 	
-            bwInstallProduct.ReportProgress(65, InstallerStages.RestoreUserData.ToString());
+            bwInstallProduct.ReportProgress(65, InstallerStages.RESTORE_BRILALIX_BACKUP.ToString());
 
             BSData bsData = new BSData();
 
@@ -181,7 +181,7 @@ namespace BrilaLix.renviNo.Installer
                 Logger.Info("Not an upgrade and no need to check for back up data in temp");
             }
 
-            bwInstallProduct.ReportProgress(90, InstallerStages.Cleaning.ToString());
+            bwInstallProduct.ReportProgress(90, InstallerStages.CREATE_SHORTCUTS.ToString());
 	        CreateBrilalixResources createBluestackResourcesObj = new CreateBrilalixResources();
             createBluestackResourcesObj.CreateResources(installerProperties.InstallDir, installerProperties.DataDir);
 

@@ -97,7 +97,7 @@ namespace BrilaLix.renviNo.Installer
 			installerProperties.IsNewGuid = isNewGuid;
 			if (Oem.Instance.IsSendInstallationStats)
 			{
-				InstallationalStats.SendInstallEventAsync(InstallType.fresh.ToString(), InstallStatus.success.ToString(), installerProperties, text);
+				InstallationalStats.SendInstallEventAsync(InstallType.INSTALL.ToString(), InstallStatus.COMPLETED.ToString(), installerProperties, text);
 			}
 			if (!Utils.IsOSWinXP())
 			{
@@ -374,7 +374,7 @@ namespace BrilaLix.renviNo.Installer
 				}
 				Environment.Exit(-24);
 			};
-			if (Utils.IsAlreadyRunning(Strings.InstallerLockName, ref sInstallerLock))
+			if (Utils.IsAlreadyRunning(Strings.InstallerLockName, out sInstallerLock))
 			{
 				Logger.Info(Process.GetCurrentProcess().ProcessName + " already running");
 				Environment.Exit(-40);

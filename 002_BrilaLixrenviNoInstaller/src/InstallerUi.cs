@@ -1,5 +1,8 @@
 namespace BrilaLix.renviNo.Installer
 {
+    using InstallerUtils = BrilaLix.renviNo.InstallerUtils;
+    using Strings = BrilaLix.renviNo.Locale.Strings;
+    using Image = System.Drawing.Image;
     using System;
     using System.Diagnostics;
     using System.Drawing;
@@ -118,6 +121,7 @@ namespace BrilaLix.renviNo.Installer
             sDpi = GetDeviceCaps(desktopDc, (int)DeviceCap.LOGPIXELSX);
             int dpiValueY = GetDeviceCaps(desktopDc, (int)DeviceCap.VERTRES);
             int realValueY = GetDeviceCaps(desktopDc, (int)DeviceCap.DESKTOPVERTRES);
+            dpi.ReleaseHdc(desktopDc);
 
             float screenScalingFactorY = (float)dpiValueY / (float)realValueY;
             sDpi = (int)(sDpi * screenScalingFactorY);
@@ -1113,10 +1117,10 @@ namespace BrilaLix.renviNo.Installer
             {
                 string installType = InstallerUtils.InstallerUtils.GetInstallType(installerProperties);
                 InstallationalStats.SendInstallEventAsync(installType,
-                    InstallStatus.Start.ToString(), installerProperties, vmName);
+                    InstallStatus.STARTED.ToString(), installerProperties, vmName);
             }
             // Pre-Install Checks
-            bwInstallProduct.ReportProgress(5, InstallerStages.PreInstallChecks.ToString());
+            bwInstallProduct.ReportProgress(5, InstallerStages.PRE_INSTALL_CHECKS.ToString());
             PreInstallChecks preInstallChecks = new PreInstallChecks(installerProperties, 
                 installerProperties.InstallDir, installerProperties.DataDir);
             int results = preInstallChecks.PerformPreInstallChecks();
@@ -1170,7 +1174,7 @@ namespace BrilaLix.renviNo.Installer
             // Actual Deployment
             if (result == 0)
             {
-                bwInstallProduct.ReportProgress(5, InstallerStages.PreInstallChecks.ToString());
+                bwInstallProduct.ReportProgress(5, InstallerStages.PRE_INSTALL_CHECKS.ToString());
                 DeployProduct deployProduct = new DeployProduct(bwInstallProduct, installerProperties);
                 result = deployProduct.StartDeployment();
             }
@@ -1239,10 +1243,10 @@ namespace BrilaLix.renviNo.Installer
                     string installType = InstallerUtils.InstallerUtils.GetInstallType(installerProperties);
                     Logger.Info("Sending install complete stats for installer type {0}", installType);
                     InstallationalStats.SendInstallEvent(installType,
-                        InstallStatus.End.ToString(), installerProperties, vmName);
+                        InstallStatus.COMPLETED.ToString(), installerProperties, vmName);
                     Logger.Info("Sending ti -install complete stats");
-                    InstallationalStats.SendInstallEvent(InstallType.TIInstall.ToString(),
-                        InstallStatus.End.ToString(), installerProperties, vmName);
+                    InstallationalStats.SendInstallEvent(InstallType.TI_INSTALL.ToString(),
+                        InstallStatus.COMPLETED.ToString(), installerProperties, vmName);
                 }
             }
             else

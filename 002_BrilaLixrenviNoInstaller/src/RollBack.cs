@@ -34,7 +34,7 @@ namespace BrilaLix.renviNo.Installer
             /// So we are using it here to update the progress bar after 
             /// every step in the rollback.
             ///</Summary>
-            bwInstallProduct.ReportProgress((int)InstallerStages.BrilaLixEngine, InstallerStages.BrilaLixEngine.ToString());
+            bwInstallProduct.ReportProgress((int)InstallerStages.ROLLBACK_DELETE_SERVICE, InstallerStages.ROLLBACK_DELETE_SERVICE.ToString());
             if (Oem.Instance.IsTagTextFilePresentForOem)
             {
                 string currDirectory = AppDomain.CurrentDomain.BaseDirectory;
@@ -79,7 +79,7 @@ namespace BrilaLix.renviNo.Installer
                 InstallerUtils.InstallerUtils.FileMoveThenCopy(c_sdCardVdiPath, c_tempsdCardVdiPath, installerProperties);
             }
 
-            bwInstallProduct.ReportProgress((int)InstallerStages.Cleanup, InstallerStages.Cleanup.ToString());
+            bwInstallProduct.ReportProgress((int)InstallerStages.ROLLBACK_DELETE_FILES_FOLDERS, InstallerStages.ROLLBACK_DELETE_FILES_FOLDERS.ToString());
 
             try
             {
@@ -105,7 +105,7 @@ namespace BrilaLix.renviNo.Installer
             try
             {
                 Logger.Info("Inside RollBackUpgrade");
-                bwInstallProduct.ReportProgress((int)InstallerStages.BrilaLixEngine, InstallerStages.BrilaLixEngine.ToString());
+                bwInstallProduct.ReportProgress((int)InstallerStages.ROLLBACK_DELETE_SERVICE, InstallerStages.ROLLBACK_DELETE_SERVICE.ToString());
                 InstallerUtils.InstallerUtils.QuitBrilalixHard();
                 if (InstallerUtils.InstallerUtils.BackUpRegistryExists(RegistryManager.Instance.BaseKeyPath))
                 {
@@ -122,7 +122,7 @@ namespace BrilaLix.renviNo.Installer
                     return false;
                 }
 
-                bwInstallProduct.ReportProgress((int)InstallerStages.Cleanup, InstallerStages.Cleanup.ToString());
+                bwInstallProduct.ReportProgress((int)InstallerStages.ROLLBACK_DELETE_FILES_FOLDERS, InstallerStages.ROLLBACK_DELETE_FILES_FOLDERS.ToString());
 
                 if (Directory.Exists(installerProperties.BackupDataDir))
                 {

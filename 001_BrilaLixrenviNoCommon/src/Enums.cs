@@ -1,0 +1,41 @@
+namespace BrilaLix.renviNo.Common
+{
+    /// <summary>
+    /// How the guest's GL calls reach the host.
+    /// </summary>
+    public enum GlTransport
+    {
+        TCP = 1,
+        NAMED_PIPE = 3
+    }
+
+    /// <summary>
+    /// The engine the VM runs on.
+    /// </summary>
+    public enum EngineState
+    {
+        LEGACY,
+        PLUS
+    }
+
+    public enum CpuHvmState
+    {
+        DISABLED,
+        ENABLED
+    }
+
+    public enum BiosHvmState
+    {
+        DISABLED,
+        ENABLED
+    }
+
+    /// <summary>
+    /// Whether the bots-detection statistics are sent.
+    /// </summary>
+    public enum BotsDetectionStatus
+    {
+        BUNDLE_DISABLED = 0,
+        BUNDLE_ENABLED = 1
+    }
+}
