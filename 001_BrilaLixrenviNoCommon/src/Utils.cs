@@ -309,5 +309,30 @@ namespace BrilaLix.renviNo.Common
                 RunCmd("regsvr32.exe", string.Format("/s /u \"{0}\"", dll));
             }
         }
+
+        /// <summary>
+        /// Ends the running player and starts it again; false when it could not be started.
+        /// </summary>
+        public static bool RestartBrilaLix()
+        {
+            try
+            {
+                foreach (Process player in Process.GetProcessesByName("BrilaLix"))
+                {
+                    player.Kill();
+                    player.WaitForExit(10000);
+                }
+                string exe = Path.Combine(RegistryManager.Instance.InstallDir ?? "", "BrilaLix.exe");
+                ProcessStartInfo info = new ProcessStartInfo(exe, "\"" + VmInstanceCommon.MultiInstanceStrings.VmName + "\"");
+                info.UseShellExecute = false;
+                Process.Start(info);
+                return true;
+            }
+            catch (Exception e)
+            {
+                Logger.Error("Could not restart the player: {0}", e.Message);
+                return false;
+            }
+        }
     }
 }
