@@ -62,5 +62,8 @@ namespace BrilaLix.renviNo.Locale
         }
 
         public static string AndroidDataBackUpFailed { get { return GetLocalizedString("AndroidDataBackUpFailed"); } }
+        public static string PreserveBSDataOnUninstall { get { return GetLocalizedString("PreserveBSDataOnUninstall"); } }
+        public static string UninstallProductConfirmation { get { return GetLocalizedString("UninstallProductConfirmation"); } }
+        public static string UninstallationFormMsg { get { return GetLocalizedString("UninstallationFormMsg"); } }
     }
 }

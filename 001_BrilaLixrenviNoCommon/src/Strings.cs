@@ -20,6 +20,10 @@ namespace BrilaLix.renviNo.Common
         public const string BrilalixUninstallerExeName = "BrilaLixUninstaller.exe";
         public const string BrilalixUninstallerExeConfigName = "BrilaLixUninstaller.exe.config";
         public const string BrilalixServiceString = "BrilaLix Service";
+        public const string ProductImageName = "ProductLogo.png";
+        // The CLSID keys the VM engine's COM servers register (in-process library and server process).
+        public const string VBoxDLLRegistryKey = "{3B788A31-AC0F-4E8E-A9F0-72F0C1F4C8A1}";
+        public const string VBoxProcessRegistryKey = "{0B1C9E2A-5D47-4F3E-8A61-94C2D7E1B05F}";
         public const string ApkHandlerBaseKeyName = "BrilaLix.Apk";
         public const string LAST_NONUNIFIED_ENGINE_VERSION = "2.0.0.0";
         public const string UpgradeNotSupported = "Upgrading from this version of BrilaLix is not supported. Please uninstall it first and then run this installer again.";
@@ -49,6 +53,14 @@ namespace BrilaLix.renviNo.Common
         public static string ProductIconCompletePath
         {
             get { return Path.Combine(RegistryManager.Instance.InstallDir ?? "", "ProductLogo.ico"); }
+        }
+
+        /// <summary>
+        /// The product's image in the install folder.
+        /// </summary>
+        public static string ProductImageCompletePath
+        {
+            get { return Path.Combine(RegistryManager.Instance.InstallDir ?? "", ProductImageName); }
         }
 
         /// <summary>

@@ -5,6 +5,7 @@ using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Security.Principal;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.VisualBasic.Devices;
@@ -333,6 +334,20 @@ namespace BrilaLix.renviNo.Common
                 Logger.Error("Could not restart the player: {0}", e.Message);
                 return false;
             }
+        }
+
+        /// <summary>
+        /// True when the shortcut file lnkPath points at a program named exeName (the name stands
+        /// in the link's target path, as ANSI or UTF-16 text).
+        /// </summary>
+        public static bool IsTargetForShortcut(string lnkPath, string exeName)
+        {
+            byte[] link = File.ReadAllBytes(lnkPath);
+            string ansi = Encoding.Default.GetString(link);
+            string unicode = Encoding.Unicode.GetString(link);
+            return ansi.IndexOf(exeName, StringComparison.OrdinalIgnoreCase) >= 0
+                || unicode.IndexOf(exeName, StringComparison.OrdinalIgnoreCase) >= 0
+                || Encoding.Unicode.GetString(link, 1, link.Length - 1).IndexOf(exeName, StringComparison.OrdinalIgnoreCase) >= 0;
         }
     }
 }

@@ -88,7 +88,7 @@ namespace BrilaLix.renviNo.Uninstaller
                 {
                     Logger.Info("Preserve Android User Data");
                     InstallerUtils.BSData bsData = new InstallerUtils.BSData();
-                    bwUninstallProduct.ReportProgress((int)UninstallationStages.PreserveUserData, UninstallationStages.PreserveUserData.ToString());
+                    bwUninstallProduct.ReportProgress((int)UninstallationStages.BACKINGUP_BRILALIX_DATA, UninstallationStages.BACKINGUP_BRILALIX_DATA.ToString());
                     if (bsData.PreserveAndroidUserData(dataDir))
                     {
                         bsData.PreserveGadgerUserData(dataDir);
@@ -117,9 +117,9 @@ namespace BrilaLix.renviNo.Uninstaller
                 Dictionary<string, string> customData = new Dictionary<string, string>();
                 string timezone = TimeZone.CurrentTimeZone.DaylightName;
                 string locale = Thread.CurrentThread.CurrentCulture.Name;
-                InstallerUtils.InstallationalStats.SendInstallEventAsync(InstallType.UNINSTALL.ToString(), InstallStatus.INSTALL_START.ToString(), OSType);
+                InstallerUtils.InstallationalStats.SendInstallEventAsync(InstallType.UNINSTALL.ToString(), InstallStatus.STARTED.ToString(), OSType);
             }
-            bwUninstallProduct.ReportProgress((int)UninstallationStages.CloseRunningBSInstances, UninstallationStages.CloseRunningBSInstances.ToString());
+            bwUninstallProduct.ReportProgress((int)UninstallationStages.STOPPING_BRILALIX, UninstallationStages.STOPPING_BRILALIX.ToString());
             AssignBrilalixEnviroment();
 
             if (Oem.Instance.IsAddMessagingSupport)
@@ -128,7 +128,11 @@ namespace BrilaLix.renviNo.Uninstaller
             }
             Logger.Info("Running HD-Quit");
             InstallerUtils.InstallerUtils.QuitBrilalixHard();
-            bwUninstallProduct.ReportProgress((int)UninstallationStages.StopServices, UninstallationStages.StopServices.ToString());
+            if (!isUninstallDuringUpgrade || isToKeepAppData)
+            {
+                BSDataPreserve();
+            }
+            bwUninstallProduct.ReportProgress((int)UninstallationStages.REMOVING_BRILALIX_SERVICES, UninstallationStages.REMOVING_BRILALIX_SERVICES.ToString());
             BrilalixServices bsServices = new BrilalixServices(iProperties);
             bsServices.UninstallBrilalixServices();
             
@@ -168,7 +172,7 @@ namespace BrilaLix.renviNo.Uninstaller
                 {
                     Logger.Error("Failed to delete registry... Err : " + ex.ToString());
                 }
-            bwUninstallProduct.ReportProgress((int)UninstallationStages.DeleteRegistryEntries, UninstallationStages.DeleteRegistryEntries.ToString());
+            bwUninstallProduct.ReportProgress((int)UninstallationStages.REMOVING_BRILALIX_FOLDERS, UninstallationStages.REMOVING_BRILALIX_FOLDERS.ToString());
                     
                     BindingList<string> desktopShortcutFileNames = Oem.Instance.DeleteDesktopShortcutFileNames;
                     if (desktopShortcutFileNames.Count > 0)
@@ -232,7 +236,7 @@ namespace BrilaLix.renviNo.Uninstaller
                 Dictionary<string, string> customData = new Dictionary<string, string>();
                 string timezone = TimeZone.CurrentTimeZone.DaylightName;
                 string locale = Thread.CurrentThread.CurrentCulture.Name;
-                InstallerUtils.InstallationalStats.SendInstallEvent(InstallType.UNINSTALL.ToString(), InstallStatus.INSTALLATION_COMPLETE.ToString(), OSType);
+                InstallerUtils.InstallationalStats.SendInstallEvent(InstallType.UNINSTALL.ToString(), InstallStatus.COMPLETED.ToString(), OSType);
             }
 
             return true;

@@ -663,5 +663,32 @@ namespace BrilaLix.renviNo.InstallerUtils
                 key.SetValue("MessagingSupport", 1, RegistryValueKind.DWord);
             }
         }
+
+        /// <summary>
+        /// The uninstaller's log, in the temp folder: the uninstaller may remove the folder of the other logs.
+        /// </summary>
+        public static string GetUnInstallerLogPath()
+        {
+            return Path.Combine(Path.GetTempPath(), "BrilaLixUninstaller.log");
+        }
+
+        /// <summary>
+        /// Removes the product's folder in the user's local application data (its logs and caches).
+        /// </summary>
+        public static void CleanUpLocalAppData()
+        {
+            if (Directory.Exists(LogFolder))
+            {
+                DeleteDirectory(LogFolder);
+            }
+        }
+
+        /// <summary>
+        /// Removes the id file that an uninstall keeps in the temp folder for the next install.
+        /// </summary>
+        public static void DeleteIdFileFromTemp()
+        {
+            DeleteFile(Path.Combine(Path.GetTempPath(), GenerateIdFileName));
+        }
     }
 }

@@ -1,0 +1,128 @@
+using System.Diagnostics;
+using System.IO;
+using BrilaLix.renviNo.Common;
+using Xunit;
+
+namespace BrilaLix.Tests
+{
+    public class UninstallerTests : WithInstaller
+    {
+        private const int Yes = 420, No = 512, Cancel = 603, Buttons = 396;
+
+        /// <summary>
+        /// The uninstaller from the install folder; the stand-in tools stay in the installer's
+        /// folder, as on PATH, and its libraries are found from a copy in the temp folder too.
+        /// </summary>
+        private Process Uninstall(string installDir, string args, Desktop desktop)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("mono", "BrilaLixUninstaller.exe " + args)
+            {
+                UseShellExecute = false,
+                WorkingDirectory = installDir,
+            };
+            info.EnvironmentVariables["PATH"] = Path.Combine(Work, "installer") + Path.PathSeparator + info.EnvironmentVariables["PATH"];
+            info.EnvironmentVariables["LD_LIBRARY_PATH"] = installDir;
+            info.EnvironmentVariables["MONO_PATH"] = installDir;
+            info.EnvironmentVariables["DISPLAY"] = desktop.Display;
+            return Process.Start(info);
+        }
+
+        private static bool DriverRegistered()
+        {
+            return ServiceManager.ServiceIsInstalled(Strings.BstHDPlusDrvName);
+        }
+
+        /// <summary>
+        /// Asks another process (reg.exe), since Mono's registry keeps the keys this process has seen.
+        /// </summary>
+        private bool KeyExists(string key)
+        {
+            return Utils.RunCmdNoLog("reg.exe", string.Format("export \"HKLM\\{0}\" \"{1}\" /y", key, Path.Combine(Work, "key.reg"))) == 0;
+        }
+
+        private void AssertRemoved()
+        {
+            Assert.False(DriverRegistered());
+            Assert.False(KeyExists(@"Software\BrilaLix"));
+            Assert.False(KeyExists(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\BrilaLix"));
+        }
+
+        [Fact]
+        public void UninstallWithWindowKeepsTheDataForTheNextInstall()
+        {
+            using (Desktop desktop = new Desktop())
+            {
+                string installDir = InstallProduct(desktop);
+                string dataDir = Path.Combine(Work, "two", "ProgramData");
+                File.WriteAllText(Path.Combine(dataDir, "Android", "Data.vdi"), "user data");
+                File.WriteAllText(Path.Combine(dataDir, "Android", "SDCard.vdi"), "user sdcard");
+
+                Process cancelled = Uninstall(installDir, "", desktop);
+                Assert.True(desktop.WaitForWindow("", 10));
+                System.Threading.Thread.Sleep(3000);
+                desktop.Click(No, Buttons);
+                Assert.Equal(0, ExitCode(cancelled));
+                Assert.True(DriverRegistered());
+
+                Process uninstall = Uninstall(installDir, "", desktop);
+                System.Threading.Thread.Sleep(4000);
+                desktop.Click(Yes, Buttons);                  // remove BrilaLix?
+                System.Threading.Thread.Sleep(2000);
+                desktop.Click(Yes, Buttons);                  // keep the data?
+                System.Threading.Thread.Sleep(3000);
+                desktop.Click(No, 386);                       // done: OK
+                Assert.Equal(0, ExitCode(uninstall));
+                AssertRemoved();
+                Assert.False(Directory.Exists(installDir));
+                Assert.False(Directory.Exists(dataDir));
+                Assert.Equal("user data", File.ReadAllText(Path.Combine(Temp, "Data.vdi_backup")));
+
+                Directory.Delete(Path.Combine(Work, "installer"), true);
+                InstallProduct(desktop);
+                Assert.Equal("user data", File.ReadAllText(Path.Combine(dataDir, "Android", "Data.vdi")));
+            }
+        }
+
+        [Fact]
+        public void UninstallDuringUpgradeLeavesTheFoldersAndKeepsAppDataWhenAsked()
+        {
+            using (Desktop desktop = new Desktop())
+            {
+                string installDir = InstallProduct(desktop);
+                File.WriteAllText(Path.Combine(Work, "two", "ProgramData", "Android", "Data.vdi"), "user data");
+                File.WriteAllText(Path.Combine(Work, "two", "ProgramData", "Android", "SDCard.vdi"), "user sdcard");
+                Assert.Equal(0, ExitCode(Uninstall(installDir, "/u Keep_App", desktop)));
+                AssertRemoved();
+                Assert.True(File.Exists(Path.Combine(installDir, "BrilaLixUninstaller.exe")));
+                Assert.True(File.Exists(Path.Combine(Work, "two", "ProgramData", "Android", "Android.bstk")));
+                Assert.Equal("user data", File.ReadAllText(Path.Combine(Temp, "Data.vdi_backup")));
+            }
+        }
+
+        [Fact]
+        public void FromTempTheCopyUninstalls()
+        {
+            using (Desktop desktop = new Desktop())
+            {
+                string installDir = InstallProduct(desktop);
+                Assert.Equal(0, ExitCode(Uninstall(installDir, "/tmp", desktop)));
+                foreach (string file in new[] { Strings.BrilalixUninstallerExeName, Strings.BrilalixUninstallerExeConfigName, Strings.ProductImageName, "HD-InstallerUtils.dll", "HD-Common-x86.dll" })
+                {
+                    Assert.True(File.Exists(Path.Combine(Temp, file)), file);
+                }
+                System.Threading.Thread.Sleep(4000);
+                desktop.Click(Yes, Buttons);
+                System.Threading.Thread.Sleep(2000);
+                desktop.Click(No, Buttons);
+                System.Threading.Thread.Sleep(3000);
+                desktop.Click(No, 386);
+                for (int i = 0; i < 40 && Directory.Exists(installDir); i++)
+                {
+                    System.Threading.Thread.Sleep(250);
+                }
+                AssertRemoved();
+                Assert.False(Directory.Exists(installDir));
+            }
+        }
+    }
+}
