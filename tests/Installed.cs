@@ -29,6 +29,7 @@ namespace BrilaLix.Tests
             InstallDir = Path.Combine(Work, "ProgramFiles");
             Utils.CopyRecursive(BuiltProgramFiles, InstallDir);
             DataDir = Dir("ProgramData");
+            Utils.CopyRecursive(Path.Combine(BuiltProgramFiles, "..", "ProgramData"), DataDir);
             RegistryManager.Instance.InstallDir = InstallDir + "\\";
             RegistryManager.Instance.DataDir = DataDir + "\\";
             RegistryManager.Instance.LogDir = Dir("ProgramData", "Logs") + "\\";
@@ -51,7 +52,7 @@ namespace BrilaLix.Tests
             return Process.GetProcessesByName("BrilaLix")[0];
         }
 
-        protected Process Run(string exe, string args)
+        protected Process Run(string exe, string args, Desktop desktop = null)
         {
             ProcessStartInfo info = new ProcessStartInfo("mono", exe + " " + args)
             {
@@ -60,6 +61,10 @@ namespace BrilaLix.Tests
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
             };
+            if (desktop != null)
+            {
+                info.EnvironmentVariables["DISPLAY"] = desktop.Display;
+            }
             Process process = Process.Start(info);
             process.OutputDataReceived += (s, e) => { lock (Output) { Output.AppendLine(e.Data); } };
             process.ErrorDataReceived += (s, e) => { lock (Output) { Output.AppendLine(e.Data); } };
@@ -71,9 +76,9 @@ namespace BrilaLix.Tests
         /// <summary>
         /// Runs the program to its end; its exit code.
         /// </summary>
-        protected int RunToEnd(string exe, string args)
+        protected int RunToEnd(string exe, string args, Desktop desktop = null)
         {
-            Process process = Run(exe, args);
+            Process process = Run(exe, args, desktop);
             Assert.True(process.WaitForExit(60000), exe + " did not end");
             Thread.Sleep(200);
             return process.ExitCode;

@@ -45,7 +45,7 @@ namespace BrilaLix.Tests
             Directory.CreateDirectory(Work);
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             foreach (Process player in Process.GetProcessesByName("BrilaLix"))
             {
@@ -76,6 +76,20 @@ namespace BrilaLix.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, text);
             return path;
+        }
+
+        /// <summary>
+        /// The key HKLM\key as reg.exe exports it, or null when there is none. Another process is
+        /// asked, since Mono's registry keeps what this process has read.
+        /// </summary>
+        protected string Exported(string key)
+        {
+            string file = Path.Combine(Work, "exported.reg");
+            if (Utils.RunCmdNoLog("reg.exe", string.Format("export \"HKLM\\{0}\" \"{1}\" /y", key, file)) != 0)
+            {
+                return null;
+            }
+            return File.ReadAllText(file);
         }
 
         protected string Dir(params string[] parts)

@@ -32,19 +32,11 @@ namespace BrilaLix.Tests
             return ServiceManager.ServiceIsInstalled(Strings.BstHDPlusDrvName);
         }
 
-        /// <summary>
-        /// Asks another process (reg.exe), since Mono's registry keeps the keys this process has seen.
-        /// </summary>
-        private bool KeyExists(string key)
-        {
-            return Utils.RunCmdNoLog("reg.exe", string.Format("export \"HKLM\\{0}\" \"{1}\" /y", key, Path.Combine(Work, "key.reg"))) == 0;
-        }
-
         private void AssertRemoved()
         {
             Assert.False(DriverRegistered());
-            Assert.False(KeyExists(@"Software\BrilaLix"));
-            Assert.False(KeyExists(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\BrilaLix"));
+            Assert.Null(Exported(@"Software\BrilaLix"));
+            Assert.Null(Exported(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\BrilaLix"));
         }
 
         [Fact]

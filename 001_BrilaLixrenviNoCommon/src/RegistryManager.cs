@@ -128,6 +128,11 @@ namespace BrilaLix.renviNo.Common
         public string Token { get { return GetString("Config", "Token", null); } set { SetValue("Config", "Token", value); } }
         public bool IsPremium { get { return GetBool("Config", "IsPremium", false); } set { SetValue("Config", "IsPremium", value); } }
         public string CampaignName { get { return GetString("Config", "CampaignName", null); } set { SetValue("Config", "CampaignName", value); } }
+
+        /// <summary>
+        /// The game manager's folder (its data, the cache under UserData\Cache, sits in the data folder unless it says otherwise).
+        /// </summary>
+        public string GMInstallDir { get { return GetString("BrilaLixGameManager", "InstallDir", DataDir); } set { SetValue("BrilaLixGameManager", "InstallDir", value); } }
     }
 
     /// <summary>

@@ -17,6 +17,10 @@ namespace BrilaLix.renviNo.Common
         public const string ProductDisplayName = "BrilaLix";
         public const string InstallerLockName = "BrilaLixInstallerLock";
         public const string DataManagerLock = "BrilaLixDataManagerLock";
+        public const string VmManagerExe = "HD-VmManager.exe";
+        // The partner client's HTTP endpoints (on PartnerServerPort) that stop and start a VM instance.
+        public const string StartInstanceUri = "startinstance";
+        public const string StopInstanceUri = "stopinstance";
         public const string BrilalixUninstallerExeName = "BrilaLixUninstaller.exe";
         public const string BrilalixUninstallerExeConfigName = "BrilaLixUninstaller.exe.config";
         public const string BrilalixServiceString = "BrilaLix Service";

@@ -349,5 +349,36 @@ namespace BrilaLix.renviNo.Common
                 || unicode.IndexOf(exeName, StringComparison.OrdinalIgnoreCase) >= 0
                 || Encoding.Unicode.GetString(link, 1, link.Length - 1).IndexOf(exeName, StringComparison.OrdinalIgnoreCase) >= 0;
         }
+
+        /// <summary>
+        /// True while the process that hosts the VM vmName (HD-Plus-Service.exe with the VM's name) runs.
+        /// </summary>
+        public static bool CheckPlusHost(string vmName)
+        {
+            foreach (Process host in Process.GetProcessesByName("HD-Plus-Service"))
+            {
+                try
+                {
+                    string commandLine = File.ReadAllText(string.Format("/proc/{0}/cmdline", host.Id));
+                    if (commandLine.Contains(vmName))
+                    {
+                        return true;
+                    }
+                }
+                catch (Exception)
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// The partner client, the product's player.
+        /// </summary>
+        public static string GetPartnerExecutablePath()
+        {
+            return Path.Combine(RegistryManager.Instance.InstallDir ?? "", "BrilaLix.exe");
+        }
     }
 }

@@ -3,10 +3,13 @@
  * program so that the code finds and ends it by its process name. Started with an optional VM name, it
  * says so, brings the VM's guest up (it listens on the VM's adb port, NetworkRedirectTcp5555, read from
  * the registry Mono keeps in files: $MONO_REGISTRY_PATH, else /etc/mono/registry) and stays up until it
- * is killed.
+ * is killed. As the partner client it answers HTTP on PartnerServerPort (default 2881): GET /ping,
+ * GET /stopinstance (the guest goes down) and POST /startinstance (the guest comes up again), each with
+ * {"success":true}.
  */
 #include <ctype.h>
 #include <netinet/in.h>
+#include <poll.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
@@ -45,6 +48,40 @@ static int listen_on(int port)
     return fd;
 }
 
+/* Answers one HTTP request on client; may bring the guest (adb listener) down or up. */
+static void serve(int client, int *adb, int adbPort)
+{
+    char request[4096] = { 0 };
+    ssize_t len = read(client, request, sizeof request - 1);
+    const char *status = "404 Not Found", *body = "{\"success\":false}";
+    if (len > 0)
+    {
+        if (strncmp(request, "GET /ping", 9) == 0)
+            status = "200 OK";
+        else if (strncmp(request, "GET /stopinstance", 17) == 0)
+        {
+            status = "200 OK";
+            if (*adb >= 0)
+                close(*adb);
+            *adb = -1;
+        }
+        else if (strncmp(request, "POST /startinstance", 19) == 0)
+        {
+            status = "200 OK";
+            if (*adb < 0)
+                *adb = listen_on(adbPort);
+        }
+        if (status[0] == '2')
+            body = "{\"success\":true}";
+    }
+    char response[512];
+    int n = snprintf(response, sizeof response, "HTTP/1.0 %s\r\nContent-Type: application/json\r\nContent-Length: %zu\r\nConnection: close\r\n\r\n%s",
+                     status, strlen(body), body);
+    if (write(client, response, n) < 0)
+        perror("BrilaLix player stand-in: write");
+    close(client);
+}
+
 int main(int argc, char **argv)
 {
     const char *vm = argc > 1 ? argv[1] : "Android";
@@ -53,19 +90,31 @@ int main(int argc, char **argv)
     for (char *c = key; *c; c++)
         *c = tolower((unsigned char)*c);
     int adbPort = registry_int(key, "NetworkRedirectTcp5555", 5555);
+    int partnerPort = registry_int("software/brilalix/config", "PartnerServerPort", 2881);
     int adb = listen_on(adbPort);
-    printf("BrilaLix player stand-in running for %s (pid %d), guest adb port %d\n", vm, (int)getpid(), adbPort);
+    int partner = listen_on(partnerPort);
+    printf("BrilaLix player stand-in running for %s (pid %d), guest adb port %d, partner port %d\n", vm, (int)getpid(), adbPort, partnerPort);
     fflush(stdout);
     /* Like a windowed program, it keeps no hold on the console of whoever started it. */
     freopen("/dev/null", "w", stdout);
     freopen("/dev/null", "w", stderr);
     for (;;)
     {
-        int client = adb >= 0 ? accept(adb, NULL, NULL) : -1;
-        if (client >= 0)
-            close(client);
-        else
-            pause();
+        struct pollfd fds[2] = { { .fd = adb, .events = POLLIN }, { .fd = partner, .events = POLLIN } };
+        if (poll(fds, 2, -1) < 0)
+            continue;
+        if (adb >= 0 && (fds[0].revents & POLLIN))
+        {
+            int client = accept(adb, NULL, NULL);
+            if (client >= 0)
+                close(client);
+        }
+        if (partner >= 0 && (fds[1].revents & POLLIN))
+        {
+            int client = accept(partner, NULL, NULL);
+            if (client >= 0)
+                serve(client, &adb, adbPort);
+        }
     }
     return 0;
 }
