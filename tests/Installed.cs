@@ -47,9 +47,9 @@ namespace BrilaLix.Tests
 
         protected static Process StartPlayer()
         {
-            Process.Start(new ProcessStartInfo(Path.Combine(BuiltProgramFiles, "BrilaLix.exe"), "Android") { UseShellExecute = false });
+            Process player = Process.Start(new ProcessStartInfo(Path.Combine(BuiltProgramFiles, "BrilaLix.exe"), "Android") { UseShellExecute = false });
             Thread.Sleep(500);
-            return Process.GetProcessesByName("BrilaLix")[0];
+            return player;
         }
 
         protected Process Run(string exe, string args, Desktop desktop = null)

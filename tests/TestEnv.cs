@@ -27,6 +27,7 @@ namespace BrilaLix.Tests
             {
                 Environment.SetEnvironmentVariable("PATH", BinDir + Path.PathSeparator + path);
             }
+            KillPlayers();
             Registry.LocalMachine.DeleteSubKeyTree(@"Software\BrilaLix", false);
             Registry.LocalMachine.DeleteSubKeyTree(@"SYSTEM\CurrentControlSet\Services", false);
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\BrilaLix", false);
@@ -47,12 +48,18 @@ namespace BrilaLix.Tests
 
         public virtual void Dispose()
         {
+            KillPlayers();
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\BrilaLix", false);
+            Delete(Work);
+        }
+
+        private static void KillPlayers()
+        {
             foreach (Process player in Process.GetProcessesByName("BrilaLix"))
             {
                 player.Kill();
+                player.WaitForExit(5000);
             }
-            Registry.CurrentUser.DeleteSubKeyTree(@"Software\BrilaLix", false);
-            Delete(Work);
         }
 
         private static void Delete(string entry)

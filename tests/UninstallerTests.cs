@@ -22,7 +22,7 @@ namespace BrilaLix.Tests
             };
             info.EnvironmentVariables["PATH"] = Path.Combine(Work, "installer") + Path.PathSeparator + info.EnvironmentVariables["PATH"];
             info.EnvironmentVariables["LD_LIBRARY_PATH"] = installDir;
-            info.EnvironmentVariables["MONO_PATH"] = installDir;
+            info.EnvironmentVariables["MONO_PATH"] = Path.Combine(installDir, "stubs");
             info.EnvironmentVariables["DISPLAY"] = desktop.Display;
             return Process.Start(info);
         }

@@ -1,0 +1,124 @@
+using System;
+using System.ComponentModel;
+using System.IO;
+using System.Reflection;
+using BrilaLix.renviNo.Common;
+using BrilaLix.renviNo.InstallerUtils;
+using Xunit;
+
+namespace BrilaLix.Tests
+{
+    /// <summary>
+    /// The upgrade steps the installer takes after CheckIfUpgrade (which Mono's registry, without
+    /// access control, does not let it reach): run in this process through the installer's own classes,
+    /// with its payload where the installer's code looks for it.
+    /// </summary>
+    public class UpgradeTests : TestEnv
+    {
+        private const string OldMachine = "{11111111-2222-3333-4444-555555555555}";
+        private const string OldDataDisk = "{66666666-7777-8888-9999-000000000000}";
+        private static readonly string InstallerBuild = Path.Combine(BinDir, "../../../../002_BrilaLixrenviNoInstaller/bin",
+            new DirectoryInfo(BinDir).Parent.Name, "net48");
+        private static readonly Assembly Installer = Assembly.LoadFrom(Path.Combine(InstallerBuild, "BrilaLixInstaller.exe"));
+
+        // Where DeployProduct looks for the payload: the folder of the program's base directory, as it names it.
+        private static readonly string PayloadDir = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory);
+
+        private readonly InstallerProperties mProps;
+        private readonly BackgroundWorker mWorker = new BackgroundWorker { WorkerReportsProgress = true };
+
+        /// <summary>
+        /// Version 2.50.0.1 installed, with a user disk, a descriptor, an app list and a log.
+        /// </summary>
+        public UpgradeTests()
+        {
+            string installDir = Dir("old", "ProgramFiles");
+            string dataDir = Dir("old", "ProgramData");
+            Write("old player", "old", "ProgramFiles", "BrilaLix.exe");
+            Write("old user data", "old", "ProgramData", "Android", "Data.vdi");
+            Write(File.ReadAllText(Path.Combine(InstallerBuild, "ProgramData", "Android", "Android.bstk.in"))
+                .Replace("{3a5f0c7e-1d2b-4e8f-9a6c-7b4d2e1f0a93}", OldMachine).Replace(Strings.DataVdiUUID, OldDataDisk), "old", "ProgramData", "Android", "Android.bstk");
+            Write("[]", "old", "ProgramData", "UserData", "Gadget", "apps_Android.json");
+            Write("core", "old", "ProgramData", "Logs", "Core.log");
+            RegistryManager.Instance.Version = "2.50.0.1";
+            RegistryManager.Instance.InstallDir = installDir + "\\";
+            RegistryManager.Instance.DataDir = dataDir + "\\";
+            RegistryManager.Instance.VmList = new[] { "Android" };
+            mProps = new InstallerProperties
+            {
+                InstallDir = installDir,
+                DataDir = dataDir,
+                IsUpgradeScenario = true,
+                UpgradeVer = "2.50.0.1",
+                BackupInstallDir = installDir + ".old",
+                BackupDataDir = dataDir + ".old",
+                CloudHost = "http://127.0.0.1:9",
+            };
+            foreach (string part in new[] { "ProgramFiles", "ProgramData" })
+            {
+                Utils.CopyRecursive(Path.Combine(InstallerBuild, part), Path.Combine(PayloadDir, part));
+            }
+        }
+
+        public override void Dispose()
+        {
+            foreach (string part in new[] { "ProgramFiles", "ProgramData" })
+            {
+                if (Directory.Exists(Path.Combine(PayloadDir, part)))
+                {
+                    Directory.Delete(Path.Combine(PayloadDir, part), true);
+                }
+            }
+            base.Dispose();
+        }
+
+        private object New(string type)
+        {
+            return Activator.CreateInstance(Installer.GetType("BrilaLix.renviNo.Installer." + type), BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic,
+                null, new object[] { mWorker, mProps }, null);
+        }
+
+        private static object Call(object target, string method)
+        {
+            return target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(target, null);
+        }
+
+        [Fact]
+        public void UpgradeBacksUpDeploysAndCarriesTheUserDataOver()
+        {
+            Assert.Equal(0, Call(New("CreateBackup"), "CreateProductBackUp"));
+            Assert.False(Directory.Exists(mProps.DataDir));
+            Assert.True(File.Exists(Path.Combine(mProps.BackupDataDir, "Android", "Data.vdi")));
+
+            Assert.Equal(0, Call(New("DeployProduct"), "StartDeployment"));
+            string android = Path.Combine(mProps.DataDir, "Android");
+            Assert.Equal("old user data", File.ReadAllText(Path.Combine(android, "Data.vdi")));
+            string bstk = File.ReadAllText(Path.Combine(android, "Android.bstk"));
+            Assert.Contains("uuid=\"" + OldMachine + "\"", bstk);
+            Assert.Contains("<Image uuid=\"" + OldDataDisk + "\"", bstk);
+            Assert.DoesNotContain("@@", bstk);
+            Assert.Contains(OldMachine, File.ReadAllText(Path.Combine(mProps.DataDir, "Manager", "BstkGlobal.xml")));
+            Assert.True(File.Exists(Path.Combine(mProps.DataDir, "UserData", "Gadget", "apps_Android.json")));
+            Assert.Equal("core", File.ReadAllText(Path.Combine(mProps.DataDir, "Logs", "Core_2.50.0.1.log")));
+            Assert.Equal(ProductDefinition.VERSION, RegistryManager.Instance.Version);
+
+            InstallerUtils.DeleteBackUpPostUpgrade(mProps.BackupInstallDir, mProps.BackupDataDir, RegistryManager.Instance.BaseKeyPath);
+            Assert.False(Directory.Exists(mProps.BackupDataDir));
+            Assert.False(Directory.Exists(mProps.BackupInstallDir));
+        }
+
+        [Fact]
+        public void FailedUpgradeIsRolledBackFromTheBackup()
+        {
+            Directory.Delete(Path.Combine(PayloadDir, "ProgramFiles"), true);
+            Assert.Equal(0, Call(New("CreateBackup"), "CreateProductBackUp"));
+            Assert.Equal(-2, Call(New("DeployProduct"), "StartDeployment"));
+
+            Assert.Equal(true, Call(New("RollBack"), "RollBackUpgrade"));
+            Assert.Contains("\"Version\"=\"2.50.0.1\"", Exported(RegistryManager.Instance.BaseKeyPath));
+            Assert.Equal("old player", File.ReadAllText(Path.Combine(mProps.InstallDir, "BrilaLix.exe")));
+            Assert.Equal("old user data", File.ReadAllText(Path.Combine(mProps.DataDir, "Android", "Data.vdi")));
+            Assert.False(Directory.Exists(mProps.BackupDataDir));
+        }
+    }
+}
