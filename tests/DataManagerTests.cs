@@ -69,7 +69,7 @@ namespace BrilaLix.Tests
             RegistryManager.Instance.OneTimeSetupDone = 1;
             RegistryManager.Instance.mVmKeys["Android"].VCPUs = 4;
             RegistryManager.Instance.mVmKeys["Android"].BootParameters = "ROOT=/dev/sda1 appsfeatures=7 DPI=240 GUID=x";
-            Registry.LocalMachine.CreateSubKey(@"Software\BrilaLix\BrilaLixGameManager\Config").SetValue("GMLeft", 10);
+            SetValue(Registry.LocalMachine, @"Software\BrilaLix\BrilaLixGameManager\Config", "GMLeft", 10);
 
             Assert.Equal(0, RunToEnd(DataManager, "-factoryReset", mDesktop));
 

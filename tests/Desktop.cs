@@ -17,7 +17,11 @@ namespace BrilaLix.Tests
 
         public Desktop()
         {
-            int number = 50 + Process.GetCurrentProcess().Id % 40;
+            int number = 50;
+            while (File.Exists("/tmp/.X" + number + "-lock"))
+            {
+                number++;
+            }
             Display = ":" + number;
             mXvfb = Process.Start(new ProcessStartInfo("Xvfb", Display + " -screen 0 1024x768x24 -nolisten tcp") { UseShellExecute = false });
             for (int i = 0; i < 50 && !File.Exists("/tmp/.X11-unix/X" + number); i++)
@@ -28,8 +32,12 @@ namespace BrilaLix.Tests
 
         public void Dispose()
         {
-            mXvfb.Kill();
-            mXvfb.WaitForExit();
+            if (!mXvfb.HasExited)
+            {
+                mXvfb.Kill();
+                mXvfb.WaitForExit();
+            }
+            File.Delete("/tmp/.X" + Display.Substring(1) + "-lock");
         }
 
         public void Click(int x, int y)

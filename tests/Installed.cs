@@ -38,6 +38,11 @@ namespace BrilaLix.Tests
 
         protected static int FreePort()
         {
+            return FreePortFor();
+        }
+
+        public static int FreePortFor()
+        {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;

@@ -59,7 +59,7 @@ namespace BrilaLix.Tests
         {
             string host;
             Task<string> request = Listen(out host);
-            Registry.CurrentUser.CreateSubKey(@"Software\BrilaLix").SetValue("Host", host);
+            SetValue(Registry.CurrentUser, @"Software\BrilaLix", "Host", host);
             InstallerProperties props = new InstallerProperties
             {
                 LogFilePath = Write("installer log line", "Installer.log"),

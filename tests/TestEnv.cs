@@ -31,6 +31,7 @@ namespace BrilaLix.Tests
             Registry.LocalMachine.DeleteSubKeyTree(@"Software\BrilaLix", false);
             Registry.LocalMachine.DeleteSubKeyTree(@"SYSTEM\CurrentControlSet\Services", false);
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\BrilaLix", false);
+            Registry.CurrentUser.DeleteSubKeyTree("BrilaLix", false);
             Registry.LocalMachine.DeleteSubKeyTree(@"Software\Microsoft", false);
             Registry.ClassesRoot.DeleteSubKeyTree(Strings.ApkHandlerBaseKeyName, false);
             RegistryManager.Instance = null;
@@ -50,6 +51,7 @@ namespace BrilaLix.Tests
         {
             KillPlayers();
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\BrilaLix", false);
+            Registry.CurrentUser.DeleteSubKeyTree("BrilaLix", false);
             Delete(Work);
         }
 
@@ -97,6 +99,17 @@ namespace BrilaLix.Tests
                 return null;
             }
             return File.ReadAllText(file);
+        }
+
+        /// <summary>
+        /// Sets a value and closes the key, which writes it out for the other processes to read.
+        /// </summary>
+        protected static void SetValue(RegistryKey root, string key, string name, object value)
+        {
+            using (RegistryKey opened = root.CreateSubKey(key))
+            {
+                opened.SetValue(name, value);
+            }
         }
 
         protected string Dir(params string[] parts)

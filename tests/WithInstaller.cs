@@ -45,7 +45,7 @@ namespace BrilaLix.Tests
         /// </summary>
         protected WithInstaller()
         {
-            Registry.CurrentUser.CreateSubKey(@"Software\BrilaLix").SetValue("Host", "http://127.0.0.1:9");
+            SetValue(Registry.CurrentUser, @"Software\BrilaLix", "Host", "http://127.0.0.1:9");
         }
 
         protected Process Start(string installer, string args, Desktop desktop)
