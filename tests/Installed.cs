@@ -59,12 +59,22 @@ namespace BrilaLix.Tests
 
         protected Process Run(string exe, string args, Desktop desktop = null)
         {
-            ProcessStartInfo info = new ProcessStartInfo("mono", exe + " " + args)
+            return Launch("mono", exe + " " + args, false, desktop);
+        }
+
+        /// <summary>
+        /// Starts program in the install folder and collects its output; keepInputOpen gives it an
+        /// input that stays open.
+        /// </summary>
+        protected Process Launch(string program, string args, bool keepInputOpen, Desktop desktop = null)
+        {
+            ProcessStartInfo info = new ProcessStartInfo(program, args)
             {
                 UseShellExecute = false,
                 WorkingDirectory = InstallDir,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
+                RedirectStandardInput = keepInputOpen,
             };
             if (desktop != null)
             {

@@ -1,52 +1,24 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Text;
 using System.Threading;
 using BrilaLix.renviNo.Common;
 using Xunit;
 
 namespace BrilaLix.Tests
 {
-    public class LogRotatorServiceTests : TestEnv
+    public class LogRotatorServiceTests : Installed
     {
-        private static readonly string ProgramFiles = Path.Combine(BinDir, "../../../../002_BrilaLixrenviNoInstaller/bin",
-            new DirectoryInfo(BinDir).Parent.Name, "net48", "ProgramFiles");
-
-        private readonly StringBuilder mOutput = new StringBuilder();
-        private string mInstallDir;
-
         /// <summary>
-        /// An install folder as the installer leaves it, and its settings (a one-minute interval).
+        /// The installed product (without its log rotator when withRotator is false) checking every minute.
         /// </summary>
         private void Installed(bool withRotator)
         {
-            mInstallDir = Path.Combine(Work, "ProgramFiles");
-            Utils.CopyRecursive(ProgramFiles, mInstallDir);
             if (!withRotator)
             {
-                File.Delete(Path.Combine(mInstallDir, "HD-LogRotator.exe"));
+                File.Delete(Path.Combine(InstallDir, "HD-LogRotator.exe"));
             }
-            RegistryManager.Instance.InstallDir = mInstallDir + "\\";
             RegistryManager.Instance.LogRotatorInterval = 1;
-        }
-
-        private Process Run(string exe, string args, bool keepInputOpen = false)
-        {
-            ProcessStartInfo info = new ProcessStartInfo(exe, args)
-            {
-                UseShellExecute = false,
-                WorkingDirectory = mInstallDir,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                RedirectStandardInput = keepInputOpen,
-            };
-            Process process = Process.Start(info);
-            process.OutputDataReceived += (s, e) => { lock (mOutput) { mOutput.AppendLine(e.Data); } };
-            process.ErrorDataReceived += (s, e) => { lock (mOutput) { mOutput.AppendLine(e.Data); } };
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
-            return process;
         }
 
         /// <summary>
@@ -54,7 +26,7 @@ namespace BrilaLix.Tests
         /// </summary>
         private Process RunInTerminal(string args)
         {
-            return Run("script", string.Format("-qfec \"mono HD-LogRotatorService.exe {0}\" /dev/null", args), true);
+            return Launch("script", string.Format("-qfec \"mono HD-LogRotatorService.exe {0}\" /dev/null", args), true);
         }
 
         private static void CtrlC()
@@ -64,16 +36,13 @@ namespace BrilaLix.Tests
 
         private int Count(string text)
         {
-            lock (mOutput)
+            string output = Text;
+            int count = 0;
+            for (int idx = output.IndexOf(text); idx >= 0; idx = output.IndexOf(text, idx + 1))
             {
-                string output = mOutput.ToString();
-                int count = 0;
-                for (int idx = output.IndexOf(text); idx >= 0; idx = output.IndexOf(text, idx + 1))
-                {
-                    count++;
-                }
-                return count;
+                count++;
             }
+            return count;
         }
 
         private void WaitFor(string text, int times, int seconds)
@@ -82,17 +51,17 @@ namespace BrilaLix.Tests
             {
                 Thread.Sleep(250);
             }
-            Assert.True(Count(text) >= times, "expected '" + text + "' in:\n" + mOutput);
+            Assert.True(Count(text) >= times, "expected '" + text + "' in:\n" + Text);
         }
 
         [Fact]
         public void ServiceRunsTheRotatorAtOnceAndOnEachIntervalUntilStopped()
         {
             Installed(true);
-            Process service = Run("mono-service", string.Format("--debug -l:\"{0}\" HD-LogRotatorService.exe", Path.Combine(Work, "service.lock")));
+            Process service = Launch("mono-service", string.Format("--debug -l:\"{0}\" HD-LogRotatorService.exe", Path.Combine(Work, "service.lock")), false);
             WaitFor("Log rotator returned 0", 1, 20);
             Assert.Equal(1, Count("Using check interval of 1 minutes"));
-            Assert.Contains("Using log rotator path '" + mInstallDir + "\\HD-LogRotator.exe'", mOutput.ToString());
+            Assert.Contains("Using log rotator path '" + InstallDir + "\\HD-LogRotator.exe'", Text);
             WaitFor("Log rotator returned 0", 2, 75);
             Process.Start("kill", "-TERM " + service.Id).WaitForExit();
             Assert.True(service.WaitForExit(20000));
@@ -111,7 +80,7 @@ namespace BrilaLix.Tests
             WaitFor("Stopping...", 1, 5);
             Assert.Equal(0, debug.ExitCode);
 
-            Process other = Run("mono", "HD-LogRotatorService.exe rotate");
+            Process other = Run("HD-LogRotatorService.exe", "rotate");
             Assert.True(other.WaitForExit(20000));
             Assert.Equal(1, other.ExitCode);
             WaitFor("Usage: HD-LogRotatorService", 1, 5);
