@@ -37,7 +37,8 @@ namespace BrilaLix.Tests
             Assert.True(File.Exists(Path.Combine(backup, "UserData", "Gadget", "apps_Android.json")));
 
             var asking = Run(DataManager, "-backup", mDesktop);
-            Thread.Sleep(5000);
+            Assert.True(mDesktop.WaitForWindow("Browse For Folder", 30));
+            Thread.Sleep(1000);
             mDesktop.Click(613, 505);   // folder dialog: Cancel
             Assert.True(asking.WaitForExit(30000));
             Assert.Equal(255, asking.ExitCode);

@@ -7,7 +7,17 @@ namespace BrilaLix.Tests
 {
     public class UninstallerTests : WithInstaller
     {
-        private const int Yes = 420, No = 512, Cancel = 603, Buttons = 396;
+        private const int Yes = 420, No = 512, Ok = -1;
+
+        /// <summary>
+        /// Waits for the box titled title and presses the button at x (Ok: the single button of a box).
+        /// </summary>
+        private static void Answer(Desktop desktop, string title, int x)
+        {
+            Assert.True(desktop.WaitForWindow(title, 30), "no box " + title);
+            System.Threading.Thread.Sleep(1000);
+            desktop.Click(x == Ok ? No : x, x == Ok ? 386 : 396);
+        }
 
         /// <summary>
         /// The uninstaller from the install folder; the stand-in tools stay in the installer's
@@ -50,19 +60,14 @@ namespace BrilaLix.Tests
                 File.WriteAllText(Path.Combine(dataDir, "Android", "SDCard.vdi"), "user sdcard");
 
                 Process cancelled = Uninstall(installDir, "", desktop);
-                Assert.True(desktop.WaitForWindow("", 10));
-                System.Threading.Thread.Sleep(3000);
-                desktop.Click(No, Buttons);
+                Answer(desktop, "BrilaLix Uninstaller", No);
                 Assert.Equal(0, ExitCode(cancelled));
                 Assert.True(DriverRegistered());
 
                 Process uninstall = Uninstall(installDir, "", desktop);
-                System.Threading.Thread.Sleep(4000);
-                desktop.Click(Yes, Buttons);                  // remove BrilaLix?
-                System.Threading.Thread.Sleep(2000);
-                desktop.Click(Yes, Buttons);                  // keep the data?
-                System.Threading.Thread.Sleep(3000);
-                desktop.Click(No, 386);                       // done: OK
+                Answer(desktop, "BrilaLix Uninstaller", Yes);  // remove BrilaLix?
+                Answer(desktop, "BrilaLix", Yes);              // keep the data?
+                Answer(desktop, "Uninstall Wizard", Ok);       // done
                 Assert.Equal(0, ExitCode(uninstall));
                 AssertRemoved();
                 Assert.False(Directory.Exists(installDir));
@@ -102,12 +107,9 @@ namespace BrilaLix.Tests
                 {
                     Assert.True(File.Exists(Path.Combine(Temp, file)), file);
                 }
-                System.Threading.Thread.Sleep(4000);
-                desktop.Click(Yes, Buttons);
-                System.Threading.Thread.Sleep(2000);
-                desktop.Click(No, Buttons);
-                System.Threading.Thread.Sleep(3000);
-                desktop.Click(No, 386);
+                Answer(desktop, "BrilaLix Uninstaller", Yes);
+                Answer(desktop, "BrilaLix", No);
+                Answer(desktop, "Uninstall Wizard", Ok);
                 for (int i = 0; i < 40 && Directory.Exists(installDir); i++)
                 {
                     System.Threading.Thread.Sleep(250);
