@@ -17,8 +17,7 @@ namespace BrilaLix.Tests
     /// </summary>
     public abstract class Installed : TestEnv
     {
-        protected static readonly string BuiltProgramFiles = Path.Combine(BinDir, "../../../../002_BrilaLixrenviNoInstaller/bin",
-            new DirectoryInfo(BinDir).Parent.Name, "net48", "ProgramFiles");
+        protected static readonly string BuiltProgramFiles = Path.Combine(InstallerBuild, "ProgramFiles");
 
         protected readonly string InstallDir;
         protected readonly string DataDir;

@@ -20,6 +20,12 @@ namespace BrilaLix.Tests
         protected static readonly string Temp = Path.GetTempPath();
         protected static readonly string BinDir = AppDomain.CurrentDomain.BaseDirectory;
 
+        /// <summary>
+        /// The built installer folder (same configuration as the tests).
+        /// </summary>
+        protected static readonly string InstallerBuild = Path.Combine(BinDir, "../../../../002_BrilaLixrenviNoInstaller/bin",
+            new DirectoryInfo(BinDir).Parent.Name, "net48");
+
         protected TestEnv()
         {
             string path = Environment.GetEnvironmentVariable("PATH");

@@ -17,8 +17,6 @@ namespace BrilaLix.Tests
     {
         private const string OldMachine = "{11111111-2222-3333-4444-555555555555}";
         private const string OldDataDisk = "{66666666-7777-8888-9999-000000000000}";
-        private static readonly string InstallerBuild = Path.Combine(BinDir, "../../../../002_BrilaLixrenviNoInstaller/bin",
-            new DirectoryInfo(BinDir).Parent.Name, "net48");
         private static readonly Assembly Installer = Assembly.LoadFrom(Path.Combine(InstallerBuild, "BrilaLixInstaller.exe"));
 
         // Where DeployProduct looks for the payload: the folder of the program's base directory, as it names it.

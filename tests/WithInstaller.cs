@@ -14,9 +14,6 @@ namespace BrilaLix.Tests
     /// </summary>
     public abstract class WithInstaller : TestEnv
     {
-        private static readonly string InstallerBuild = Path.Combine(BinDir, "../../../../002_BrilaLixrenviNoInstaller/bin",
-            new DirectoryInfo(BinDir).Parent.Name, "net48");
-
         /// <summary>
         /// A fresh copy of the built installer folder (the installer moves its payload away).
         /// </summary>
