@@ -64,7 +64,8 @@ namespace BrilaLix.Tests
         [Fact]
         public void FactoryResetRunsTheVmManagerThenEmptiesTheCacheAndResetsTheSettings()
         {
-            Write("cached", "ProgramData", "UserData", "Cache", "page.html");
+            StartPlayer();   // the client makes its cache folder
+            File.WriteAllText(Path.Combine(DataDir, "UserData", "Cache", "page.html"), "cached");
             Dir("ProgramData", "UserData", "Cache", "images");
             RegistryManager.Instance.IsFirstTimeLaunch = 0;
             RegistryManager.Instance.OneTimeSetupDone = 1;

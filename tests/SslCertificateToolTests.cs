@@ -13,8 +13,7 @@ namespace BrilaLix.Tests
 
         public SslCertificateToolTests()
         {
-            mCaCerts = Dir("ProgramData", "Android", "GuestFiles", "system", "etc", "security", "cacerts");
-            Dir("ProgramData", "Android", "GuestFiles", "sdcard");
+            mCaCerts = Path.Combine(DataDir, "Android", "GuestFiles", "system", "etc", "security", "cacerts");
         }
 
         [Fact]

@@ -3,9 +3,11 @@
  * program so that the code finds and ends it by its process name. Started with an optional VM name, it
  * says so, brings the VM's guest up (it listens on the VM's adb port, NetworkRedirectTcp5555, read from
  * the registry Mono keeps in files: $MONO_REGISTRY_PATH, else /etc/mono/registry) and stays up until it
- * is killed. As the partner client it answers HTTP on PartnerServerPort (default 2881): GET /ping,
- * GET /stopinstance (the guest goes down) and POST /startinstance (the guest comes up again), each with
- * {"success":true}.
+ * is killed. The guest that is up holds its folders system/etc/security/cacerts and sdcard, kept in
+ * <DataDir>/<vm>/GuestFiles (where HD-Adb.exe serves them); as the client does when it runs, it makes its
+ * cache folder UserData/Cache in the game manager's folder (GMInstallDir, by default DataDir). As the
+ * partner client it answers HTTP on PartnerServerPort (default 2881): GET /ping, GET /stopinstance (the
+ * guest goes down) and POST /startinstance (the guest comes up again), each with {"success":true}.
  */
 #include <ctype.h>
 #include <netinet/in.h>
@@ -14,25 +16,62 @@
 #include <stdlib.h>
 #include <string.h>
 #include <sys/socket.h>
+#include <sys/stat.h>
 #include <unistd.h>
 
-/* The int value name in the registry key (a folder of Mono's registry), or def. */
-static int registry_int(const char *key, const char *name, int def)
+/* The text of the value name in the registry key (a folder of Mono's registry), or NULL. */
+static const char *registry_value(const char *key, const char *name)
 {
     const char *root = getenv("MONO_REGISTRY_PATH");
-    char path[4096], text[65536], pattern[256];
+    static char text[65536];
+    char path[4096], pattern[256];
     snprintf(path, sizeof path, "%s/LocalMachine/%s/values.xml", root ? root : "/etc/mono/registry", key);
     FILE *file = fopen(path, "r");
     if (!file)
-        return def;
+        return NULL;
     size_t len = fread(text, 1, sizeof text - 1, file);
     fclose(file);
     text[len] = 0;
     snprintf(pattern, sizeof pattern, "name=\"%s\"", name);
     char *value = strstr(text, pattern);
-    if (!value || !(value = strchr(value, '>')))
-        return def;
-    return atoi(value + 1);
+    return value && (value = strchr(value, '>')) ? value + 1 : NULL;
+}
+
+/* The int value name in the registry key, or def. */
+static int registry_int(const char *key, const char *name, int def)
+{
+    const char *value = registry_value(key, name);
+    return value ? atoi(value) : def;
+}
+
+/* The folder path that the string value name in the registry key holds (its backslashes made slashes)
+ * into dir; 0 when there is none. */
+static int registry_dir(const char *key, const char *name, char *dir, size_t size)
+{
+    const char *value = registry_value(key, name);
+    if (!value)
+        return 0;
+    size_t len = strcspn(value, "<");
+    snprintf(dir, size, "%.*s", (int)len, value);
+    for (char *c = dir; *c; c++)
+        if (*c == '\\')
+            *c = '/';
+    return 1;
+}
+
+/* Makes the folder base/sub with the folders above it, as mkdir -p does. */
+static void make_dirs(const char *base, const char *sub)
+{
+    char path[8192];
+    snprintf(path, sizeof path, "%s/%s", base, sub);
+    for (char *c = path + 1; *c; c++)
+        if (*c == '/')
+        {
+            *c = 0;
+            mkdir(path, 0755);
+            *c = '/';
+        }
+    mkdir(path, 0755);
 }
 
 static int listen_on(int port)
@@ -91,6 +130,16 @@ int main(int argc, char **argv)
         *c = tolower((unsigned char)*c);
     int adbPort = registry_int(key, "NetworkRedirectTcp5555", 5555);
     int partnerPort = registry_int("software/brilalix/config", "PartnerServerPort", 2881);
+    char dataDir[4096], gmDir[4096], guest[8192];
+    if (registry_dir("software/brilalix", "DataDir", dataDir, sizeof dataDir))
+    {
+        snprintf(guest, sizeof guest, "%s/%s/GuestFiles", dataDir, vm);
+        make_dirs(guest, "system/etc/security/cacerts");
+        make_dirs(guest, "sdcard");
+        if (!registry_dir("software/brilalix/brilalixgamemanager", "InstallDir", gmDir, sizeof gmDir))
+            strcpy(gmDir, dataDir);
+        make_dirs(gmDir, "UserData/Cache");
+    }
     int adb = listen_on(adbPort);
     int partner = listen_on(partnerPort);
     printf("BrilaLix player stand-in running for %s (pid %d), guest adb port %d, partner port %d\n", vm, (int)getpid(), adbPort, partnerPort);
