@@ -68,12 +68,14 @@ namespace BrilaLix.Tests
         {
             IntPtr display = XOpenDisplay(Display);
             IntPtr window = Find(display, XDefaultRootWindow(display), title);
-            byte[] e = new byte[192];
-            BitConverter.GetBytes(33).CopyTo(e, 0);                                            // ClientMessage
-            BitConverter.GetBytes(window.ToInt64()).CopyTo(e, 32);
-            BitConverter.GetBytes(XInternAtom(display, "WM_PROTOCOLS", false).ToInt64()).CopyTo(e, 40);
-            BitConverter.GetBytes(32).CopyTo(e, 48);                                           // format
-            BitConverter.GetBytes(XInternAtom(display, "WM_DELETE_WINDOW", false).ToInt64()).CopyTo(e, 56);
+            // An XClientMessageEvent: its fields are C longs, pointers or padded ints, each IntPtr.Size bytes.
+            byte[] e = new byte[24 * IntPtr.Size];
+            Action<int, long> put = (field, value) => Array.Copy(BitConverter.GetBytes(value), 0, e, field * IntPtr.Size, IntPtr.Size);
+            put(0, 33);                                                                        // ClientMessage
+            put(4, window.ToInt64());
+            put(5, XInternAtom(display, "WM_PROTOCOLS", false).ToInt64());
+            put(6, 32);                                                                        // format
+            put(7, XInternAtom(display, "WM_DELETE_WINDOW", false).ToInt64());
             XSendEvent(display, window, false, IntPtr.Zero, e);
             XFlush(display);
             XCloseDisplay(display);

@@ -14,7 +14,10 @@ namespace BrilaLix.Tests
         {
             IMode mode = new LegacyMode();
             Assert.Equal("HD-Frontend-Native.dll", mode.FrontendDllName());
-            bool hypervisor = File.ReadAllText("/proc/cpuinfo").Split('\n').First(l => l.StartsWith("flags")).Split(' ').Contains("hypervisor");
+            // x86 shows the CPU's hypervisor flag; other machines (Arm) show a hypervisor through the kernel, if at all.
+            string flags = File.ReadAllText("/proc/cpuinfo").Split('\n').FirstOrDefault(l => l.StartsWith("flags"));
+            bool hypervisor = flags != null ? flags.Split(' ').Contains("hypervisor")
+                : File.Exists("/sys/hypervisor/type") || Directory.Exists("/proc/device-tree/hypervisor");
             Assert.Equal(hypervisor ? 1 : 0, mode.CheckHyperV());
         }
 
