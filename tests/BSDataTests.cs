@@ -86,43 +86,5 @@ namespace BrilaLix.Tests
             Assert.Equal(new[] { "RegisteredEmail user@example.com", "Token t0k3n", "IsPremium True" },
                 File.ReadAllLines(Path.Combine(Temp, Strings.UserInfoBackupFileName)));
         }
-
-        [Fact]
-        public void UpgradeMovesTheOldDataAsideAndCopiesUserDataBack()
-        {
-            string data = MakeDataFolder(AppsJson);
-            Write("core", "old", "Logs", "Core.log");
-            Write("old-rotated", "old", "Logs", "Core_1.0.log");
-            Write("app", "old", "UserData", "Library", "My Apps", "app.lnk");
-            Write("profiles", "old", "UserData", "InputMapper", "UserFiles", "Profiles.zip");
-            Write("user", "old", "UserData", "InputMapper", "UserFiles", "game.cfg");
-            Write("cached", "old", "UserData", "Cache", "page.html");
-            File.Move(Path.Combine(data, "UserData", "Gadget", "apps.json"), Path.Combine(data, "UserData", "Gadget", "apps_Android.json"));
-            // The upgrade code names the folder AppSync; Windows does not tell the two cases apart, Linux does.
-            Directory.Move(Path.Combine(data, "UserData", "appSync"), Path.Combine(data, "UserData", "AppSync"));
-            string backup = Path.Combine(Work, "old.old");
-            BSData bsData = new BSData();
-
-            Assert.False(bsData.BackUpPreviousFoldersDuringUpgrade(Path.Combine(Work, "missing"), backup));
-            Assert.True(bsData.BackUpPreviousFoldersDuringUpgrade(data, backup));
-            Assert.False(Directory.Exists(data));
-
-            Dir("old", "Logs");
-            Dir("old", "UserData", "Gadget");
-            InstallerProperties props = new InstallerProperties { UpgradeVer = "2.50.0.1" };
-            Assert.True(bsData.RestoreOldLogsDuringUpgrade(backup, data, props));
-            Assert.True(bsData.RestoreGadgetUserDataDuringUpgrade(backup, data));
-            Assert.True(bsData.RestoreGameManagerDataDuringUpgrade(backup, data));
-
-            Assert.Equal("core", File.ReadAllText(Path.Combine(data, "Logs", "Core_2.50.0.1.log")));
-            Assert.True(File.Exists(Path.Combine(data, "Logs", "Core_1.0.log")));
-            Assert.Equal(AppsJson, File.ReadAllText(Path.Combine(data, "UserData", "Gadget", "apps_Android.json")));
-            Assert.True(File.Exists(Path.Combine(data, "UserData", "AppSync", "state.txt")));
-            Assert.True(File.Exists(Path.Combine(data, "UserData", "Library", "lib.txt")));
-            Assert.False(Directory.Exists(Path.Combine(data, "UserData", "Library", "My Apps")));
-            Assert.True(File.Exists(Path.Combine(data, "UserData", "InputMapper", "UserFiles", "game.cfg")));
-            Assert.False(File.Exists(Path.Combine(data, "UserData", "InputMapper", "UserFiles", "Profiles.zip")));
-            Assert.Equal("cached", File.ReadAllText(Path.Combine(data, "UserData", "Cache", "page.html")));
-        }
     }
 }

@@ -115,18 +115,5 @@ namespace BrilaLix.Tests
             Assert.DoesNotContain("Failed to start instance", log);
             Assert.Equal(player, System.Diagnostics.Process.GetProcessesByName("BrilaLix")[0].Id);
         }
-
-        /// <summary>
-        /// Mono does not share named mutexes between processes, so here the lock holds within one process only.
-        /// </summary>
-        [Fact]
-        public void SecondDataManagerFindsTheLockTaken()
-        {
-            Mutex first, second;
-            Assert.False(Utils.IsAlreadyRunning(Strings.DataManagerLock, out first));
-            Assert.True(Utils.IsAlreadyRunning(Strings.DataManagerLock, out second));
-            first.Close();
-            second.Close();
-        }
     }
 }

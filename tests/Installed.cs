@@ -1,8 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using BrilaLix.renviNo.Common;
@@ -33,20 +31,6 @@ namespace BrilaLix.Tests
             RegistryManager.Instance.DataDir = DataDir + "\\";
             RegistryManager.Instance.LogDir = Dir("ProgramData", "Logs") + "\\";
             RegistryManager.Instance.mVmKeys["Android"].NetworkRedirectTcp5555 = FreePort();
-        }
-
-        protected static int FreePort()
-        {
-            return FreePortFor();
-        }
-
-        public static int FreePortFor()
-        {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
         }
 
         protected static Process StartPlayer()

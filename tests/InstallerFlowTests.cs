@@ -80,13 +80,16 @@ namespace BrilaLix.Tests
             {
                 string installer = Installer(false);
                 string home = Dir("home");
-                // The user reaches the installer, the temp folder and the registry (all this run's own).
+                // The user reaches the installer, the temp folder and the registry (all this run's own);
+                // its own HKCU (under its HOME) points the statistics at a closed local port.
                 string registry = Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH");
                 Process.Start("chmod", string.Format("-R a+rwX '{0}' '{1}'", Temp, registry)).WaitForExit();
-                string command = string.Format("cd '{0}' && HOME='{1}' TMPDIR='{1}' DISPLAY={2} MONO_IOMAP=all MONO_REGISTRY_PATH='{3}' mono BrilaLixInstaller.exe",
+                string command = string.Format("cd '{0}' && export HOME='{1}' TMPDIR='{1}' DISPLAY={2} MONO_IOMAP=all MONO_REGISTRY_PATH='{3}' && "
+                    + "mono reg.exe add 'HKCU\\Software\\BrilaLix' /v Host /d http://127.0.0.1:9 /f && mono BrilaLixInstaller.exe",
                     installer, home, desktop.Display, registry);
                 Process user = Process.Start(new ProcessStartInfo("su", "-s /bin/sh nobody -c \"" + command + "\"") { UseShellExecute = false });
                 Assert.Equal(256 - 31, ExitCode(user));
+                Assert.Contains("to http://127.0.0.1:9/", File.ReadAllText(Path.Combine(home, ".local", "share", "BrilaLix", "Installer.log")));
                 Assert.True(Directory.Exists(Path.Combine(installer, "ProgramFiles")));
             }
         }
@@ -96,7 +99,7 @@ namespace BrilaLix.Tests
         {
             List<string> requests = new List<string>();
             HttpListener host = new HttpListener();
-            string url = "http://127.0.0.1:" + Installed.FreePortFor() + "/";
+            string url = "http://127.0.0.1:" + FreePort() + "/";
             host.Prefixes.Add(url);
             host.Start();
             Thread server = new Thread(() =>

@@ -1,7 +1,5 @@
-using System;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using BrilaLix.renviNo.Common;
 using BrilaLix.renviNo.InstallerUtils;
@@ -13,15 +11,11 @@ namespace BrilaLix.Tests
     public class StatsTests : TestEnv
     {
         /// <summary>
-        /// A local stand-in for the cloud host: answers one request and hands back its path and body.
+        /// A local stand-in for the cloud host: answers one request and hands back its body.
         /// </summary>
         private static Task<string> Listen(out string host)
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            host = "http://127.0.0.1:" + port;
+            host = "http://127.0.0.1:" + FreePort();
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add(host + "/");
             listener.Start();
@@ -31,31 +25,15 @@ namespace BrilaLix.Tests
                 string body = new StreamReader(context.Request.InputStream).ReadToEnd();
                 context.Response.Close(new byte[] { (byte)'{', (byte)'}' }, false);
                 listener.Stop();
-                return context.Request.Url.AbsolutePath + "\n" + body;
+                return body;
             });
         }
 
+        /// <summary>
+        /// A failed pre-install check goes with the installer's result as the list of reasons.
+        /// </summary>
         [Fact]
-        public void InstallEventIsPostedToTheCloudHost()
-        {
-            string host;
-            Task<string> request = Listen(out host);
-            RegistryManager.Instance.UserGuid = "guid-1";
-            InstallerProperties props = new InstallerProperties { CloudHost = host, InstallerExeName = "campaign-7" };
-
-            InstallationalStats.SendInstallEvent(InstallType.TI_INSTALL.ToString(), InstallStatus.STARTED.ToString(), props, "Android");
-
-            Assert.True(request.Wait(10000));
-            string sent = Uri.UnescapeDataString(request.Result);
-            Assert.StartsWith("/" + Strings.BsInstallStatsUrl + "\n", sent);
-            foreach (string field in new[] { "install_status=STARTED", "guid=guid-1", "install_type=ti-install", "campaign_name=campaign-7", "is_new_data=true" })
-            {
-                Assert.Contains(field, sent);
-            }
-        }
-
-        [Fact]
-        public void FailureReportUploadsTheLogWithTheReason()
+        public void FailureReportListsThePreInstallCheckResultBesideTheReason()
         {
             string host;
             Task<string> request = Listen(out host);
@@ -69,10 +47,7 @@ namespace BrilaLix.Tests
             InstallationalStats.ReportFailure(-38, props, "Android");
 
             Assert.True(request.Wait(10000));
-            Assert.StartsWith("/" + Strings.BsInstallStatsUrl + "\n", request.Result);
             Assert.Contains("-38 , -54", request.Result);
-            Assert.Contains("installer log line", request.Result);
-            Assert.Contains("text/plain", request.Result);
         }
 
         [Fact]

@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using BrilaLix.renviNo.Common;
 using Microsoft.Win32;
 using Xunit;
@@ -116,6 +118,18 @@ namespace BrilaLix.Tests
             {
                 opened.SetValue(name, value);
             }
+        }
+
+        /// <summary>
+        /// A loopback port where nothing listens now.
+        /// </summary>
+        protected static int FreePort()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         protected string Dir(params string[] parts)

@@ -26,7 +26,7 @@ namespace BrilaLix.Tests
         private readonly BackgroundWorker mWorker = new BackgroundWorker { WorkerReportsProgress = true };
 
         /// <summary>
-        /// Version 2.50.0.1 installed, with a user disk, a descriptor, an app list and a log.
+        /// Version 2.50.0.1 installed, with a user disk, a descriptor, an app list, logs and user folders.
         /// </summary>
         public UpgradeTests()
         {
@@ -38,6 +38,11 @@ namespace BrilaLix.Tests
                 .Replace("{3a5f0c7e-1d2b-4e8f-9a6c-7b4d2e1f0a93}", OldMachine).Replace(Strings.DataVdiUUID, OldDataDisk), "old", "ProgramData", "Android", "Android.bstk");
             Write("[]", "old", "ProgramData", "UserData", "Gadget", "apps_Android.json");
             Write("core", "old", "ProgramData", "Logs", "Core.log");
+            Write("rotated", "old", "ProgramData", "Logs", "Core_1.0.log");
+            Write("lib", "old", "ProgramData", "UserData", "Library", "lib.txt");
+            Write("app", "old", "ProgramData", "UserData", "Library", "My Apps", "app.lnk");
+            Write("user", "old", "ProgramData", "UserData", "InputMapper", "UserFiles", "game.cfg");
+            Write("profiles", "old", "ProgramData", "UserData", "InputMapper", "UserFiles", "Profiles.zip");
             RegistryManager.Instance.Version = "2.50.0.1";
             RegistryManager.Instance.InstallDir = installDir + "\\";
             RegistryManager.Instance.DataDir = dataDir + "\\";
@@ -98,6 +103,12 @@ namespace BrilaLix.Tests
             Assert.Contains(OldMachine, File.ReadAllText(Path.Combine(mProps.DataDir, "Manager", "BstkGlobal.xml")));
             Assert.True(File.Exists(Path.Combine(mProps.DataDir, "UserData", "Gadget", "apps_Android.json")));
             Assert.Equal("core", File.ReadAllText(Path.Combine(mProps.DataDir, "Logs", "Core_2.50.0.1.log")));
+            Assert.Equal("rotated", File.ReadAllText(Path.Combine(mProps.DataDir, "Logs", "Core_1.0.log")));
+            string userData = Path.Combine(mProps.DataDir, "UserData");
+            Assert.True(File.Exists(Path.Combine(userData, "Library", "lib.txt")));
+            Assert.False(Directory.Exists(Path.Combine(userData, "Library", "My Apps")));
+            Assert.True(File.Exists(Path.Combine(userData, "InputMapper", "UserFiles", "game.cfg")));
+            Assert.False(File.Exists(Path.Combine(userData, "InputMapper", "UserFiles", "Profiles.zip")));
             Assert.Equal(ProductDefinition.VERSION, RegistryManager.Instance.Version);
 
             InstallerUtils.DeleteBackUpPostUpgrade(mProps.BackupInstallDir, mProps.BackupDataDir, RegistryManager.Instance.BaseKeyPath);

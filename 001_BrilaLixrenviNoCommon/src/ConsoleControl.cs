@@ -11,10 +11,7 @@ namespace BrilaLix.renviNo.Common
         public enum CtrlType
         {
             CTRL_C_EVENT = 0,
-            CTRL_BREAK_EVENT = 1,
-            CTRL_CLOSE_EVENT = 2,
-            CTRL_LOGOFF_EVENT = 5,
-            CTRL_SHUTDOWN_EVENT = 6
+            CTRL_BREAK_EVENT = 1
         }
 
         public delegate bool Handler(CtrlType ctrlType);

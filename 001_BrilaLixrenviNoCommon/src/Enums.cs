@@ -5,7 +5,6 @@ namespace BrilaLix.renviNo.Common
     /// </summary>
     public enum GlTransport
     {
-        TCP = 1,
         NAMED_PIPE = 3
     }
 
@@ -14,20 +13,17 @@ namespace BrilaLix.renviNo.Common
     /// </summary>
     public enum EngineState
     {
-        LEGACY,
-        PLUS
+        LEGACY
     }
 
     public enum CpuHvmState
     {
-        DISABLED,
         ENABLED
     }
 
     public enum BiosHvmState
     {
-        DISABLED,
-        ENABLED
+        DISABLED
     }
 
     /// <summary>

@@ -28,7 +28,6 @@ namespace BrilaLix.renviNo.Common
                 }
                 return sInstance;
             }
-            set { sInstance = value; }
         }
 
         public Oem(string path)

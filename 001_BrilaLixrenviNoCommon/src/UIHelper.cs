@@ -1,4 +1,3 @@
-using System.Threading;
 using System.Windows.Forms;
 
 namespace BrilaLix.renviNo.Common
@@ -6,14 +5,10 @@ namespace BrilaLix.renviNo.Common
     public static class UIHelper
     {
         /// <summary>
-        /// Runs action on the thread of control's window and waits for it; first waits for that window to exist.
+        /// Runs action on the thread of control's window (whose handle exists) and waits for it.
         /// </summary>
         public static void RunOnUIThread(Control control, MethodInvoker action)
         {
-            while (!control.IsHandleCreated)
-            {
-                Thread.Sleep(50);
-            }
             control.Invoke(action);
         }
     }

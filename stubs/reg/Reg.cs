@@ -1,10 +1,9 @@
 /*
  * Stand-in for Windows' reg.exe, working on Mono's registry:
- *   reg add <key> [/v <name> | /ve] [/t REG_SZ|REG_EXPAND_SZ|REG_MULTI_SZ|REG_DWORD|REG_QWORD|REG_BINARY] [/d <data>] [/f]
- *   reg delete <key> [/v <name> | /ve | /va] [/f]
+ *   reg add <key> [/v <name> | /ve] [/t REG_SZ|REG_DWORD] [/d <data>] [/f]
  *   reg export <key> <file> [/y]      (the .reg text format, version 5.00, UTF-16)
  *   reg import <file>
- * Keys start with HKLM, HKCU, HKCR, HKU or the long names. Exit code 0 on success, 1 on an error.
+ * Keys start with HKLM, HKCU or HKEY_LOCAL_MACHINE. Exit code 0 on success, 1 on an error.
  */
 using System;
 using System.Collections.Generic;
@@ -21,9 +20,7 @@ namespace BrilaLix.Stubs.Reg
         private static readonly Dictionary<string, RegistryKey> sRoots = new Dictionary<string, RegistryKey>(StringComparer.OrdinalIgnoreCase)
         {
             { "HKLM", Registry.LocalMachine }, { "HKEY_LOCAL_MACHINE", Registry.LocalMachine },
-            { "HKCU", Registry.CurrentUser }, { "HKEY_CURRENT_USER", Registry.CurrentUser },
-            { "HKCR", Registry.ClassesRoot }, { "HKEY_CLASSES_ROOT", Registry.ClassesRoot },
-            { "HKU", Registry.Users }, { "HKEY_USERS", Registry.Users },
+            { "HKCU", Registry.CurrentUser },
         };
 
         public static int Main(string[] args)
@@ -37,7 +34,6 @@ namespace BrilaLix.Stubs.Reg
                 switch (args[0].ToLowerInvariant())
                 {
                     case "add": return Add(args);
-                    case "delete": return Delete(args);
                     case "export": return args.Length < 3 ? Fail("Invalid syntax.") : Export(args[1], args[2]);
                     case "import": return Import(args[1]);
                     default: return Fail("Invalid key name.");
@@ -105,53 +101,9 @@ namespace BrilaLix.Stubs.Reg
                 switch (type)
                 {
                     case "REG_SZ": key.SetValue(name, data, RegistryValueKind.String); break;
-                    case "REG_EXPAND_SZ": key.SetValue(name, data, RegistryValueKind.ExpandString); break;
-                    case "REG_MULTI_SZ": key.SetValue(name, data.Split(new[] { "\\0" }, StringSplitOptions.None), RegistryValueKind.MultiString); break;
-                    case "REG_DWORD": key.SetValue(name, unchecked((int)ParseNumber(data)), RegistryValueKind.DWord); break;
-                    case "REG_QWORD": key.SetValue(name, (long)ParseNumber(data), RegistryValueKind.QWord); break;
-                    case "REG_BINARY": key.SetValue(name, Enumerable.Range(0, data.Length / 2).Select(i => Convert.ToByte(data.Substring(2 * i, 2), 16)).ToArray(), RegistryValueKind.Binary); break;
+                    case "REG_DWORD": key.SetValue(name, int.Parse(data), RegistryValueKind.DWord); break;
                     default: return Fail("Invalid type.");
                 }
-            }
-            Console.WriteLine("The operation completed successfully.");
-            return 0;
-        }
-
-        private static ulong ParseNumber(string data)
-        {
-            return data.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? ulong.Parse(data.Substring(2), NumberStyles.HexNumber) : ulong.Parse(data);
-        }
-
-        private static int Delete(string[] args)
-        {
-            string subKey;
-            RegistryKey root = Root(args[1], out subKey);
-            using (RegistryKey key = root.OpenSubKey(subKey, true))
-            {
-                if (key == null)
-                {
-                    return Fail("The system was unable to find the specified registry key or value.");
-                }
-                string name = Flag(args, "/ve") ? "" : Option(args, "/v");
-                if (Flag(args, "/va"))
-                {
-                    foreach (string value in key.GetValueNames())
-                    {
-                        key.DeleteValue(value);
-                    }
-                }
-                else if (name != null)
-                {
-                    if (key.GetValue(name) == null)
-                    {
-                        return Fail("The system was unable to find the specified registry key or value.");
-                    }
-                    key.DeleteValue(name);
-                }
-            }
-            if (!Flag(args, "/va") && Option(args, "/v") == null && !Flag(args, "/ve"))
-            {
-                root.DeleteSubKeyTree(subKey);
             }
             Console.WriteLine("The operation completed successfully.");
             return 0;
@@ -208,10 +160,7 @@ namespace BrilaLix.Stubs.Reg
             switch (kind)
             {
                 case RegistryValueKind.DWord: return "dword:" + unchecked((uint)(int)value).ToString("x8");
-                case RegistryValueKind.QWord: return "hex(b):" + Hex(BitConverter.GetBytes((long)value));
-                case RegistryValueKind.Binary: return "hex:" + Hex((byte[])value);
                 case RegistryValueKind.MultiString: return "hex(7):" + Hex(Encoding.Unicode.GetBytes(string.Concat(((string[])value).Select(s => s + "\0")) + "\0"));
-                case RegistryValueKind.ExpandString: return "hex(2):" + Hex(Encoding.Unicode.GetBytes((string)value + "\0"));
                 default: return Quote(value.ToString());
             }
         }
@@ -229,13 +178,7 @@ namespace BrilaLix.Stubs.Reg
                     continue;
                 }
                 pending = "";
-                if (line.StartsWith("[-"))
-                {
-                    string subKey;
-                    Root(line.Substring(2, line.Length - 3), out subKey).DeleteSubKeyTree(subKey, false);
-                    key = null;
-                }
-                else if (line.StartsWith("["))
+                if (line.StartsWith("["))
                 {
                     key = Open(line.Substring(1, line.Length - 2), true);
                 }
@@ -281,11 +224,7 @@ namespace BrilaLix.Stubs.Reg
         private static void Decode(RegistryKey key, string name, string data)
         {
             int end;
-            if (data == "-")
-            {
-                key.DeleteValue(name, false);
-            }
-            else if (data.StartsWith("\""))
+            if (data.StartsWith("\""))
             {
                 key.SetValue(name, ReadQuoted(data, out end), RegistryValueKind.String);
             }
@@ -295,15 +234,9 @@ namespace BrilaLix.Stubs.Reg
             }
             else
             {
-                int colon = data.IndexOf(':');
-                byte[] bytes = data.Substring(colon + 1).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(b => Convert.ToByte(b.Trim(), 16)).ToArray();
-                switch (data.Substring(0, colon))
-                {
-                    case "hex(7)": key.SetValue(name, Encoding.Unicode.GetString(bytes).TrimEnd('\0').Split('\0'), RegistryValueKind.MultiString); break;
-                    case "hex(2)": key.SetValue(name, Encoding.Unicode.GetString(bytes).TrimEnd('\0'), RegistryValueKind.ExpandString); break;
-                    case "hex(b)": key.SetValue(name, BitConverter.ToInt64(bytes, 0), RegistryValueKind.QWord); break;
-                    default: key.SetValue(name, bytes, RegistryValueKind.Binary); break;
-                }
+                // hex(7): a multi-string, UTF-16 with a NUL after each string and one more at the end.
+                byte[] bytes = data.Substring(data.IndexOf(':') + 1).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(b => Convert.ToByte(b.Trim(), 16)).ToArray();
+                key.SetValue(name, Encoding.Unicode.GetString(bytes).TrimEnd('\0').Split('\0'), RegistryValueKind.MultiString);
             }
         }
     }

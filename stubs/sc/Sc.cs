@@ -1,7 +1,8 @@
 /*
- * Stand-in for Windows' sc.exe, the service control manager's command line tool: create, delete and query,
- * with Windows' "option= value" arguments and exit codes (0, 1060 no such service, 1073 already exists,
- * 1639 bad arguments). Services are kept where Windows keeps them, as keys
+ * Stand-in for Windows' sc.exe, the service control manager's command line tool: create (start= auto or
+ * demand), delete and query (only its exit code), with Windows' "option= value" arguments and exit codes
+ * (0, 1060 no such service, 1073 already exists, 1639 bad arguments). Services are kept where Windows
+ * keeps them, as keys
  * HKLM\SYSTEM\CurrentControlSet\Services\<name> with Type (1 kernel driver, 16 own process), Start,
  * ImagePath (a driver's as \??\<path>), DisplayName and the stand-in's State (1 stopped, 4 running),
  * which the System.ServiceProcess stand-in reads.
@@ -53,9 +54,6 @@ namespace BrilaLix.Stubs.Sc
                         {
                             return Fail(1060, "EnumQueryServicesStatus:OpenService", "The specified service does not exist as an installed service.");
                         }
-                        Console.WriteLine("SERVICE_NAME: {0}", name);
-                        Console.WriteLine("        TYPE               : {0}", existing.GetValue("Type"));
-                        Console.WriteLine("        STATE              : {0}", (int)existing.GetValue("State", 1) == 4 ? "4  RUNNING" : "1  STOPPED");
                         return 0;
                     default:
                         return Fail(1639, args[0], "Unknown command.");
@@ -78,25 +76,13 @@ namespace BrilaLix.Stubs.Sc
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(path))
             {
                 key.SetValue("Type", isDriver ? 1 : 16, RegistryValueKind.DWord);
-                key.SetValue("Start", StartValue(start), RegistryValueKind.DWord);
+                key.SetValue("Start", "auto".Equals(start, StringComparison.OrdinalIgnoreCase) ? 2 : 3, RegistryValueKind.DWord);   // else demand
                 key.SetValue("ImagePath", isDriver ? @"\??\" + binPath : binPath);
                 key.SetValue("DisplayName", options.TryGetValue("DisplayName", out displayName) ? displayName : path.Substring(ServicesKey.Length + 1));
                 key.SetValue("State", 1, RegistryValueKind.DWord);
             }
             Console.WriteLine("[SC] CreateService SUCCESS");
             return 0;
-        }
-
-        private static int StartValue(string start)
-        {
-            switch ((start ?? "demand").ToLowerInvariant())
-            {
-                case "boot": return 0;
-                case "system": return 1;
-                case "auto": return 2;
-                case "disabled": return 4;
-                default: return 3;
-            }
         }
 
         private static int Fail(int code, string call, string message)

@@ -2,7 +2,7 @@
  * Stand-in for the product's VM managers HD-VmManager.exe and BstkVMMgr.exe (not part of this code), one
  * program under both names, working on the VM's files in the data folder that the registry names:
  *   factoryreset                               the Android VM's user disks (Data.vdi, SDCard.vdi) become empty
- *   modifyvm <vm> [--memory <MB>] [--cpus <n>]  the VM's descriptor <vm>.bstk gets the memory size / CPU count
+ *   modifyvm <vm> --memory <MB>                 the VM's descriptor <vm>.bstk gets the memory size
  * Exit code 0 on success, 1 when the arguments are wrong or the VM's files are missing.
  */
 using System;
@@ -39,19 +39,18 @@ namespace BrilaLix.Stubs.VmManager
                     ns.AddNamespace("v", "http://www.innotek.de/VirtualBox-settings");
                     for (int i = 2; i + 1 < args.Length; i += 2)
                     {
-                        string path = args[i] == "--memory" ? "//v:Hardware/v:Memory/@RAMSize" : args[i] == "--cpus" ? "//v:Hardware/v:CPU/@count" : null;
-                        if (path == null)
+                        if (args[i] != "--memory")
                         {
                             Console.Error.WriteLine("Unknown option {0}", args[i]);
                             return 1;
                         }
-                        doc.SelectSingleNode(path, ns).Value = int.Parse(args[i + 1]).ToString();
+                        doc.SelectSingleNode("//v:Hardware/v:Memory/@RAMSize", ns).Value = int.Parse(args[i + 1]).ToString();
                     }
                     doc.Save(bstk);
                     Console.WriteLine("Modified {0}: {1}", vm, string.Join(" ", args.Skip(2)));
                     return 0;
                 }
-                Console.Error.WriteLine("Usage: factoryreset | modifyvm <vm> [--memory <MB>] [--cpus <n>]");
+                Console.Error.WriteLine("Usage: factoryreset | modifyvm <vm> --memory <MB>");
                 return 1;
             }
             catch (Exception e)

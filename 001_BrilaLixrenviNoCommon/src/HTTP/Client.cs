@@ -8,8 +8,8 @@ namespace BrilaLix.renviNo.Common.HTTP
 {
     /// <summary>
     /// Plain HTTP calls to the cloud and to the local programs. Get and Post return the response
-    /// text; Post sends its data form-encoded. gzip asks for (and unpacks) a gzip response. vmName
-    /// names the VM a call is for and goes with it as the vmname header. A failed call throws.
+    /// text; Post sends its data form-encoded. gzip asks for (and unpacks) a gzip response. vmName,
+    /// the VM a call is for, is not sent: no receiver asks for it. A failed call throws.
     /// </summary>
     public static class Client
     {
@@ -23,7 +23,7 @@ namespace BrilaLix.renviNo.Common.HTTP
         public static string Get(string url, Dictionary<string, string> headers, bool gzip, int timeout, string vmName)
         {
             Logger.Info("HTTP GET {0}", url);
-            HttpWebRequest request = CreateRequest(url, "GET", headers, gzip, timeout, vmName);
+            HttpWebRequest request = CreateRequest(url, "GET", headers, gzip, timeout);
             return ReadResponse(request);
         }
 
@@ -35,7 +35,7 @@ namespace BrilaLix.renviNo.Common.HTTP
         public static string Post(string url, Dictionary<string, string> data, Dictionary<string, string> headers, bool gzip, int timeout, string vmName)
         {
             Logger.Info("HTTP POST {0}", url);
-            HttpWebRequest request = CreateRequest(url, "POST", headers, gzip, timeout, vmName);
+            HttpWebRequest request = CreateRequest(url, "POST", headers, gzip, timeout);
             StringBuilder body = new StringBuilder();
             if (data != null)
             {
@@ -61,7 +61,7 @@ namespace BrilaLix.renviNo.Common.HTTP
             string filePath, string contentType, bool gzip, string vmName)
         {
             Logger.Info("HTTP upload of {0} to {1}", filePath, url);
-            HttpWebRequest request = CreateRequest(url, "POST", headers, gzip, DefaultTimeout, vmName);
+            HttpWebRequest request = CreateRequest(url, "POST", headers, gzip, DefaultTimeout);
             string boundary = "----------" + Guid.NewGuid().ToString("N");
             request.ContentType = "multipart/form-data; boundary=" + boundary;
             using (MemoryStream body = new MemoryStream())
@@ -83,7 +83,7 @@ namespace BrilaLix.renviNo.Common.HTTP
             return ReadResponse(request);
         }
 
-        private static HttpWebRequest CreateRequest(string url, string method, Dictionary<string, string> headers, bool gzip, int timeout, string vmName)
+        private static HttpWebRequest CreateRequest(string url, string method, Dictionary<string, string> headers, bool gzip, int timeout)
         {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = method;
@@ -95,10 +95,6 @@ namespace BrilaLix.renviNo.Common.HTTP
                 {
                     request.Headers[pair.Key] = pair.Value;
                 }
-            }
-            if (!string.IsNullOrEmpty(vmName))
-            {
-                request.Headers["vmname"] = vmName;
             }
             if (gzip)
             {

@@ -36,7 +36,6 @@ namespace BrilaLix.renviNo.DataManager
             List<string> disks = new List<string> { Path.Combine(vmDir, "Data.vdi"), Path.Combine(vmDir, "SDCard.vdi") };
             try
             {
-                int done = 0;
                 foreach (string disk in disks)
                 {
                     if (File.Exists(Path.Combine(from, disk)))
@@ -44,12 +43,10 @@ namespace BrilaLix.renviNo.DataManager
                         Directory.CreateDirectory(Path.Combine(to, vmDir));
                         File.Copy(Path.Combine(from, disk), Path.Combine(to, disk), true);
                     }
-                    Progress(++done * 100 / (disks.Count + sUserDataFolders.Length));
                 }
                 foreach (string folder in sUserDataFolders)
                 {
                     Utils.CopyRecursive(Path.Combine(from, "UserData", folder), Path.Combine(to, "UserData", folder));
-                    Progress(++done * 100 / (disks.Count + sUserDataFolders.Length));
                 }
             }
             catch (Exception e)
@@ -57,11 +54,6 @@ namespace BrilaLix.renviNo.DataManager
                 Logger.Error("Copying the data from {0} to {1} failed: {2}", from, to, e.ToString());
                 ShowErrorMsg(e.Message, Locale.Strings.GetLocalizedString(failureTitle));
             }
-        }
-
-        private static void Progress(int percent)
-        {
-            UIHelper.RunOnUIThread(ProgressForm.Instance, delegate { ProgressForm.Instance.SetProgress(percent); });
         }
 
         /// <summary>

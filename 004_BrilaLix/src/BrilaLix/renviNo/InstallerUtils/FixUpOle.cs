@@ -1,4 +1,3 @@
-using System;
 using BrilaLix.renviNo.Common;
 using Microsoft.Win32;
 
@@ -12,8 +11,7 @@ namespace BrilaLix.renviNo.InstallerUtils
         private const string IDispatchKey = @"Interface\{00020400-0000-0000-C000-000000000046}\ProxyStubClsid32";
 
         /// <summary>
-        /// True when the IDispatch interface has its proxy registered; logPath, when given,
-        /// receives the result too.
+        /// True when the IDispatch interface has its proxy registered (logPath: the caller passes none).
         /// </summary>
         public static bool FixOle(string logPath)
         {
@@ -21,10 +19,6 @@ namespace BrilaLix.renviNo.InstallerUtils
             {
                 bool registered = key != null && key.GetValue("") != null;
                 Logger.Info("OLE Automation registered: {0}", registered);
-                if (logPath != null)
-                {
-                    System.IO.File.AppendAllText(logPath, "OLE Automation registered: " + registered + Environment.NewLine);
-                }
                 return registered;
             }
         }

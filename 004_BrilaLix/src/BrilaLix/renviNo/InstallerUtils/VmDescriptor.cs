@@ -1,7 +1,8 @@
 /*
  * XmlSerializer mappings for the remaining nodes of the VM settings file, beside those in Interfaces.cs:
- * Machine (the VM itself), StorageController and Image, as the sample there shows them. All bind to the
- * same settings namespace; attributes are unqualified strings.
+ * Machine (the VM itself), StorageController and Image, as the sample there shows them, with only what
+ * the upgrade reads (the uuids and the storage tree). All bind to the same settings namespace; attributes
+ * are unqualified strings.
  */
 using System.Collections.Generic;
 using System.Xml.Serialization;
@@ -14,15 +15,6 @@ namespace BrilaLix.renviNo.InstallerUtils
         [XmlAttribute(AttributeName = "uuid")]
         public string Uuid { get; set; }
 
-        [XmlAttribute(AttributeName = "name")]
-        public string Name { get; set; }
-
-        [XmlAttribute(AttributeName = "OSType")]
-        public string OSType { get; set; }
-
-        [XmlAttribute(AttributeName = "snapshotFolder")]
-        public string SnapshotFolder { get; set; }
-
         [XmlElement(Namespace = "http://www.innotek.de/VirtualBox-settings", ElementName = "StorageControllers")]
         public StorageControllers StorageControllers { get; set; }
     }
@@ -30,21 +22,6 @@ namespace BrilaLix.renviNo.InstallerUtils
     [XmlRoot("StorageController", Namespace = "http://www.innotek.de/VirtualBox-settings")]
     public class StorageController
     {
-        [XmlAttribute(AttributeName = "name")]
-        public string Name { get; set; }
-
-        [XmlAttribute(AttributeName = "type")]
-        public string Type { get; set; }
-
-        [XmlAttribute(AttributeName = "PortCount")]
-        public string PortCount { get; set; }
-
-        [XmlAttribute(AttributeName = "useHostIOCache")]
-        public string UseHostIOCache { get; set; }
-
-        [XmlAttribute(AttributeName = "Bootable")]
-        public string Bootable { get; set; }
-
         [XmlElement(Namespace = "http://www.innotek.de/VirtualBox-settings", ElementName = "AttachedDevice")]
         public List<AttachedDevice> AttachedDevice { get; set; }
     }
