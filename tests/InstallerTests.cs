@@ -24,7 +24,7 @@ namespace BrilaLix.Tests
             Assert.NotNull(Registry.LocalMachine.OpenSubKey(ServiceController.ServicesKey + @"\HTTP\Parameters\UrlAclInfo").GetValue("http://*:2861/"));
             Assert.Contains(Registry.LocalMachine.OpenSubKey(ServiceController.ServicesKey + @"\SharedAccess\Parameters\FirewallPolicy\FirewallRules").GetValueNames(),
                 id => ((string)Registry.LocalMachine.OpenSubKey(ServiceController.ServicesKey + @"\SharedAccess\Parameters\FirewallPolicy\FirewallRules").GetValue(id)).Contains("|Name=" + Strings.BrilalixServiceString + "|"));
-            Assert.NotNull(Registry.ClassesRoot.OpenSubKey(Strings.ApkHandlerBaseKeyName + @"\Shell\open\command"));
+            Assert.Equal("\"" + Path.Combine(installDir, "HD-ApkHandler.exe") + "\" \"%1\"", Registry.ClassesRoot.OpenSubKey(Strings.ApkHandlerBaseKeyName + @"\Shell\open\command").GetValue(""));
             Assert.Equal(Strings.ProductDisplayName, Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\BrilaLix").GetValue("DisplayName"));
         }
 

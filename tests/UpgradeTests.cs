@@ -2,8 +2,10 @@ using System;
 using System.ComponentModel;
 using System.IO;
 using System.Reflection;
+using System.Runtime.Serialization;
 using BrilaLix.renviNo.Common;
 using BrilaLix.renviNo.InstallerUtils;
+using Microsoft.Win32;
 using Xunit;
 
 namespace BrilaLix.Tests
@@ -117,13 +119,35 @@ namespace BrilaLix.Tests
         }
 
         [Fact]
+        public void PartialUpgradePointsTheUpdateDiskIntoTheVmFolder()
+        {
+            mProps.IsPartialUpgrade = true;
+            Assert.Equal(0, Call(New("CreateBackup"), "CreateProductBackUp"));
+            Assert.Equal(0, Call(New("DeployProduct"), "StartDeployment"));
+            string updateDisk = RegistryManager.Instance.mVmKeys["Android"].BlockDevice4Path;
+            Assert.StartsWith(mProps.DataDir, updateDisk);
+            Assert.EndsWith(Path.Combine("Android", "Update.vdi"), updateDisk);
+        }
+
+        /// <summary>
+        /// The installer's own upgrade run (its install worker), where the deployment fails.
+        /// </summary>
+        [Fact]
         public void FailedUpgradeIsRolledBackFromTheBackup()
         {
             Directory.Delete(Path.Combine(PayloadDir, "ProgramFiles"), true);
-            Assert.Equal(0, Call(New("CreateBackup"), "CreateProductBackUp"));
-            Assert.Equal(-2, Call(New("DeployProduct"), "StartDeployment"));
+            SetValue(Registry.LocalMachine, @"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full", "Install", 1);
+            SetValue(Registry.LocalMachine, @"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full", "Version", "4.8.03761");
+            SetValue(Registry.CurrentUser, @"Software\BrilaLix", "Host", "http://127.0.0.1:9");
+            Type type = Installer.GetType("BrilaLix.renviNo.Installer.InstallerUi");
+            object ui = FormatterServices.GetUninitializedObject(type);
+            GC.SuppressFinalize(ui);
+            BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
+            type.GetField("installerProperties", flags).SetValue(ui, mProps);
+            type.GetField("bwInstallProduct", flags).SetValue(ui, mWorker);
+            type.GetMethod("BWInstallProductDoWork", flags).Invoke(ui, new object[] { null, null });
 
-            Assert.Equal(true, Call(New("RollBack"), "RollBackUpgrade"));
+            Assert.Equal(-2, type.GetField("result", flags).GetValue(ui));
             Assert.Contains("\"Version\"=\"2.50.0.1\"", Exported(RegistryManager.Instance.BaseKeyPath));
             Assert.Equal("old player", File.ReadAllText(Path.Combine(mProps.InstallDir, "BrilaLix.exe")));
             Assert.Equal("old user data", File.ReadAllText(Path.Combine(mProps.DataDir, "Android", "Data.vdi")));

@@ -176,7 +176,7 @@ namespace BrilaLix.renviNo.Installer
                     if (installerProperties.IsPartialUpgrade)
                     {
                         Logger.Info("Making partial upgrade block device 4");
-                        string baseFilePath = Path.Combine(Common.Strings.GetBstAndroidDir("Androi"), "Update.vdi");
+                        string baseFilePath = Path.Combine(Common.Strings.GetBstAndroidDir(vmName), "Update.vdi");
                         RegistryManager.Instance.mVmKeys[vmName].BlockDevice4Name = "sde1";
                         RegistryManager.Instance.mVmKeys[vmName].BlockDevice4Path = baseFilePath;
                     }
@@ -379,7 +379,7 @@ namespace BrilaLix.renviNo.Installer
             using (RegistryKey regKey = Registry.ClassesRoot.CreateSubKey(baseKey + "\\" + "Shell" + "\\" + "open" + "\\" + "command"))
             {
                 string path = System.IO.Path.Combine(installerProperties.InstallDir, "HD-ApkHandler.exe");
-                string openWithCommand = string.Format("{0} \"%1\"",path);
+                string openWithCommand = string.Format("\"{0}\" \"%1\"",path);
                 regKey.SetValue("", openWithCommand);
             }
             Logger.Info("SetApkHanderOpenWithRegistry end");

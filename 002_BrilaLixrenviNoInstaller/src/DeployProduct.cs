@@ -80,7 +80,7 @@ namespace BrilaLix.renviNo.Installer
             int hdPlusRetVal = SetupHDPlusDriverFiles();
             if(hdPlusRetVal != 0)
             {
-                Logger.Info("SetupHDPlusDriverFiles failed, returning with error code", hdPlusRetVal);
+                Logger.Info("SetupHDPlusDriverFiles failed, returning with error code {0}", hdPlusRetVal);
                 return hdPlusRetVal;
             }
 		
@@ -89,7 +89,7 @@ namespace BrilaLix.renviNo.Installer
             serviceFailedToStart = brilalixServices.InstallServices();
             if (serviceFailedToStart != 0)
             {
-                Logger.Info("Install Service method failed, returning with error code", serviceFailedToStart);
+                Logger.Info("Install Service method failed, returning with error code {0}", serviceFailedToStart);
                 return serviceFailedToStart;
             }
 
@@ -119,6 +119,7 @@ namespace BrilaLix.renviNo.Installer
                 process.Start();
                 process.WaitForExit();
                 int exitCode = process.ExitCode;
+                process.Close();
                 Logger.Info("exit code : " + exitCode);
             }
             catch (Exception e)
@@ -279,7 +280,7 @@ namespace BrilaLix.renviNo.Installer
                     }
                     catch (Exception e2)
                     {
-                        Logger.Info("Exception in file copy: ", e2.ToString());
+                        Logger.Info("Exception in file copy: {0}", e2.ToString());
                         return -32;
                     }
                 }

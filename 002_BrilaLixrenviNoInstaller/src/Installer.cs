@@ -220,7 +220,7 @@ namespace BrilaLix.renviNo.Installer
 
 		private static bool CheckIfPreviousInstallationRegistryHadFullAccessControl()
 		{
-			RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(RegistryManager.Instance.BaseKeyPath);
+			using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(RegistryManager.Instance.BaseKeyPath))
 			if (registryKey != null)
 			{
 				RegistrySecurity accessControl = registryKey.GetAccessControl();

@@ -122,6 +122,7 @@ namespace BrilaLix.renviNo.Installer
             int dpiValueY = GetDeviceCaps(desktopDc, (int)DeviceCap.VERTRES);
             int realValueY = GetDeviceCaps(desktopDc, (int)DeviceCap.DESKTOPVERTRES);
             dpi.ReleaseHdc(desktopDc);
+            dpi.Dispose();
 
             float screenScalingFactorY = (float)dpiValueY / (float)realValueY;
             sDpi = (int)(sDpi * screenScalingFactorY);
@@ -960,7 +961,7 @@ namespace BrilaLix.renviNo.Installer
                 if (Oem.Instance.IsShowUIDuringInstallationUninstallation)
                 {
                     HideInstallaterForm();
-                    MessageBox.Show("Failed to install BrilaLix. error: " + e.ToString());
+                    MessageBox.Show("Failed to install BrilaLix. error: " + e.Error.Message);
                 }
                 Environment.Exit(-23);
             }
@@ -1174,7 +1175,7 @@ namespace BrilaLix.renviNo.Installer
             // Actual Deployment
             if (result == 0)
             {
-                bwInstallProduct.ReportProgress(5, InstallerStages.PRE_INSTALL_CHECKS.ToString());
+                bwInstallProduct.ReportProgress((int)InstallerStages.COPY_BRILALIX_FILES_FOLDERS, InstallerStages.COPY_BRILALIX_FILES_FOLDERS.ToString());
                 DeployProduct deployProduct = new DeployProduct(bwInstallProduct, installerProperties);
                 result = deployProduct.StartDeployment();
             }
@@ -1185,7 +1186,7 @@ namespace BrilaLix.renviNo.Installer
 
             bool isForcedRollback = CheckForcedRollback();
             Logger.Info("Is Rollback Forced : " + isForcedRollback);
-            if (installerProperties.IsUpgradeScenario && !isForcedRollback)
+            if (installerProperties.IsUpgradeScenario && result == 0 && !isForcedRollback)
             {
                 Logger.Info("Deleting backup directories");
                 InstallerUtils.InstallerUtils.DeleteBackUpPostUpgrade(installerProperties.BackupInstallDir,
