@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using BrilaLix.renviNo.Common;
@@ -52,9 +53,18 @@ namespace BrilaLix.Tests
             File.WriteAllText(Path.Combine(mAndroid, "Data.vdi"), "changed");
             Directory.Delete(Path.Combine(DataDir, "UserData", "Library"), true);
 
-            Assert.Equal(0, RunToEnd(DataManager, "-restore -s -path " + Path.Combine(Work, "missing"), mDesktop));
+            Assert.Equal(255, RunToEnd(DataManager, "-restore -s -path " + Path.Combine(Work, "missing"), mDesktop));
             Assert.Equal("changed", File.ReadAllText(Path.Combine(mAndroid, "Data.vdi")));
             Assert.Contains("The folder does not exist", File.ReadAllText(Path.Combine(DataDir, "Logs", "BrilaLixUsers.log")));
+
+            // Asked to stop, the client's VM host stays up: the data manager ends and leaves the data alone.
+            File.Copy("/bin/sh", Path.Combine(Work, "HD-Plus-Service"));
+            Process.Start("chmod", "+x " + Path.Combine(Work, "HD-Plus-Service")).WaitForExit();
+            Process host = Process.Start(new ProcessStartInfo(Path.Combine(Work, "HD-Plus-Service"), "-c \"sleep 60; true\" Android") { UseShellExecute = false });
+            RegistryManager.Instance.PartnerServerPort = FreePort();
+            Assert.Equal(255, RunToEnd(DataManager, "-restore -c -s -path " + backup, mDesktop));
+            host.Kill();
+            Assert.Equal("changed", File.ReadAllText(Path.Combine(mAndroid, "Data.vdi")));
 
             Assert.Equal(0, RunToEnd(DataManager, "-restore -path " + backup, mDesktop));
             Assert.Equal("user data", File.ReadAllText(Path.Combine(mAndroid, "Data.vdi")));
@@ -83,6 +93,13 @@ namespace BrilaLix.Tests
             Assert.Equal(0, RegistryManager.Instance.mVmKeys["Android"].VCPUs);
             Assert.Equal("ROOT=/dev/sda1 appsfeatures=0 DPI=160 GUID=x", RegistryManager.Instance.mVmKeys["Android"].BootParameters);
             Assert.DoesNotContain("GMLeft", Exported(@"Software\BrilaLix\BrilaLixGameManager\Config"));
+
+            // Without the client's cache folder the settings are reset all the same.
+            Directory.Delete(Path.Combine(DataDir, "UserData", "Cache"), true);
+            RegistryManager.Instance.IsFirstTimeLaunch = 0;
+            Assert.Equal(0, RunToEnd(DataManager, "-factoryReset", mDesktop));
+            RegistryManager.Instance = null;
+            Assert.Equal(1, RegistryManager.Instance.IsFirstTimeLaunch);
         }
 
         [Fact]

@@ -196,6 +196,7 @@ namespace BrilaLix.renviNo.DataManager
 					return;
 				}
 				DataManagerUtils.ShowErrorMsg(BrilaLix.renviNo.Locale.Strings.GetLocalizedString("IncorrectPathText"), BrilaLix.renviNo.Locale.Strings.GetLocalizedString("RestoreFailureText"));
+				Environment.Exit(-1);
 				return;
 			}
 			else
@@ -226,18 +227,25 @@ namespace BrilaLix.renviNo.DataManager
 				{
 					string path2 = Path.Combine(RegistryManager.Instance.GMInstallDir, "UserData\\Cache");
 					Logger.Info("Deleting cache from " + path2);
-					DirectoryInfo directoryInfo = new DirectoryInfo(path2);
-					FileInfo[] files = directoryInfo.GetFiles();
-					for (int i = 0; i < files.Length; i++)
+					try
 					{
-						FileInfo fileInfo = files[i];
-						fileInfo.Delete();
+						DirectoryInfo directoryInfo = new DirectoryInfo(path2);
+						FileInfo[] files = directoryInfo.GetFiles();
+						for (int i = 0; i < files.Length; i++)
+						{
+							FileInfo fileInfo = files[i];
+							fileInfo.Delete();
+						}
+						DirectoryInfo[] directories = directoryInfo.GetDirectories();
+						for (int j = 0; j < directories.Length; j++)
+						{
+							DirectoryInfo directoryInfo2 = directories[j];
+							directoryInfo2.Delete(true);
+						}
 					}
-					DirectoryInfo[] directories = directoryInfo.GetDirectories();
-					for (int j = 0; j < directories.Length; j++)
+					catch (Exception newExceptionSeen)
 					{
-						DirectoryInfo directoryInfo2 = directories[j];
-						directoryInfo2.Delete(true);
+						Logger.Error("Failed to delete cache... Err : " + newExceptionSeen.ToString());
 					}
 					DataManager.ResetRegistry();
 				}
@@ -395,7 +403,7 @@ namespace BrilaLix.renviNo.DataManager
 			try
 			{
 				RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(path, true);
-				registryKey.DeleteValue(val);
+				registryKey.DeleteValue(val, false);
 				registryKey.Flush();
 				registryKey.Close();
 			}
@@ -527,7 +535,7 @@ namespace BrilaLix.renviNo.DataManager
 			if (Utils.CheckPlusHost(DataManager.sOpt.vmname))
 			{
 				Logger.Error("Plus Host process not stopped yet...Exiting data manager");
-				Application.Exit();
+				Environment.Exit(-1);
 			}
 		}
 		public static void CloseDataManager()
