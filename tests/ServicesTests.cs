@@ -14,15 +14,15 @@ namespace BrilaLix.Tests
 
         private InstallerProperties Install(bool withDriver)
         {
-            InstallerProperties props = new InstallerProperties { InstallDir = Dir("install"), DataDir = Dir("data") };
+            InstallerProperties props = new InstallerProperties { InstallDir = Dir("install"), DataDir = Dir("R&D data") };
             if (withDriver)
             {
                 Write("driver", "install", "BstkDrv.sys");
             }
-            Dir("data", "Manager");
-            File.Copy(Path.Combine(Payload, "Manager", "BstkGlobal.xml.in"), Path.Combine(Work, "data", "Manager", "BstkGlobal.xml.in"));
-            Dir("data", "Android");
-            File.Copy(Path.Combine(Payload, "Android", "Android.bstk.in"), Path.Combine(Work, "data", "Android", "Android.bstk.in"));
+            Dir("R&D data", "Manager");
+            File.Copy(Path.Combine(Payload, "Manager", "BstkGlobal.xml.in"), Path.Combine(Work, "R&D data", "Manager", "BstkGlobal.xml.in"));
+            Dir("R&D data", "Android");
+            File.Copy(Path.Combine(Payload, "Android", "Android.bstk.in"), Path.Combine(Work, "R&D data", "Android", "Android.bstk.in"));
             return props;
         }
 
@@ -44,7 +44,9 @@ namespace BrilaLix.Tests
             string global = File.ReadAllText(Path.Combine(props.DataDir, "Manager", "BstkGlobal.xml"));
             string bstk = File.ReadAllText(Path.Combine(props.DataDir, "Android", "Android.bstk"));
             Assert.DoesNotContain("@@", global + bstk);
-            Assert.Contains(props.DataDir + "\\", global);
+            XmlDocument globalDoc = new XmlDocument();
+            globalDoc.LoadXml(global);
+            Assert.Equal(props.DataDir + "\\", globalDoc.DocumentElement["Global"]["SystemProperties"].GetAttribute("defaultMachineFolder"));
             Assert.Contains(Path.Combine(props.InstallDir, "HD-Plus-Devices.dll"), bstk);
             Assert.Contains("RAMSize=\"" + Utils.GetAndroidVMMemory(true) + "\"", bstk);
 

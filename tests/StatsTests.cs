@@ -50,6 +50,22 @@ namespace BrilaLix.Tests
             Assert.Contains("-38 , -54", request.Result);
         }
 
+        /// <summary>
+        /// The uninstaller's events carry no installer properties: they go to the product's host.
+        /// </summary>
+        [Fact]
+        public void EventWithoutInstallerPropertiesGoesToTheProductsHost()
+        {
+            string host;
+            Task<string> request = Listen(out host);
+            RegistryManager.Instance.Host = host;
+
+            InstallationalStats.SendInstallEvent(InstallType.UNINSTALL.ToString(), InstallStatus.COMPLETED.ToString(), "Android");
+
+            Assert.True(request.Wait(10000));
+            Assert.Contains("install_type=UNINSTALL", request.Result);
+        }
+
         [Fact]
         public void FailureDataGathersManagerVmFilesAndLog()
         {

@@ -17,7 +17,7 @@ namespace System.ServiceProcess
         Running = 4
     }
 
-    public class ServiceController
+    public class ServiceController : ComponentModel.Component
     {
         public const string ServicesKey = @"SYSTEM\CurrentControlSet\Services";
 

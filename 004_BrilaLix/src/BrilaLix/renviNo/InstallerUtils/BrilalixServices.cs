@@ -73,7 +73,7 @@ namespace BrilaLix.renviNo.InstallerUtils
                 Logger.Info("checking for marked for deletion flag in service {0}", serviceName);
                 string registryPath = @"system\CurrentControlSet\services";
                 string subkeyPath = Path.Combine(registryPath, serviceName);
-                Microsoft.Win32.RegistryKey regKeyOfService = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(subkeyPath);
+                using (Microsoft.Win32.RegistryKey regKeyOfService = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(subkeyPath))
                 return (string)regKeyOfService.GetValue("ImagePath");
             }
             catch (Exception ex)
@@ -163,13 +163,12 @@ namespace BrilaLix.renviNo.InstallerUtils
 
                 try
                 {
-                    // If InstallPlusDriver throws, legacyReason stays 0, so setup carries on as if
-                    // the driver step had succeeded.
                     legacyReason = InstallPlusDriver(installDir, dataDir, drvServices);
                 }
                 catch (Exception ex)
                 {
                     Logger.Error("Error in plus deployment production... Err : " + ex.Message);
+                    legacyReason = (int)InstallerCodes.BS_INSTALL_DRIVER_FAILED;
                 }
 
                 Logger.Info("legacy reason : " + legacyReason);
@@ -259,7 +258,7 @@ namespace BrilaLix.renviNo.InstallerUtils
 
             // Apply various substitutions
             string inFileContent = xmlText;
-            inFileContent = inFileContent.Replace("@@USER_DEFINED_DIR@@", dataDir + "\\");
+            inFileContent = inFileContent.Replace("@@USER_DEFINED_DIR@@", SecurityElement.Escape(dataDir + "\\"));
             // Write final xml
             try
             {
@@ -570,31 +569,33 @@ namespace BrilaLix.renviNo.InstallerUtils
         private void StopService(string serviceName)
         {
             Logger.Info("StopService start for service {0}", serviceName);
-            ServiceController sc = new ServiceController(serviceName);
-            // A service that is already stopping is waited on instead of being sent another stop.
-            // WaitForStatus without a timeout blocks until the service reaches Stopped.
-            if (sc.Status == ServiceControllerStatus.Stopped || sc.Status == ServiceControllerStatus.StopPending)
+            using (ServiceController sc = new ServiceController(serviceName))
             {
-                sc.WaitForStatus(ServiceControllerStatus.Stopped);
-                Logger.Info("Service {0} already stopped", serviceName);
-                Logger.Info("StopService end");
-                return;
-            }
+                // A service that is already stopping is waited on instead of being sent another stop.
+                // WaitForStatus without a timeout blocks until the service reaches Stopped.
+                if (sc.Status == ServiceControllerStatus.Stopped || sc.Status == ServiceControllerStatus.StopPending)
+                {
+                    sc.WaitForStatus(ServiceControllerStatus.Stopped);
+                    Logger.Info("Service {0} already stopped", serviceName);
+                    Logger.Info("StopService end");
+                    return;
+                }
 
-            try
-            {
-                Logger.Info("Service is running , stoping the service {0} now", serviceName);
-                sc.Stop();
-                // If the service never reaches Stopped, this call waits indefinitely, since no
-                // timeout is given.
-                sc.WaitForStatus(ServiceControllerStatus.Stopped);
-                Logger.Info("Service stopped successfully");
-                Logger.Info("StopService end");
-            }
-            catch(Exception ex)
-            {
-                Logger.Error("got exception when stopping service {0} err:{1}", serviceName, ex.ToString());
-                Logger.Info("StopService end");
+                try
+                {
+                    Logger.Info("Service is running , stoping the service {0} now", serviceName);
+                    sc.Stop();
+                    // If the service never reaches Stopped, this call waits indefinitely, since no
+                    // timeout is given.
+                    sc.WaitForStatus(ServiceControllerStatus.Stopped);
+                    Logger.Info("Service stopped successfully");
+                    Logger.Info("StopService end");
+                }
+                catch(Exception ex)
+                {
+                    Logger.Error("got exception when stopping service {0} err:{1}", serviceName, ex.ToString());
+                    Logger.Info("StopService end");
+                }
             }
         }
 
@@ -638,15 +639,16 @@ namespace BrilaLix.renviNo.InstallerUtils
                 
                 string registryPath = @"system\CurrentControlSet\services";
                 string subkeyPath = Path.Combine(registryPath, serviceName);
-                Microsoft.Win32.RegistryKey regKeyOfService = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(subkeyPath);
-
-                // GetValue returns null when DeleteFlag is absent, and casting that null to int
-                // throws, which lands in the catch.
-                int deleteFlag = (int)regKeyOfService.GetValue("DeleteFlag");
-                if (deleteFlag == 1)
+                using (Microsoft.Win32.RegistryKey regKeyOfService = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(subkeyPath))
                 {
-                    Logger.Info("the  service {0} has been marked for deletion, returning", serviceName);
-                    return true;
+                    // GetValue returns null when DeleteFlag is absent, and casting that null to int
+                    // throws, which lands in the catch.
+                    int deleteFlag = (int)regKeyOfService.GetValue("DeleteFlag");
+                    if (deleteFlag == 1)
+                    {
+                        Logger.Info("the  service {0} has been marked for deletion, returning", serviceName);
+                        return true;
+                    }
                 }
             }
             catch (Exception ex)

@@ -49,6 +49,7 @@ namespace BrilaLix.renviNo.InstallerUtils
             // Install equal to 1 and a nonzero SP.
             int dotnetInstallStatus = (int)dotnetInstallKey.GetValue("Install", 0);
             int dotnetVersionClientProfile = (int)dotnetInstallKey.GetValue("SP", 0);
+            dotnetInstallKey.Close();
             if (dotnetInstallStatus == 1 && dotnetVersionClientProfile != 0)
             {
                 Logger.Info("Machine has dot net 3.5 installed");
@@ -84,6 +85,7 @@ namespace BrilaLix.renviNo.InstallerUtils
             }
             int dotnetInstallStatus = (int)dotnetInstallKey.GetValue("Install", 0);
             string dotnetVersion = (string)dotnetInstallKey.GetValue("Version");
+            dotnetInstallKey.Close();
             Version version = new Version(dotnetVersion);
 
             if (dotnetInstallStatus == 1 && version.Major >= 4 && version.Minor >= 5)
@@ -122,6 +124,7 @@ namespace BrilaLix.renviNo.InstallerUtils
             // Only Install is read here, not Version, so any v4\Full entry with Install equal to 1
             // passes.
             int dotnetInstallStatus = (int)dotnetInstallKey.GetValue("Install");
+            dotnetInstallKey.Close();
 
             if (dotnetInstallStatus == 1)
             {

@@ -78,7 +78,7 @@ namespace BrilaLix.renviNo.InstallerUtils
             try
             {
                 vmName = "";
-                string url = installerProperties.CloudHost + "/" + Strings.BsInstallStatsUrl;
+                string url = installerProperties == null ? Utils.GetInstallStatsUrl() : installerProperties.CloudHost + "/" + Strings.BsInstallStatsUrl;
                 Common.HTTP.Client.Post(url, keyValues, null, false, 10000, vmName);
             }
             catch (Exception e)

@@ -196,7 +196,7 @@ namespace BrilaLix.renviNo.InstallerUtils
 		
 		public string TimeZone
 		{
-			get { return System.TimeZone.CurrentTimeZone.DaylightName; }
+			get { return System.TimeZone.CurrentTimeZone.StandardName; }
 		}
 
 		public string Locale

@@ -133,10 +133,12 @@ namespace BrilaLix.renviNo.InstallerUtils
             {
                 jsonObjMerged[j] = jsonObj[j];
             }
-            int start = jsonObjBackup.Length - countNonSystem;
-            for (int i = start; i < jsonObjBackup.Length; i++, j++)
+            for (int i = 0; i < jsonObjBackup.Length; i++)
             {
-                jsonObjMerged[j] = jsonObjBackup[i];
+                if (jsonObjBackup[i].system == "0")
+                {
+                    jsonObjMerged[j++] = jsonObjBackup[i];
+                }
             }
             JSonWriter writer = new JSonWriter();
             WriteJson(jsonObjMerged, writer);
