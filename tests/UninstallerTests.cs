@@ -116,6 +116,21 @@ namespace BrilaLix.Tests
                 }
                 AssertRemoved();
                 Assert.False(Directory.Exists(installDir));
+
+                // The copy goes on with the upgrade and keep-data arguments: no window, the data kept.
+                Directory.Delete(Path.Combine(Work, "installer"), true);
+                installDir = InstallProduct(desktop);
+                File.WriteAllText(Path.Combine(Work, "two", "ProgramData", "Android", "Data.vdi"), "user data");
+                File.WriteAllText(Path.Combine(Work, "two", "ProgramData", "Android", "SDCard.vdi"), "user sdcard");
+                Assert.Equal(0, ExitCode(Uninstall(installDir, "/tmp /u Keep_App", desktop)));
+                for (int i = 0; i < 80 && DriverRegistered(); i++)
+                {
+                    System.Threading.Thread.Sleep(250);
+                }
+                System.Threading.Thread.Sleep(2000);
+                AssertRemoved();
+                Assert.True(File.Exists(Path.Combine(installDir, "BrilaLixUninstaller.exe")));
+                Assert.Equal("user data", File.ReadAllText(Path.Combine(Temp, "Data.vdi_backup")));
             }
         }
     }

@@ -58,6 +58,7 @@ namespace BrilaLix.renviNo.Uninstaller
                 IntPtr desktop = g.GetHdc();
                 int dpi = GetDeviceCaps(desktop, (int)DeviceCap.LOGPIXELSX);
                 g.ReleaseHdc(desktop);
+                g.Dispose();
                 InitializeComponent(dpi);
                 Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
                 sLocalizedString = Locale.Strings.InitLocalization(null);
@@ -129,7 +130,7 @@ namespace BrilaLix.renviNo.Uninstaller
             // 
             this.lblUninstallationText = new System.Windows.Forms.Label();
             this.lblUninstallationText.AutoSize = false;
-            this.lblUninstallationText.Font = new System.Drawing.Font(System.Drawing.SystemFonts.DefaultFont.ToString(), RearrangePixel(16), System.Drawing.FontStyle.Regular, GraphicsUnit.Pixel, ((byte)(0)));
+            this.lblUninstallationText.Font = new System.Drawing.Font(System.Drawing.SystemFonts.DefaultFont.FontFamily, RearrangePixel(16), System.Drawing.FontStyle.Regular, GraphicsUnit.Pixel, ((byte)(0)));
             this.lblUninstallationText.Location = new System.Drawing.Point(this.pictureBox1.Right + RearrangePixel(15), RearrangePixel(20));
             this.lblUninstallationText.Name = "lblUninstallationText";
             this.lblUninstallationText.Size = new System.Drawing.Size(
@@ -149,7 +150,7 @@ namespace BrilaLix.renviNo.Uninstaller
             lblUninstallationStage = new Label();
             lblUninstallationStage.AutoSize = false;
             lblUninstallationStage.Text = "Removing BrilaLix";
-            lblUninstallationStage.Font = new System.Drawing.Font(System.Drawing.SystemFonts.DefaultFont.ToString(), RearrangePixel(15), System.Drawing.FontStyle.Regular, GraphicsUnit.Pixel, ((byte)(0)));
+            lblUninstallationStage.Font = new System.Drawing.Font(System.Drawing.SystemFonts.DefaultFont.FontFamily, RearrangePixel(15), System.Drawing.FontStyle.Regular, GraphicsUnit.Pixel, ((byte)(0)));
             lblUninstallationStage.Location = new Point(RearrangePixel(15), uninstallationProgressBar.Top - RearrangePixel(25));
             lblUninstallationStage.Name = "lblUninstallationStage";
             lblUninstallationStage.Size = new Size(

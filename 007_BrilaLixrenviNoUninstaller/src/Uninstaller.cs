@@ -86,6 +86,7 @@ namespace BrilaLix.renviNo.Uninstaller
             Logger.Info("All files copied, starting File exectuion from temp path");
             Process process = new Process();
             process.StartInfo.FileName = uninstallerTempPath;
+            process.StartInfo.Arguments = (sIsUninstallDuringUpgrade ? "/u " : "") + (sIsToKeepAppData ? "Keep_App" : "");
             Logger.Info("Starting uninstaller process from temp path");
             process.Start();
             Logger.Info("CopyAndRunUninstallerFromTemp End");
