@@ -10,7 +10,7 @@ namespace BrilaLix.Tests
 {
     public class ServicesTests : TestEnv
     {
-        private static readonly string Payload = Path.Combine(BinDir, "../../../../002_BrilaLixrenviNoInstaller/ProgramData");
+        private static readonly string Payload = Path.Combine(BinDir, "../../../../BrilaLix.renviNo.Installer/ProgramData");
 
         private InstallerProperties Install(bool withDriver)
         {

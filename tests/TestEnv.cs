@@ -25,7 +25,7 @@ namespace BrilaLix.Tests
         /// <summary>
         /// The built installer folder (same configuration as the tests).
         /// </summary>
-        protected static readonly string InstallerBuild = Path.Combine(BinDir, "../../../../002_BrilaLixrenviNoInstaller/bin",
+        protected static readonly string InstallerBuild = Path.Combine(BinDir, "../../../../BrilaLix.renviNo.Installer/bin",
             new DirectoryInfo(BinDir).Parent.Name, "net48");
 
         protected TestEnv()
