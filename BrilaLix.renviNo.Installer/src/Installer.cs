@@ -27,9 +27,9 @@ namespace BrilaLix.renviNo.Installer
 		[STAThread]
 		private static void Main(string[] args)
 		{
-			string text = "";
+			string vmName = "";
 			InstallerProperties installerProperties = new InstallerProperties();
-			Init(installerProperties, text);
+			Init(installerProperties, vmName);
 			string localeFilesDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ProgramData\\Locales");
 			Locale.Strings.InitLocalization(localeFilesDir);
 			CheckIfUpgrade(installerProperties);
@@ -44,37 +44,35 @@ namespace BrilaLix.renviNo.Installer
 				installerProperties.GenerateID = true;
 			}
 			InstallerUtils.InstallerUtils.SetGenerateIdValue(installerProperties.GenerateID ? 1 : 0);
-			List<string> list = ParseArgs(args, installerProperties);
+			List<string> modifiedArgs = ParseArgs(args, installerProperties);
 			if (installerProperties.IsUpgradeScenario)
 			{
 				installerProperties.InstallDir = RegistryManager.Instance.InstallDir.TrimEnd('\\');
 				Logger.Info("The path returned  for installdir is {0}", installerProperties.InstallDir);
 				if (string.IsNullOrEmpty(installerProperties.InstallDir) || !IsValidDrive(installerProperties.InstallDir))
 				{
-					string currentExePath = AppDomain.CurrentDomain.BaseDirectory;
-					installerProperties.InstallDir = GetInstallDirPath(currentExePath, false);
+					installerProperties.InstallDir = GetInstallDirPath(AppDomain.CurrentDomain.BaseDirectory, false);
 					Logger.Info("changing install dir path to {0}", installerProperties.InstallDir);
 				}
 				installerProperties.DataDir = RegistryManager.Instance.DataDir.TrimEnd('\\');
 				Logger.Info("The path returned  for datadir is {0}", installerProperties.DataDir);
 				if (string.IsNullOrEmpty(installerProperties.DataDir) || !IsValidDrive(installerProperties.DataDir))
 				{
-					string currentExePath2 = AppDomain.CurrentDomain.BaseDirectory;
-					installerProperties.DataDir = GetDataDirPath(currentExePath2, false);
+					installerProperties.DataDir = GetDataDirPath(AppDomain.CurrentDomain.BaseDirectory, false);
 					Logger.Info("changing install dir path to {0}", installerProperties.DataDir);
 				}
 			}
 			else
 			{
-				ParseArgsForInstallDirNDataDir(list, installerProperties);
+				ParseArgsForInstallDirNDataDir(modifiedArgs, installerProperties);
 			}
 			if (installerProperties.IsRecoverMode)
 			{
 				if (installerProperties.IsPartialUpgrade)
 				{
 					Logger.Info("Cant Use Recover Mode with partial Upgrade");
-					InstallationalStats.ReportFailure(-34, installerProperties, text);
-					Environment.Exit(-34);
+					InstallationalStats.ReportFailure((int)InstallerCodes.BS_CANT_USE_RECOVER_AND_PARTIAL, installerProperties, vmName);
+					Environment.Exit((int)InstallerCodes.BS_CANT_USE_RECOVER_AND_PARTIAL);
 				}
 				Logger.Info("Installer running in recover mode , marking isUpgradeScenario Property to false");
 				installerProperties.IsUpgradeScenario = false;
@@ -86,18 +84,18 @@ namespace BrilaLix.renviNo.Installer
 			if (installerProperties.IsPartialUpgrade && !CheckAndroidFilesForPartialUpgrade(installerProperties))
 			{
 				Logger.Error("installing partial upgrade and adroid files are missing, exiting");
-				InstallationalStats.ReportFailure(-35, installerProperties, text);
-				Environment.Exit(-35);
+				InstallationalStats.ReportFailure((int)InstallerCodes.BS_PARTIAL_UPGRADE_NO_ANDROID_FILES, installerProperties, vmName);
+				Environment.Exit((int)InstallerCodes.BS_PARTIAL_UPGRADE_NO_ANDROID_FILES);
 			}
 			ServicePointManager.DefaultConnectionLimit = 10;
-			ServicePointManager.ServerCertificateValidationCallback = (RemoteCertificateValidationCallback)Delegate.Combine(ServicePointManager.ServerCertificateValidationCallback, new RemoteCertificateValidationCallback(ValidateRemoteCertificate));
+			ServicePointManager.ServerCertificateValidationCallback += ValidateRemoteCertificate;
 			Logger.Info("Getting GUID");
 			UUID.GetGuidAndMakeBackup(out var finalGuid, out var isNewGuid);
 			Logger.Info("The guid value returned is {0}, and is it a new guid: {1}", finalGuid, isNewGuid);
 			installerProperties.IsNewGuid = isNewGuid;
 			if (Oem.Instance.IsSendInstallationStats)
 			{
-				InstallationalStats.SendInstallEventAsync(InstallType.INSTALL.ToString(), InstallStatus.COMPLETED.ToString(), installerProperties, text);
+				InstallationalStats.SendInstallEventAsync(InstallType.INSTALL.ToString(), InstallStatus.COMPLETED.ToString(), installerProperties, vmName);
 			}
 			if (!Utils.IsOSWinXP())
 			{
@@ -105,7 +103,7 @@ namespace BrilaLix.renviNo.Installer
 			}
 			System.Windows.Forms.Application.EnableVisualStyles();
 			System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(defaultValue: false);
-			InstallerUi installerUi = new InstallerUi(installerProperties);
+			new InstallerUi(installerProperties);
 			System.Windows.Forms.Application.Run();
 		}
 
@@ -130,16 +128,16 @@ namespace BrilaLix.renviNo.Installer
 		private static bool CheckAndroidFilesForPartialUpgrade(InstallerProperties installerProperties)
 		{
 			Logger.Info("CheckAndroidFilesForPartialUpgrade start");
-			string text = Path.Combine(installerProperties.DataDir, "Android\\Root.fs");
-			string text2 = Path.Combine(installerProperties.DataDir, "Android\\Prebundled.fs");
-			string text3 = Path.Combine(installerProperties.DataDir, "Android\\Root.vdi");
-			string text4 = Path.Combine(installerProperties.DataDir, "Android\\Prebundled.vdi");
-			if (!File.Exists(text) || !File.Exists(text2))
+			string rootFs = Path.Combine(installerProperties.DataDir, "Android\\Root.fs");
+			string prebundledFs = Path.Combine(installerProperties.DataDir, "Android\\Prebundled.fs");
+			string rootVdi = Path.Combine(installerProperties.DataDir, "Android\\Root.vdi");
+			string prebundledVdi = Path.Combine(installerProperties.DataDir, "Android\\Prebundled.vdi");
+			if (!File.Exists(rootFs) || !File.Exists(prebundledFs))
 			{
-				Logger.Info("Fs type android files {0} and {1} do not exists, check for vdi files", text, text2);
-				if (!File.Exists(text3) || !File.Exists(text4))
+				Logger.Info("Fs type android files {0} and {1} do not exists, check for vdi files", rootFs, prebundledFs);
+				if (!File.Exists(rootVdi) || !File.Exists(prebundledVdi))
 				{
-					Logger.Info("Vdi type {0} and {1} android files also do not exists", text3, text4);
+					Logger.Info("Vdi type {0} and {1} android files also do not exists", rootVdi, prebundledVdi);
 					return false;
 				}
 			}
@@ -154,17 +152,15 @@ namespace BrilaLix.renviNo.Installer
 
 		private static void CheckIfUpgrade(InstallerProperties installerProperties)
 		{
-			string text = (string)InstallerUtils.InstallerUtils.GetBrilaLixRegistryHKLMValue("Version", "", null);
-			if (string.IsNullOrEmpty(text))
+			string installedVersion = (string)InstallerUtils.InstallerUtils.GetBrilaLixRegistryHKLMValue("Version", "", null);
+			if (string.IsNullOrEmpty(installedVersion))
 			{
 				return;
 			}
-			string text2 = text.Substring(0, text.LastIndexOf('.')) + ".0";
-			string text3 = "2.60.84.3414".Substring(0, "2.60.84.3414".LastIndexOf('.')) + ".0";
-			Version version = new Version(text2);
-			Version version2 = new Version(text3);
-			Logger.Info("Installed Version: {0}, new version: {1}", text, "2.60.84.3414");
-			if (version2 > version)
+			Version version = new Version(installedVersion.Substring(0, installedVersion.LastIndexOf('.')) + ".0");
+			Version newVersion = new Version(ProductDefinition.VERSION.Substring(0, ProductDefinition.VERSION.LastIndexOf('.')) + ".0");
+			Logger.Info("Installed Version: {0}, new version: {1}", installedVersion, ProductDefinition.VERSION);
+			if (newVersion > version)
 			{
 				if (RegistryManager.Instance.DataDir == RegistryManager.Instance.InstallDir)
 				{
@@ -176,13 +172,12 @@ namespace BrilaLix.renviNo.Installer
 						}
 						else
 						{
-							string localizedString = Locale.Strings.GetLocalizedString("INSTALL_DIR_DATA_DIR_UPGRADE_FAILURE");
-							string localizedString2 = Locale.Strings.GetLocalizedString("UPGRADE_FAILED");
-							DialogResult dialogResult = System.Windows.Forms.MessageBox.Show(localizedString, localizedString2, MessageBoxButtons.OK, MessageBoxIcon.Hand);
-							if (dialogResult == DialogResult.OK)
+							string message = Locale.Strings.GetLocalizedString("INSTALL_DIR_DATA_DIR_UPGRADE_FAILURE");
+							string caption = Locale.Strings.GetLocalizedString("UPGRADE_FAILED");
+							if (System.Windows.Forms.MessageBox.Show(message, caption, MessageBoxButtons.OK, MessageBoxIcon.Hand) == DialogResult.OK)
 							{
 								Logger.Info("Cleanup failed in case of user deny to upgrade.");
-								Environment.Exit(-22);
+								Environment.Exit((int)InstallerCodes.BS_USER_FORM_CLOSE);
 							}
 						}
 						Logger.Info("DataDir and InstallDir is same");
@@ -191,22 +186,21 @@ namespace BrilaLix.renviNo.Installer
 						InstallerUtils.InstallerUtils.DeleteBrilalixRegistry();
 						RegistryManager.Instance = null;
 					}
-					catch (Exception ex2)
+					catch (Exception ex)
 					{
-						Logger.Info("Cleanup failed in case of same DataDir and InstallDir while upgrading. With error: " + ex2.ToString());
-						Environment.Exit(-39);
+						Logger.Info("Cleanup failed in case of same DataDir and InstallDir while upgrading. With error: " + ex.ToString());
+						Environment.Exit((int)InstallerCodes.BS_FAILED_IN_CLEANUP_WHILE_UPGRADE);
 					}
 				}
 				else
 				{
-					Version version3 = new Version(Strings.LAST_NONUNIFIED_ENGINE_VERSION);
-					if (version < version3)
+					if (version < new Version(Strings.LAST_NONUNIFIED_ENGINE_VERSION))
 					{
 						installerProperties.IsUpgradeFromNonUnifiedBuild = true;
 					}
 					installerProperties.IsUpgradeScenario = true;
-					Logger.Info("Setting upgrade ver property to {0}", text);
-					installerProperties.UpgradeVer = text;
+					Logger.Info("Setting upgrade ver property to {0}", installedVersion);
+					installerProperties.UpgradeVer = installedVersion;
 					string androidDataDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ProgramData\\Android");
 					installerProperties.IsPartialUpgrade = CheckIfBuildIsPartialUpgrade(androidDataDir);
 					installerProperties.IsPrevInstallationRegistryPermissionWithFullAccess = CheckIfPreviousInstallationRegistryHadFullAccessControl();
@@ -223,17 +217,16 @@ namespace BrilaLix.renviNo.Installer
 			using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(RegistryManager.Instance.BaseKeyPath))
 			if (registryKey != null)
 			{
-				RegistrySecurity accessControl = registryKey.GetAccessControl();
-				foreach (RegistryAccessRule item in accessControl.GetAccessRules(includeExplicit: true, includeInherited: true, typeof(System.Security.Principal.NTAccount)))
+				foreach (RegistryAccessRule rule in registryKey.GetAccessControl().GetAccessRules(includeExplicit: true, includeInherited: true, typeof(System.Security.Principal.NTAccount)))
 				{
-					string text = item.IdentityReference.ToString();
-					if (!text.Equals("Everyone", StringComparison.OrdinalIgnoreCase) && !text.Equals("BUILTIN\\Users", StringComparison.OrdinalIgnoreCase))
+					string identity = rule.IdentityReference.ToString();
+					if (!identity.Equals("Everyone", StringComparison.OrdinalIgnoreCase) && !identity.Equals("BUILTIN\\Users", StringComparison.OrdinalIgnoreCase))
 					{
 						continue;
 					}
-					string value = item.RegistryRights.ToString();
-					Logger.Info("the registry rights for User: Everyone is {0}", value);
-					if (value.Equals("FullControl", StringComparison.OrdinalIgnoreCase))
+					string rights = rule.RegistryRights.ToString();
+					Logger.Info("the registry rights for User: Everyone is {0}", rights);
+					if (rights.Equals("FullControl", StringComparison.OrdinalIgnoreCase))
 					{
 						Logger.Info("Returing true from CheckIfPreviousInstallationRegistryHadFullAccessControl");
 						return true;
@@ -253,8 +246,7 @@ namespace BrilaLix.renviNo.Installer
 				if (File.Exists(path))
 				{
 					Logger.Info("Check for the size of the file, if size is greater than 0kb, mark for partial update");
-					long num = new FileInfo(path).Length;
-					if (num == 0)
+					if (new FileInfo(path).Length == 0)
 					{
 						Logger.Info("the update.fs/update.vdi file exists but the size if zero bytes, returning false for partial Upgrade");
 						return false;
@@ -277,12 +269,10 @@ namespace BrilaLix.renviNo.Installer
 				string version = RegistryManager.Instance.Version;
 				if (!string.IsNullOrEmpty(version))
 				{
-					string text = version.Substring(0, version.LastIndexOf('.')) + ".0";
-					string text2 = "2.60.84.3414".Substring(0, "2.60.84.3414".LastIndexOf('.')) + ".0";
-					Version version2 = new Version(text);
-					Version version3 = new Version(text2);
-					Logger.Info("Installed Version: {0}, new version: {1}", version, "2.60.84.3414");
-					if (version3 <= version2)
+					Version installedVersion = new Version(version.Substring(0, version.LastIndexOf('.')) + ".0");
+					Version newVersion = new Version(ProductDefinition.VERSION.Substring(0, ProductDefinition.VERSION.LastIndexOf('.')) + ".0");
+					Logger.Info("Installed Version: {0}, new version: {1}", version, ProductDefinition.VERSION);
+					if (newVersion <= installedVersion)
 					{
 						Logger.Info("IMP: version: {0} is already installed. Starting GameManager installation...", version);
 						if (Oem.Instance.IsShowUIDuringInstallationUninstallation)
@@ -290,18 +280,17 @@ namespace BrilaLix.renviNo.Installer
 							System.Windows.Forms.MessageBox.Show(string.Format("{0} is already installed on this machine.", Strings.ProductDisplayName), "Already installed.", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 						}
 						Logger.Info("Brilalix is already installed on this machine, exiting installation, version downgrade not allowed");
-						Environment.Exit(-17);
+						Environment.Exit((int)InstallerCodes.BS_VERSION_DOWNGRADE);
 					}
-					else if (version2.Major == 0 && version2.Minor == 7)
+					else if (installedVersion.Major == 0 && installedVersion.Minor == 7)
 					{
 						Logger.Info("Gingerbread is installed. Will not upgrade");
-						string upgradeNotSupported = Strings.UpgradeNotSupported;
 						if (Oem.Instance.IsShowUIDuringInstallationUninstallation)
 						{
-							System.Windows.Forms.MessageBox.Show(upgradeNotSupported, string.Format("{0} Installer", Strings.ProductDisplayName), MessageBoxButtons.OK, MessageBoxIcon.Hand);
+							System.Windows.Forms.MessageBox.Show(Strings.UpgradeNotSupported, string.Format("{0} Installer", Strings.ProductDisplayName), MessageBoxButtons.OK, MessageBoxIcon.Hand);
 						}
 						Logger.Info("Upgrade from gingerBread not supported, exiting installation");
-						Environment.Exit(-18);
+						Environment.Exit((int)InstallerCodes.BS_UPGRADE_FROM_GINGERBREAD_NOT_SUPPORTED);
 					}
 				}
 			}
@@ -316,12 +305,12 @@ namespace BrilaLix.renviNo.Installer
 			Logger.Info("CreateTagTextFile start");
 			string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
 			Logger.Info("the tag File  directory is " + baseDirectory);
-			string text = Path.Combine(baseDirectory, "tag.txt");
-			if (File.Exists(text))
+			string tagFilePath = Path.Combine(baseDirectory, "tag.txt");
+			if (File.Exists(tagFilePath))
 			{
-				File.Delete(text);
+				File.Delete(tagFilePath);
 			}
-			TextWriter textWriter = File.CreateText(text);
+			TextWriter textWriter = File.CreateText(tagFilePath);
 			textWriter.Write("_" + Oem.Instance.OEM);
 			Logger.Info("creating tag file with _{0} as text", Oem.Instance.OEM);
 			textWriter.Close();
@@ -336,111 +325,108 @@ namespace BrilaLix.renviNo.Installer
 			Logger.InitLogAtPath(installerLogPath, "Installer", false);
 			installerProperties.LogFilePath = installerLogPath;
 			Logger.Info("CLR version {0}", Environment.Version);
-			bool flag = Utils.IsAdministrator();
-			Logger.Info("IsAdministrator: {0}", flag);
-			if (!flag)
+			bool isAdministrator = Utils.IsAdministrator();
+			Logger.Info("IsAdministrator: {0}", isAdministrator);
+			if (!isAdministrator)
 			{
 				Logger.Info("the process does not have admin privilages, exiting");
-				int num = -31;
 				if (Oem.Instance.IsShowUIDuringInstallationUninstallation)
 				{
 					System.Windows.Forms.MessageBox.Show("Please retry with Admin privileges. Quitting for now.");
 				}
-				InstallationalStats.ReportFailure(num, installerProperties, vmName);
-				Environment.Exit(num);
+				InstallationalStats.ReportFailure((int)InstallerCodes.BS_INSUFFICIENT_PRIVILEGES, installerProperties, vmName);
+				Environment.Exit((int)InstallerCodes.BS_INSUFFICIENT_PRIVILEGES);
 			}
 			System.Windows.Forms.Application.ThreadException += delegate (object obj, ThreadExceptionEventArgs evt)
 			{
 				Logger.Error("Unhandled Thread Exception:");
 				Logger.Error(evt.Exception.ToString());
-				InstallationalStats.ReportFailure(-23, installerProperties, vmName);
+				InstallationalStats.ReportFailure((int)InstallerCodes.BS_UNHANDLED_THREAD_EXCEPTION, installerProperties, vmName);
 				if (Oem.Instance.IsShowUIDuringInstallationUninstallation)
 				{
 					InstallerUi.HideInstallaterForm();
 					System.Windows.Forms.MessageBox.Show(string.Format("Failed to install {0}. Error: {1}", Strings.ProductDisplayName, evt.Exception.Message));
 				}
-				Environment.Exit(-23);
+				Environment.Exit((int)InstallerCodes.BS_UNHANDLED_THREAD_EXCEPTION);
 			};
 			System.Windows.Forms.Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
 			AppDomain.CurrentDomain.UnhandledException += delegate (object obj, UnhandledExceptionEventArgs evt)
 			{
 				Logger.Error("Unhandled Application Exception:");
 				Logger.Error(evt.ExceptionObject.ToString());
-				InstallationalStats.ReportFailure(-24, installerProperties, vmName);
+				InstallationalStats.ReportFailure((int)InstallerCodes.BS_UNHANDLED_APPLICATION_EXCEPTION, installerProperties, vmName);
 				if (Oem.Instance.IsShowUIDuringInstallationUninstallation)
 				{
 					InstallerUi.HideInstallaterForm();
 					System.Windows.Forms.MessageBox.Show(string.Format("Failed to install {0}. Error: {1}", Strings.ProductDisplayName, ((Exception)evt.ExceptionObject).Message));
 				}
-				Environment.Exit(-24);
+				Environment.Exit((int)InstallerCodes.BS_UNHANDLED_APPLICATION_EXCEPTION);
 			};
 			if (Utils.IsAlreadyRunning(Strings.InstallerLockName, out sInstallerLock))
 			{
 				Logger.Info(Process.GetCurrentProcess().ProcessName + " already running");
-				Environment.Exit(-40);
+				Environment.Exit((int)InstallerCodes.PROCESS_ALREADY_RUNNING);
 			}
 		}
 
 		private static void SetCloudHost(InstallerProperties installerProperties)
 		{
-			string text = string.Empty;
-			string text2 = string.Empty;
+			string host;
+			string host2;
 			if (installerProperties.IsUpgradeScenario)
 			{
-				text = RegistryManager.Instance.Host;
-				text2 = RegistryManager.Instance.Host2;
+				host = RegistryManager.Instance.Host;
+				host2 = RegistryManager.Instance.Host2;
 			}
 			else
 			{
-				text = (string)InstallerUtils.InstallerUtils.GetBrilaLixRegistryHKCUValue("Host", "", Strings.CloudHost);
-				text2 = (string)InstallerUtils.InstallerUtils.GetBrilaLixRegistryHKCUValue("Host2", "", Strings.CloudHost2);
-				Logger.Info("Setting Host: {0} and Host2: {1}", text, text2);
+				host = (string)InstallerUtils.InstallerUtils.GetBrilaLixRegistryHKCUValue("Host", "", Strings.CloudHost);
+				host2 = (string)InstallerUtils.InstallerUtils.GetBrilaLixRegistryHKCUValue("Host2", "", Strings.CloudHost2);
+				Logger.Info("Setting Host: {0} and Host2: {1}", host, host2);
 			}
-			installerProperties.CloudHost = text;
-			installerProperties.CloudHost2 = text2;
+			installerProperties.CloudHost = host;
+			installerProperties.CloudHost2 = host2;
 		}
 
 		private static List<string> ParseArgs(string[] args, InstallerProperties installerProperties)
 		{
 			Logger.Info("ParseArgs start");
-			List<string> list = new List<string>();
-			string[] array = args;
-			foreach (string text in array)
+			List<string> modifiedArgs = new List<string>();
+			foreach (string arg in args)
 			{
-				if (text.Equals("/s", StringComparison.OrdinalIgnoreCase) || text.Equals("-s", StringComparison.OrdinalIgnoreCase) || text.Equals(":s", StringComparison.OrdinalIgnoreCase))
+				if (arg.Equals("/s", StringComparison.OrdinalIgnoreCase) || arg.Equals("-s", StringComparison.OrdinalIgnoreCase) || arg.Equals(":s", StringComparison.OrdinalIgnoreCase))
 				{
 					Logger.Info("installer running under silent mode");
 					installerProperties.IsLaunchAppPlayerOnInstallation = false;
 				}
-				else if (text.Equals("/r", StringComparison.OrdinalIgnoreCase) || text.Equals("-r", StringComparison.OrdinalIgnoreCase) || text.Equals(":r", StringComparison.OrdinalIgnoreCase))
+				else if (arg.Equals("/r", StringComparison.OrdinalIgnoreCase) || arg.Equals("-r", StringComparison.OrdinalIgnoreCase) || arg.Equals(":r", StringComparison.OrdinalIgnoreCase))
 				{
 					Logger.Info("installer running under recover mode");
 					installerProperties.IsRecoverMode = true;
 				}
-				else if (text.StartsWith("/in", StringComparison.OrdinalIgnoreCase) || text.StartsWith("-in", StringComparison.OrdinalIgnoreCase) || text.StartsWith(":in", StringComparison.OrdinalIgnoreCase))
+				else if (arg.StartsWith("/in", StringComparison.OrdinalIgnoreCase) || arg.StartsWith("-in", StringComparison.OrdinalIgnoreCase) || arg.StartsWith(":in", StringComparison.OrdinalIgnoreCase))
 				{
-					int num = text.LastIndexOf(':');
-					installerProperties.InstallerExeName = text.Substring(num + 1).Replace(".exe", "");
+					installerProperties.InstallerExeName = arg.Substring(arg.LastIndexOf(':') + 1).Replace(".exe", "");
 					Logger.Info("the installer parent process name is {0}", installerProperties.InstallerExeName);
 				}
-				else if (text.Equals("/d", StringComparison.OrdinalIgnoreCase) || text.Equals("-d", StringComparison.OrdinalIgnoreCase) || text.Equals(":d", StringComparison.OrdinalIgnoreCase))
+				else if (arg.Equals("/d", StringComparison.OrdinalIgnoreCase) || arg.Equals("-d", StringComparison.OrdinalIgnoreCase) || arg.Equals(":d", StringComparison.OrdinalIgnoreCase))
 				{
 					Logger.Info("installer running in dummy rollback mode");
 					installerProperties.IsDummyRollBackScenario = true;
 				}
-				else if (text.Equals("/c", StringComparison.OrdinalIgnoreCase) || text.Equals("-c", StringComparison.OrdinalIgnoreCase) || text.Equals(":c", StringComparison.OrdinalIgnoreCase))
+				else if (arg.Equals("/c", StringComparison.OrdinalIgnoreCase) || arg.Equals("-c", StringComparison.OrdinalIgnoreCase) || arg.Equals(":c", StringComparison.OrdinalIgnoreCase))
 				{
 					Logger.Info("installer is started by client");
 					installerProperties.IsStartedByClient = true;
 				}
 				else
 				{
-					Logger.Info("Adding arg {0} to argsList", text);
-					list.Add(text);
+					Logger.Info("Adding arg {0} to argsList", arg);
+					modifiedArgs.Add(arg);
 				}
 			}
 			Logger.Info("ParseArgs end");
-			return list;
+			return modifiedArgs;
 		}
 
 		private static void ParseArgsForInstallDirNDataDir(List<string> modifiedArgs, InstallerProperties installerProperties)
@@ -488,40 +474,40 @@ namespace BrilaLix.renviNo.Installer
 			Logger.Info("ParseArgsForInstallDirNDataDir end");
 		}
 
-		private static string GetDataDirPath(string currentExePath, bool IsUseProgramFilesAsInstallDir)
+		private static string GetDataDirPath(string currentExePath, bool isUseProgramFilesAsInstallDir)
 		{
 			Logger.Info("GetDataDirPath start");
-			string text;
-			if (IsUseProgramFilesAsInstallDir || Oem.Instance.IsUseProgramFilesAsInstallDir)
+			string dataDirPath;
+			if (isUseProgramFilesAsInstallDir || Oem.Instance.IsUseProgramFilesAsInstallDir)
 			{
 				string folderPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-				text = Path.Combine(folderPath, "BrilaLix");
+				dataDirPath = Path.Combine(folderPath, "BrilaLix");
 			}
 			else
 			{
-				text = Path.Combine(currentExePath, "ProgramData");
+				dataDirPath = Path.Combine(currentExePath, "ProgramData");
 			}
-			Logger.Info("dataDirPath is {0}", text);
+			Logger.Info("dataDirPath is {0}", dataDirPath);
 			Logger.Info("GetDataDirPath end");
-			return text;
+			return dataDirPath;
 		}
 
-		private static string GetInstallDirPath(string currentExePath, bool IsUseProgramFilesAsInstallDir)
+		private static string GetInstallDirPath(string currentExePath, bool isUseProgramFilesAsInstallDir)
 		{
 			Logger.Info("GetInstallDirPath start");
-			string text;
-			if (IsUseProgramFilesAsInstallDir || Oem.Instance.IsUseProgramFilesAsInstallDir)
+			string installDirPath;
+			if (isUseProgramFilesAsInstallDir || Oem.Instance.IsUseProgramFilesAsInstallDir)
 			{
 				string folderPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-				text = Path.Combine(folderPath, "BrilaLix");
+				installDirPath = Path.Combine(folderPath, "BrilaLix");
 			}
 			else
 			{
-				text = Path.Combine(currentExePath, "ProgramFiles");
+				installDirPath = Path.Combine(currentExePath, "ProgramFiles");
 			}
-			Logger.Info("the bluestacskInstallationDir path returned is {0}", text);
+			Logger.Info("the installDir path returned is {0}", installDirPath);
 			Logger.Info("GetInstallDirPath end");
-			return text;
+			return installDirPath;
 		}
 	}
 }
