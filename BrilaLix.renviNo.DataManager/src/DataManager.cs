@@ -16,7 +16,7 @@ namespace BrilaLix.renviNo.DataManager
 {
 	public class DataManager : Form
 	{
-		public static DataManager.Opt sOpt;
+		public static Opt sOpt;
 		public static Mutex sDataManagerLock;
 		public class Opt : GetOpt
 		{
@@ -43,31 +43,31 @@ namespace BrilaLix.renviNo.DataManager
 		[STAThread]
 		public static void Main(string[] args)
 		{
-			string text = null;
-			if (Utils.IsAlreadyRunning(BrilaLix.renviNo.Common.Strings.DataManagerLock, out DataManager.sDataManagerLock))
+			string progressStyle;
+			if (Utils.IsAlreadyRunning(BrilaLix.renviNo.Common.Strings.DataManagerLock, out sDataManagerLock))
 			{
 				Logger.Info(Process.GetCurrentProcess().ProcessName + " already running");
 				Environment.Exit(0);
 			}
-			DataManager.InitExceptionHandlers();
-			DataManager.sOpt = new DataManager.Opt();
-			DataManager.sOpt.Parse(args);
-			MultiInstanceStrings.VmName = DataManager.sOpt.vmname;
+			InitExceptionHandlers();
+			sOpt = new Opt();
+			sOpt.Parse(args);
+			MultiInstanceStrings.VmName = sOpt.vmname;
 			Application.EnableVisualStyles();
 			Application.SetCompatibleTextRenderingDefault(false);
 			BackgroundWorker backgroundWorker = new BackgroundWorker();
-			backgroundWorker.DoWork += new DoWorkEventHandler(DataManager.PreferenceManage);
+			backgroundWorker.DoWork += PreferenceManage;
 			backgroundWorker.RunWorkerAsync();
-			if (DataManager.sOpt.restore || DataManager.sOpt.backup)
+			if (sOpt.restore || sOpt.backup)
 			{
-				text = "continuous";
+				progressStyle = "continuous";
 			}
 			else
 			{
-				text = "marquee";
+				progressStyle = "marquee";
 			}
-			DataManagerUtils.hideUI = DataManager.sOpt.s;
-			ProgressForm.Instance = new ProgressForm(text);
+			DataManagerUtils.hideUI = sOpt.s;
+			ProgressForm.Instance = new ProgressForm(progressStyle);
 			Application.Run(ProgressForm.Instance);
 			while (backgroundWorker.IsBusy)
 			{
@@ -77,18 +77,9 @@ namespace BrilaLix.renviNo.DataManager
 		private static void InitExceptionHandlers()
 		{
 			Logger.InitUserLog();
-			Logger.Info("CLR version {0}", new object[]
-			{
-				Environment.Version
-			});
-			Logger.Info("IsAdministrator: {0}", new object[]
-			{
-				Utils.IsAdministrator()
-			});
-			Logger.Info("DataManager : Starting process at PID {0}", new object[]
-			{
-				Process.GetCurrentProcess().Id
-			});
+			Logger.Info("CLR version {0}", Environment.Version);
+			Logger.Info("IsAdministrator: {0}", Utils.IsAdministrator());
+			Logger.Info("DataManager : Starting process at PID {0}", Process.GetCurrentProcess().Id);
 			Application.ThreadException += delegate(object obj, ThreadExceptionEventArgs evt)
 			{
 				Logger.Error("BrilaLix Downloader : Unhandled Exception");
@@ -116,13 +107,7 @@ namespace BrilaLix.renviNo.DataManager
 						StartInfo = 
 						{
 							FileName = Path.Combine(RegistryManager.Instance.InstallDir, "BstkVMMgr.exe"),
-							Arguments = string.Concat(new object[]
-							{
-								"modifyvm \"",
-								MultiInstanceStrings.VmName,
-								"\" --memory ",
-								newRamSize
-							})
+							Arguments = "modifyvm \"" + MultiInstanceStrings.VmName + "\" --memory " + newRamSize
 						}
 					}.Start();
 				}
@@ -131,12 +116,9 @@ namespace BrilaLix.renviNo.DataManager
 					Logger.Error("Could not update RAM in Bstk file. BstkVMMgr.exe does not exists.");
 				}
 			}
-			catch (Exception newExceptionSeen)
+			catch (Exception ex)
 			{
-				Logger.Error("Error Occured, Err: {0}", new object[]
-				{
-					newExceptionSeen.ToString()
-				});
+				Logger.Error("Error Occured, Err: {0}", ex.ToString());
 			}
 		}
 		private static void SetCpu(int cpu)
@@ -222,179 +204,142 @@ namespace BrilaLix.renviNo.DataManager
 				}
 				process.Start();
 				process.WaitForExit();
-				int exitCode = process.ExitCode;
-				if (exitCode == 0)
+				if (process.ExitCode == 0)
 				{
-					string path2 = Path.Combine(RegistryManager.Instance.GMInstallDir, "UserData\\Cache");
-					Logger.Info("Deleting cache from " + path2);
+					string cacheDir = Path.Combine(RegistryManager.Instance.GMInstallDir, "UserData\\Cache");
+					Logger.Info("Deleting cache from " + cacheDir);
 					try
 					{
-						DirectoryInfo directoryInfo = new DirectoryInfo(path2);
-						FileInfo[] files = directoryInfo.GetFiles();
-						for (int i = 0; i < files.Length; i++)
+						DirectoryInfo directoryInfo = new DirectoryInfo(cacheDir);
+						foreach (FileInfo file in directoryInfo.GetFiles())
 						{
-							FileInfo fileInfo = files[i];
-							fileInfo.Delete();
+							file.Delete();
 						}
-						DirectoryInfo[] directories = directoryInfo.GetDirectories();
-						for (int j = 0; j < directories.Length; j++)
+						foreach (DirectoryInfo directory in directoryInfo.GetDirectories())
 						{
-							DirectoryInfo directoryInfo2 = directories[j];
-							directoryInfo2.Delete(true);
+							directory.Delete(true);
 						}
 					}
-					catch (Exception newExceptionSeen)
+					catch (Exception ex)
 					{
-						Logger.Error("Failed to delete cache... Err : " + newExceptionSeen.ToString());
+						Logger.Error("Failed to delete cache... Err : " + ex.ToString());
 					}
-					DataManager.ResetRegistry();
+					ResetRegistry();
 				}
 				else
 				{
 					Logger.Error("Error in doing Factory reset");
 				}
 			}
-			catch (Exception newExceptionSeen)
+			catch (Exception ex)
 			{
-				Logger.Error("Failed to reset data/sdcard... Err : " + newExceptionSeen.ToString());
+				Logger.Error("Failed to reset data/sdcard... Err : " + ex.ToString());
 			}
 		}
 		private static void ResetRegistry()
 		{
-			string str = "Software\\BrilaLix" + BrilaLix.renviNo.Common.Strings.GetOemTag();
+			string baseKeyPath = "Software\\BrilaLix" + BrilaLix.renviNo.Common.Strings.GetOemTag();
 			Logger.Info("changing gm config");
-			string text = string.Format("{0}\\BrilaLixGameManager\\Config", str);
+			string gmConfigPath = string.Format("{0}\\BrilaLixGameManager\\Config", baseKeyPath);
 			RegistryManager.Instance.IsFirstTimeLaunch = 1;
 			RegistryManager.Instance.OneTimeSetupDone = 0;
-			DataManager.DeleteRegistry(text, "GMLeft");
-			DataManager.DeleteRegistry(text, "GMTop");
-			DataManager.DeleteRegistry(text, "GMHeight");
-			DataManager.DeleteRegistry(text, "GMWidth");
-			DataManager.DeleteRegistry(text, "BTVLeft");
-			DataManager.DeleteRegistry(text, "BTVTop");
-			DataManager.DeleteRegistry(text, "BTVHeight");
-			DataManager.DeleteRegistry(text, "BTVWidth");
-			DataManager.DeleteRegistry(text, "ChatLeft");
-			DataManager.DeleteRegistry(text, "ChatTop");
-			DataManager.DeleteRegistry(text, "ChatHeight");
-			DataManager.DeleteRegistry(text, "ChatWidth");
-			DataManager.DeleteRegistry(text, "DefaultLauncher");
+			DeleteRegistry(gmConfigPath, "GMLeft");
+			DeleteRegistry(gmConfigPath, "GMTop");
+			DeleteRegistry(gmConfigPath, "GMHeight");
+			DeleteRegistry(gmConfigPath, "GMWidth");
+			DeleteRegistry(gmConfigPath, "BTVLeft");
+			DeleteRegistry(gmConfigPath, "BTVTop");
+			DeleteRegistry(gmConfigPath, "BTVHeight");
+			DeleteRegistry(gmConfigPath, "BTVWidth");
+			DeleteRegistry(gmConfigPath, "ChatLeft");
+			DeleteRegistry(gmConfigPath, "ChatTop");
+			DeleteRegistry(gmConfigPath, "ChatHeight");
+			DeleteRegistry(gmConfigPath, "ChatWidth");
+			DeleteRegistry(gmConfigPath, "DefaultLauncher");
 			Logger.Info("changing gm preference");
-			string text2 = string.Format("{0}\\BrilaLixGameManager\\Preferences", str);
-			DataManager.DeleteRegistry(text2, "Locale");
-			DataManager.DeleteRegistry(text2, "KeyboardLayout");
-			DataManager.DeleteRegistry(text2, "HideBTVWindow");
-			DataManager.DeleteRegistry(text2, "NotificationData");
-			DataManager.DeleteRegistry(text2, "Hidetabs");
-			DataManager.DeleteRegistry(text2, "AutomaticUpdate");
-			DataManager.DeleteRegistry(text2, "ShowLeftToolBar");
-			DataManager.DeleteRegistry(text2, "BrilaLixCloseWarning");
-			DataManager.DeleteRegistry(text2, "EnableGamepad");
-			DataManager.DeleteRegistry(text2, "IsWorkingModeDesktop");
-			DataManager.DeleteRegistry(text2, "AndroidDPI");
-			DataManager.DeleteRegistry(text2, "KeepGMRunning");
-			DataManager.DeleteRegistry(text2, "DisablePowerPlanSwitching");
+			string gmPreferencesPath = string.Format("{0}\\BrilaLixGameManager\\Preferences", baseKeyPath);
+			DeleteRegistry(gmPreferencesPath, "Locale");
+			DeleteRegistry(gmPreferencesPath, "KeyboardLayout");
+			DeleteRegistry(gmPreferencesPath, "HideBTVWindow");
+			DeleteRegistry(gmPreferencesPath, "NotificationData");
+			DeleteRegistry(gmPreferencesPath, "Hidetabs");
+			DeleteRegistry(gmPreferencesPath, "AutomaticUpdate");
+			DeleteRegistry(gmPreferencesPath, "ShowLeftToolBar");
+			DeleteRegistry(gmPreferencesPath, "BrilaLixCloseWarning");
+			DeleteRegistry(gmPreferencesPath, "EnableGamepad");
+			DeleteRegistry(gmPreferencesPath, "IsWorkingModeDesktop");
+			DeleteRegistry(gmPreferencesPath, "AndroidDPI");
+			DeleteRegistry(gmPreferencesPath, "KeepGMRunning");
+			DeleteRegistry(gmPreferencesPath, "DisablePowerPlanSwitching");
 			Logger.Info("changing guest config");
-			string text3 = string.Format("{0}\\Guests\\" + MultiInstanceStrings.VmName + "\\Config", str);
+			string guestConfigPath = string.Format("{0}\\Guests\\" + MultiInstanceStrings.VmName + "\\Config", baseKeyPath);
 			RegistryManager.Instance.mVmKeys[MultiInstanceStrings.VmName].ConfigSynced = 0;
-			ulong customWindowsOEMFeatures = Oem.Instance.WindowsOEMFeatures;
-			uint customOem;
-			uint num;
-			Features.GetHighLowFeatures(customWindowsOEMFeatures, out customOem, out num);
-			RegistryManager.Instance.Features = (int)num;
-			RegistryManager.Instance.FeaturesHigh = (int)customOem;
+			uint featuresHigh;
+			uint features;
+			Features.GetHighLowFeatures(Oem.Instance.WindowsOEMFeatures, out featuresHigh, out features);
+			RegistryManager.Instance.Features = (int)features;
+			RegistryManager.Instance.FeaturesHigh = (int)featuresHigh;
 			RegistryManager.Instance.mVmKeys[MultiInstanceStrings.VmName].GpsLatitude = "";
 			RegistryManager.Instance.mVmKeys[MultiInstanceStrings.VmName].GpsLongitude = "";
 			RegistryManager.Instance.mVmKeys[MultiInstanceStrings.VmName].GpsMode = 1;
 			RegistryManager.Instance.mVmKeys[MultiInstanceStrings.VmName].GpsSource = 0;
-			DataManager.DeleteRegistry(text3, "ImeSelected");
+			DeleteRegistry(guestConfigPath, "ImeSelected");
 			RegistryManager.Instance.mVmKeys[MultiInstanceStrings.VmName].IsFrontendFirstLaunch = 1;
 			RegistryManager.Instance.mVmKeys[MultiInstanceStrings.VmName].ServiceStoppedGracefully = 1;
 			RegistryManager.Instance.mVmKeys[MultiInstanceStrings.VmName].SoftControlBarHeightLandscape = 0;
 			RegistryManager.Instance.mVmKeys[MultiInstanceStrings.VmName].SoftControlBarHeightPortrait = 0;
-			DataManager.DeleteRegistry(text3, "VCPUs");
+			DeleteRegistry(guestConfigPath, "VCPUs");
 			Logger.Info("Setting boot params");
-			string text4 = RegistryManager.Instance.mVmKeys[MultiInstanceStrings.VmName].BootParameters;
-			string[] array = text4.Split(new char[]
+			string bootParams = RegistryManager.Instance.mVmKeys[MultiInstanceStrings.VmName].BootParameters;
+			string appsFeaturesKey = "appsfeatures";
+			uint appsFeatures = 0u;
+			foreach (string param in bootParams.Split(' '))
 			{
-				' '
-			});
-			string str2 = "appsfeatures";
-			uint num2 = 0u;
-			string[] array2 = array;
-			for (int i = 0; i < array2.Length; i++)
-			{
-				string text5 = array2[i];
-				string[] array3 = text5.Split(new char[]
+				if (param.Split('=')[0].Equals(appsFeaturesKey))
 				{
-					'='
-				});
-				if (array3[0].Equals(str2))
-				{
-					string text6 = text5;
-					Logger.Info("the current apps feature bits are " + text6);
-					num2 = Convert.ToUInt32(Oem.Instance.AppsOEMFeaturesBits);
-					Logger.Info("the original feature bits is {0}", new object[]
-					{
-						num2
-					});
-					string newBootParams = string.Format("{0}={1}", str2, num2);
-					text4 = text4.Replace(text6, newBootParams);
-					Logger.Info("the new bootParams are {0}", new object[]
-					{
-						text4
-					});
-					RegistryManager.Instance.mVmKeys[MultiInstanceStrings.VmName].BootParameters = text4;
+					Logger.Info("the current apps feature bits are " + param);
+					appsFeatures = Convert.ToUInt32(Oem.Instance.AppsOEMFeaturesBits);
+					Logger.Info("the original feature bits is {0}", appsFeatures);
+					string newBootParams = string.Format("{0}={1}", appsFeaturesKey, appsFeatures);
+					bootParams = bootParams.Replace(param, newBootParams);
+					Logger.Info("the new bootParams are {0}", bootParams);
+					RegistryManager.Instance.mVmKeys[MultiInstanceStrings.VmName].BootParameters = bootParams;
 					Logger.Info("new bootparams set in registry");
 					break;
 				}
 			}
-			text4 = RegistryManager.Instance.mVmKeys[MultiInstanceStrings.VmName].BootParameters;
-			array = text4.Split(new char[]
-			{
-				' '
-			});
+			bootParams = RegistryManager.Instance.mVmKeys[MultiInstanceStrings.VmName].BootParameters;
 			string dpiKey = null;
-			string[] array4 = array;
-			for (int j = 0; j < array4.Length; j++)
+			foreach (string param in bootParams.Split(' '))
 			{
-				string text7 = array4[j];
-				if (text7.StartsWith("DPI=", StringComparison.OrdinalIgnoreCase))
+				if (param.StartsWith("DPI=", StringComparison.OrdinalIgnoreCase))
 				{
-					dpiKey = text7.Split(new char[]
-					{
-						'='
-					})[0];
+					dpiKey = param.Split('=')[0];
 					Logger.Info("current dpi value is : " + dpiKey);
-					string text8 = text7.Split(new char[]
-					{
-						'='
-					})[1];
-					string text9 = "";
+					string currentDpi = param.Split('=')[1];
+					string newDpi = "";
 					if (!string.IsNullOrEmpty(Oem.Instance.CustomDPI))
 					{
-						text9 = string.Format("DPI={0}", Oem.Instance.CustomDPI);
+						newDpi = string.Format("DPI={0}", Oem.Instance.CustomDPI);
 					}
 					else
 					{
-						text9 = "DPI=160";
+						newDpi = "DPI=160";
 					}
-					Logger.Info("new dpi value is " + text9);
-					string text10 = string.Format("DPI={0}", text8);
-					string text11 = text4.Replace(text10, text9);
-					RegistryManager.Instance.mVmKeys[MultiInstanceStrings.VmName].BootParameters = text11;
+					Logger.Info("new dpi value is " + newDpi);
+					string oldDpi = string.Format("DPI={0}", currentDpi);
+					RegistryManager.Instance.mVmKeys[MultiInstanceStrings.VmName].BootParameters = bootParams.Replace(oldDpi, newDpi);
 					break;
 				}
 			}
 			if (dpiKey == null)
 			{
-				string str3 = "DPI=160";
+				string dpi = "DPI=160";
 				if (!string.IsNullOrEmpty(Oem.Instance.CustomDPI))
 				{
-					str3 = string.Format("DPI={0}", Oem.Instance.CustomDPI);
+					dpi = string.Format("DPI={0}", Oem.Instance.CustomDPI);
 				}
-				string value = string.Format("{0} {1}", text4, str3);
-				RegistryManager.Instance.mVmKeys[MultiInstanceStrings.VmName].BootParameters = value;
+				RegistryManager.Instance.mVmKeys[MultiInstanceStrings.VmName].BootParameters = string.Format("{0} {1}", bootParams, dpi);
 			}
 			Logger.Info("Resetting registry done");
 		}
@@ -415,9 +360,9 @@ namespace BrilaLix.renviNo.DataManager
 		private static void PreferenceManage(object sender, DoWorkEventArgs e)
 		{
 			Logger.Info("In Preference Manage");
-			if (DataManager.sOpt.c)
+			if (sOpt.c)
 			{
-				DataManager.StopClinetInstance();
+				StopClientInstance();
 			}
 			else
 			{
@@ -425,55 +370,55 @@ namespace BrilaLix.renviNo.DataManager
 			}
 			string dataDir = RegistryManager.Instance.DataDir;
 			DataManagerUtils.sQuittingDone = true;
-			if (DataManager.sOpt.restore)
+			if (sOpt.restore)
 			{
-				if (DataManager.sOpt.path == null)
+				if (sOpt.path == null)
 				{
-					DataManager.Restore(dataDir, null);
+					Restore(dataDir, null);
 				}
 				else
 				{
-					DataManager.Restore(dataDir, DataManager.sOpt.path);
+					Restore(dataDir, sOpt.path);
 				}
 			}
 			else
 			{
-				if (DataManager.sOpt.backup)
+				if (sOpt.backup)
 				{
-					if (DataManager.sOpt.path == null)
+					if (sOpt.path == null)
 					{
-						DataManager.BackUp(dataDir, null);
+						BackUp(dataDir, null);
 					}
 					else
 					{
-						DataManager.BackUp(dataDir, DataManager.sOpt.path);
+						BackUp(dataDir, sOpt.path);
 					}
 				}
 				else
 				{
-					if (DataManager.sOpt.factoryReset)
+					if (sOpt.factoryReset)
 					{
-						DataManager.FactoryReset(dataDir);
+						FactoryReset(dataDir);
 					}
 				}
 			}
-			if (DataManager.sOpt.setRam != 0)
+			if (sOpt.setRam != 0)
 			{
-				DataManager.SetRam(DataManager.sOpt.setRam);
+				SetRam(sOpt.setRam);
 			}
-			if (DataManager.sOpt.setCpu != 0)
+			if (sOpt.setCpu != 0)
 			{
-				DataManager.SetCpu(DataManager.sOpt.setCpu);
+				SetCpu(sOpt.setCpu);
 			}
-			if (DataManager.sOpt.relaunch)
+			if (sOpt.relaunch)
 			{
-				if (DataManager.sOpt.c)
+				if (sOpt.c)
 				{
-					DataManager.StartClientInstance();
+					StartClientInstance();
 				}
 				else
 				{
-					DataManager.CloseAndRestart();
+					CloseAndRestart();
 				}
 			}
 			Logger.Info("Exiting with error code 0");
@@ -485,46 +430,46 @@ namespace BrilaLix.renviNo.DataManager
 			try
 			{
 				string uri = string.Format("http://127.0.0.1:{0}/{1}", RegistryManager.Instance.PartnerServerPort, "ping");
-				string text = BrilaLix.renviNo.Common.HTTP.Client.Get(uri, null, false, DataManager.sOpt.vmname);
-				Logger.Info("response for ping from : " + DataManager.sOpt.vmname + " resp : " + text);
-				if (text.Contains("true"))
+				string response = BrilaLix.renviNo.Common.HTTP.Client.Get(uri, null, false, sOpt.vmname);
+				Logger.Info("response for ping from : " + sOpt.vmname + " resp : " + response);
+				if (response.Contains("true"))
 				{
-					string uri2 = string.Format("http://127.0.0.1:{0}/{1}", RegistryManager.Instance.PartnerServerPort, BrilaLix.renviNo.Common.Strings.StartInstanceUri);
+					string startUri = string.Format("http://127.0.0.1:{0}/{1}", RegistryManager.Instance.PartnerServerPort, BrilaLix.renviNo.Common.Strings.StartInstanceUri);
 					try
 					{
-						BrilaLix.renviNo.Common.HTTP.Client.Post(uri2, null, null, false, DataManager.sOpt.vmname);
+						BrilaLix.renviNo.Common.HTTP.Client.Post(startUri, null, null, false, sOpt.vmname);
 					}
-					catch (Exception newExceptionSeen)
+					catch (Exception ex)
 					{
-						Logger.Error("Failed to start instance...Err : " + newExceptionSeen.ToString());
+						Logger.Error("Failed to start instance...Err : " + ex.ToString());
 					}
 				}
 				else
 				{
-					DataManager.CloseAndRestart();
+					CloseAndRestart();
 				}
 			}
-			catch (Exception newExceptionSeen2)
+			catch (Exception ex)
 			{
-				Logger.Error("Failed in pinging client... Err : " + newExceptionSeen2.ToString());
-				DataManager.CloseAndRestart();
+				Logger.Error("Failed in pinging client... Err : " + ex.ToString());
+				CloseAndRestart();
 			}
 		}
-		private static void StopClinetInstance()
+		private static void StopClientInstance()
 		{
 			string uri = string.Format("http://127.0.0.1:{0}/{1}", RegistryManager.Instance.PartnerServerPort, BrilaLix.renviNo.Common.Strings.StopInstanceUri);
 			try
 			{
 				Logger.Info("killing instance url : " + uri);
-				BrilaLix.renviNo.Common.HTTP.Client.Get(uri, null, false, DataManager.sOpt.vmname);
+				BrilaLix.renviNo.Common.HTTP.Client.Get(uri, null, false, sOpt.vmname);
 			}
-			catch (Exception newExceptionSeen)
+			catch (Exception ex)
 			{
-				Logger.Error("Failed to kill instance : " + DataManager.sOpt.vmname + "...Err : " + newExceptionSeen.ToString());
+				Logger.Error("Failed to kill instance : " + sOpt.vmname + "...Err : " + ex.ToString());
 			}
 			for (int i = 0; i < 20; i++)
 			{
-				if (!Utils.CheckPlusHost(DataManager.sOpt.vmname))
+				if (!Utils.CheckPlusHost(sOpt.vmname))
 				{
 					Logger.Info("DataManager: Plus Host process stopped");
 					break;
@@ -532,7 +477,7 @@ namespace BrilaLix.renviNo.DataManager
 				Logger.Info("DataManager: Plus Host process not stopped yet");
 				Thread.Sleep(1000);
 			}
-			if (Utils.CheckPlusHost(DataManager.sOpt.vmname))
+			if (Utils.CheckPlusHost(sOpt.vmname))
 			{
 				Logger.Error("Plus Host process not stopped yet...Exiting data manager");
 				Environment.Exit(-1);
