@@ -35,7 +35,7 @@ namespace BrilaLix.renviNo.Installer
         {
             Logger.Info("CreateProductBackUpAndUninstall start");
 
-            //Step 1) Make a backup of the installed files and folders.
+            // Make a backup of the installed files and folders.
             bwInstallProduct.ReportProgress((int)InstallerStages.CREATE_BACKUP, InstallerStages.CREATE_BACKUP.ToString());
             InstallerUtils.QuitBrilalixHard();
             BSData bsData = new BSData();

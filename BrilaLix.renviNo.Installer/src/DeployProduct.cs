@@ -32,20 +32,20 @@ namespace BrilaLix.renviNo.Installer
                 InstallerUtils.InstallerUtils.AddMessagingSupport();
             }
 
-            bwInstallProduct.ReportProgress(35, InstallerStages.COPY_BRILALIX_FILES_FOLDERS.ToString());
+            bwInstallProduct.ReportProgress((int)InstallerStages.COPY_BRILALIX_FILES_FOLDERS, InstallerStages.COPY_BRILALIX_FILES_FOLDERS.ToString());
             if (!CopyBrilalixFilesAndData())
             {
-                return -2;
+                return (int)InstallerCodes.BS_COPYBRILALIXFOLDERS_FAILED;
             }
 
-            bwInstallProduct.ReportProgress(50, InstallerStages.CREATE_BRILALIX_REGISTRY.ToString());
+            bwInstallProduct.ReportProgress((int)InstallerStages.CREATE_BRILALIX_REGISTRY, InstallerStages.CREATE_BRILALIX_REGISTRY.ToString());
 
             InstallerUtils.InstallerUtils.DeleteBrilalixRegistry();
             RegistryManager.Instance.ReInit(installerProperties.VmList);
             createBrilalixRegistry = new CreateBrilalixRegistry(installerProperties);
             if (!createBrilalixRegistry.CreateRegistry(installerProperties))
             {
-                return -3;
+                return (int)InstallerCodes.BS_REGISTRY_CREATION_FAILED;
             }
 
             //Creating Symlinks
@@ -58,7 +58,7 @@ namespace BrilaLix.renviNo.Installer
             catch (Exception ex)
             {
                 Logger.Error("Caught exception when creating symlink abort installation, err:{0}", ex.ToString());
-                return -4;
+                return (int)InstallerCodes.BS_REGISTRY_SYMLINK_FAILED;
             }
             Logger.Info("Successfully Created Symlink");
 
@@ -72,7 +72,7 @@ namespace BrilaLix.renviNo.Installer
                 // Ignoring this and proceeding with installation.
             }
 
-            bwInstallProduct.ReportProgress(55, InstallerStages.CREATE_BRILALIX_SERVICES.ToString());
+            bwInstallProduct.ReportProgress((int)InstallerStages.CREATE_BRILALIX_SERVICES, InstallerStages.CREATE_BRILALIX_SERVICES.ToString());
             InstallerUtils.InstallerUtils.RemoveFirewallRule(Common.Strings.BrilalixServiceString);
             InstallerUtils.InstallerUtils.AddFirewallRuleForPlusService(Common.Strings.BrilalixServiceString,
                 Path.Combine(installerProperties.InstallDir, "HD-Player.exe"));
@@ -127,7 +127,7 @@ namespace BrilaLix.renviNo.Installer
                 Logger.Error("Failed to execute process unregregcom... Err : " + e.ToString());
             }
 	
-            bwInstallProduct.ReportProgress(65, InstallerStages.RESTORE_BRILALIX_BACKUP.ToString());
+            bwInstallProduct.ReportProgress((int)InstallerStages.RESTORE_BRILALIX_BACKUP, InstallerStages.RESTORE_BRILALIX_BACKUP.ToString());
 
             BSData bsData = new BSData();
 
@@ -148,12 +148,12 @@ namespace BrilaLix.renviNo.Installer
                     if (InstallerUtils.InstallerUtils.sDiskFullFlag)
                     {
                         Logger.Info("Throwing error for disk space is full");
-                        return -44;
+                        return (int)InstallerCodes.BS_DISK_SPACE_FULL;
                     }
                     else if (Common.Oem.Instance.IsRestoreDataFailureUpgradeFailure)
                     {
                         Logger.Error("Restoring android data failed, rolling back");
-                        return -29;
+                        return (int)InstallerCodes.BS_RESTORE_DATA_FAILED;
                     }
                     else
                     {
@@ -173,7 +173,7 @@ namespace BrilaLix.renviNo.Installer
                 else if (Common.Oem.Instance.IsRestoreDataFailureUpgradeFailure)
                 {
                     Logger.Error("Restoring android data failed, rolling back");
-                    return -29;
+                    return (int)InstallerCodes.BS_RESTORE_DATA_FAILED;
                 }
             } 
             else
@@ -182,14 +182,14 @@ namespace BrilaLix.renviNo.Installer
                 Logger.Info("Not an upgrade and no need to check for back up data in temp");
             }
 
-            bwInstallProduct.ReportProgress(90, InstallerStages.CREATE_SHORTCUTS.ToString());
-	        CreateBrilalixResources createBluestackResourcesObj = new CreateBrilalixResources();
-            createBluestackResourcesObj.CreateResources(installerProperties.InstallDir, installerProperties.DataDir);
+            bwInstallProduct.ReportProgress((int)InstallerStages.CREATE_SHORTCUTS, InstallerStages.CREATE_SHORTCUTS.ToString());
+	        CreateBrilalixResources createBrilalixResources = new CreateBrilalixResources();
+            createBrilalixResources.CreateResources(installerProperties.InstallDir, installerProperties.DataDir);
 
             Logger.Info("Registering ports");
             if (!Common.Utils.ReserveHTTPPorts())
             {
-                return -14;
+                return (int)InstallerCodes.BS_RESERVE_HTTP_PORTS_FAILED;
             }
             Logger.Info("Successfully registered ports");
 
@@ -228,7 +228,7 @@ namespace BrilaLix.renviNo.Installer
 
                 if (!InstallerUtils.InstallerUtils.CreateControlPanelRegistry())
                 {
-                    return -21;
+                    return (int)InstallerCodes.BS_CREATE_CONTROL_PANEL_REGISTRY_FAILED;
                 }
             }
             else
@@ -281,7 +281,7 @@ namespace BrilaLix.renviNo.Installer
                     catch (Exception e2)
                     {
                         Logger.Info("Exception in file copy: {0}", e2.ToString());
-                        return -32;
+                        return (int)InstallerCodes.BS_PLUS_FILE_MOVE_FAILED;
                     }
                 }
             }

@@ -163,8 +163,7 @@ namespace BrilaLix.renviNo.Installer
             int screenHeight = Utils.GetSystemHeight();
             if (screenHeight < RearrangePixel(formHeight) + 150)
             {
-                var vp1 = ((screenHeight - 150));
-                sScaleMultiplier = vp1 / (formHeight * 1f);
+                sScaleMultiplier = (screenHeight - 150) / (formHeight * 1f);
             }
 
             formWidth = RearrangePixel(formWidth);
@@ -957,13 +956,13 @@ namespace BrilaLix.renviNo.Installer
             if (e.Error != null)
             {
                 Logger.Error("Got exception in background worker:{0}", e.Error.ToString());
-                InstallationalStats.ReportFailure(-23, installerProperties, vmName);
+                InstallationalStats.ReportFailure((int)InstallerCodes.BS_UNHANDLED_THREAD_EXCEPTION, installerProperties, vmName);
                 if (Oem.Instance.IsShowUIDuringInstallationUninstallation)
                 {
                     HideInstallaterForm();
                     MessageBox.Show("Failed to install BrilaLix. error: " + e.Error.Message);
                 }
-                Environment.Exit(-23);
+                Environment.Exit((int)InstallerCodes.BS_UNHANDLED_THREAD_EXCEPTION);
             }
             if (Oem.Instance.IsShowUIDuringInstallationUninstallation)
             {
@@ -1121,7 +1120,7 @@ namespace BrilaLix.renviNo.Installer
                     InstallStatus.STARTED.ToString(), installerProperties, vmName);
             }
             // Pre-Install Checks
-            bwInstallProduct.ReportProgress(5, InstallerStages.PRE_INSTALL_CHECKS.ToString());
+            bwInstallProduct.ReportProgress((int)InstallerStages.PRE_INSTALL_CHECKS, InstallerStages.PRE_INSTALL_CHECKS.ToString());
             PreInstallChecks preInstallChecks = new PreInstallChecks(installerProperties, 
                 installerProperties.InstallDir, installerProperties.DataDir);
             int results = preInstallChecks.PerformPreInstallChecks();
@@ -1144,7 +1143,7 @@ namespace BrilaLix.renviNo.Installer
             result = InstallerUtils.BrilalixServices.CheckForBrilaLixServicesMarkForDeletion();
             if (result != 0)
             {
-                InstallationalStats.ReportFailure(-30, installerProperties, vmName);
+                InstallationalStats.ReportFailure((int)InstallerCodes.BS_SERVICE_MARKED_FOR_DELETION, installerProperties, vmName);
                 return;
             }
             if (Oem.Instance.IsSendInstallationStats)
@@ -1169,7 +1168,7 @@ namespace BrilaLix.renviNo.Installer
             }
             if (installerProperties.IsDummyRollBackScenario)
             {
-                result = -38;
+                result = (int)InstallerCodes.BS_DUMMY_ROLL_BACK;
             }
 
             // Actual Deployment
@@ -1234,7 +1233,7 @@ namespace BrilaLix.renviNo.Installer
                 }
                 if (isForcedRollback)
                 {
-                    result = -45;
+                    result = (int)InstallerCodes.BS_FORCED_ROLLBACK;
                 }
             }
             if (result == 0)

@@ -129,8 +129,8 @@ namespace BrilaLix.renviNo.LogRotatorService
             mLogRotatorPath = Path.Combine(RegistryManager.Instance.InstallDir, "HD-LogRotator.exe");
             Service.Log("Using log rotator path '" + mLogRotatorPath + "'");
 
-            int dueTime = intervalInMinutes * 60 * 1000;
-            this.mTimer = new System.Threading.Timer(TryRotateLogs, null, 0, dueTime);
+            int period = intervalInMinutes * 60 * 1000;
+            this.mTimer = new System.Threading.Timer(TryRotateLogs, null, 0, period);
         }
 
         protected override void OnStop()

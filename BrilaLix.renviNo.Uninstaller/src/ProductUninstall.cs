@@ -71,7 +71,7 @@ namespace BrilaLix.renviNo.Uninstaller
                         "{0}/uninstallfeedback?guid={1}&ver={2}",
                         RegistryManager.Instance.Host,
                         RegistryManager.Instance.UserGuid,
-                        "2.60.84.3414"));
+                        ProductDefinition.VERSION));
             }
             catch (Exception ex)
             {
