@@ -23,7 +23,7 @@ namespace BrilaLix.renviNo.Installer
                 var desktopPath = InstallerUtils.InstallerUtils.GetFolderPath(CSIDL_COMMON_DESKTOPDIRECTORY);
                 string desktopSConfigPath = Path.Combine(desktopPath, desktopShortcutName);
 
-                if (InstallerUtils.InstallerUtils.CreateShorcut(sTargetFile, desktopSConfigPath, sFinalIconLocation))
+                if (InstallerUtils.InstallerUtils.CreateShortcut(sTargetFile, desktopSConfigPath, sFinalIconLocation))
                 {
                     // create start menu shortcut only if desktop shortcut is created successfully.
                     InstallerUtils.InstallerUtils.CreateStartMenuShortcut(desktopSConfigPath);
@@ -72,7 +72,7 @@ namespace BrilaLix.renviNo.Installer
                 string desktopSConfigIconLoc = installDir + "\\ProductLogo.ico";
                 string sTargetFile = Path.Combine(installDir, "HD-RunApp.exe");
 
-                if (InstallerUtils.InstallerUtils.CreateShorcut(sTargetFile, desktopSConfigPath, desktopSConfigIconLoc))
+                if (InstallerUtils.InstallerUtils.CreateShortcut(sTargetFile, desktopSConfigPath, desktopSConfigIconLoc))
                 {
                     Logger.Info("the desktop shortcut created successfully, Now trying to create the start menu shortcut");
                     InstallerUtils.InstallerUtils.CreateStartMenuShortcut(desktopShortcutName);

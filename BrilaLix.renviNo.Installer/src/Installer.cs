@@ -344,7 +344,7 @@ namespace BrilaLix.renviNo.Installer
 				InstallationalStats.ReportFailure((int)InstallerCodes.BS_UNHANDLED_THREAD_EXCEPTION, installerProperties, vmName);
 				if (Oem.Instance.IsShowUIDuringInstallationUninstallation)
 				{
-					InstallerUi.HideInstallaterForm();
+					InstallerUi.HideInstallerForm();
 					System.Windows.Forms.MessageBox.Show(string.Format("Failed to install {0}. Error: {1}", Strings.ProductDisplayName, evt.Exception.Message));
 				}
 				Environment.Exit((int)InstallerCodes.BS_UNHANDLED_THREAD_EXCEPTION);
@@ -357,7 +357,7 @@ namespace BrilaLix.renviNo.Installer
 				InstallationalStats.ReportFailure((int)InstallerCodes.BS_UNHANDLED_APPLICATION_EXCEPTION, installerProperties, vmName);
 				if (Oem.Instance.IsShowUIDuringInstallationUninstallation)
 				{
-					InstallerUi.HideInstallaterForm();
+					InstallerUi.HideInstallerForm();
 					System.Windows.Forms.MessageBox.Show(string.Format("Failed to install {0}. Error: {1}", Strings.ProductDisplayName, ((Exception)evt.ExceptionObject).Message));
 				}
 				Environment.Exit((int)InstallerCodes.BS_UNHANDLED_APPLICATION_EXCEPTION);

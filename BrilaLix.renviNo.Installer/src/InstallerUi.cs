@@ -959,7 +959,7 @@ namespace BrilaLix.renviNo.Installer
                 InstallationalStats.ReportFailure((int)InstallerCodes.BS_UNHANDLED_THREAD_EXCEPTION, installerProperties, vmName);
                 if (Oem.Instance.IsShowUIDuringInstallationUninstallation)
                 {
-                    HideInstallaterForm();
+                    HideInstallerForm();
                     MessageBox.Show("Failed to install BrilaLix. error: " + e.Error.Message);
                 }
                 Environment.Exit((int)InstallerCodes.BS_UNHANDLED_THREAD_EXCEPTION);
@@ -988,7 +988,7 @@ namespace BrilaLix.renviNo.Installer
                 {
                     if (installerProperties.IsLaunchAppPlayerOnInstallation)
                     {
-                        InstallerUtils.InstallerUtils.LaunchAppplayer();
+                        InstallerUtils.InstallerUtils.LaunchAppPlayer();
                         Logger.Info("Exiting installer with return code {0}", result);
                         Environment.Exit(result);
                     }
@@ -1018,7 +1018,7 @@ namespace BrilaLix.renviNo.Installer
             }
         }
 
-        public static void HideInstallaterForm()
+        public static void HideInstallerForm()
         {
             Logger.Info("HideInstallationForm start");
             if (sInstallerLock != null)

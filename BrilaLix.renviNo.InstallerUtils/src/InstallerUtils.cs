@@ -390,7 +390,7 @@ namespace BrilaLix.renviNo.InstallerUtils
         /// Makes the shortcut lnkPath to target through the Windows shell's COM object; false where
         /// there is none.
         /// </summary>
-        public static bool CreateShorcut(string target, string lnkPath, string iconPath)
+        public static bool CreateShortcut(string target, string lnkPath, string iconPath)
         {
             try
             {
@@ -586,7 +586,7 @@ namespace BrilaLix.renviNo.InstallerUtils
         /// <summary>
         /// Starts the installed player.
         /// </summary>
-        public static void LaunchAppplayer()
+        public static void LaunchAppPlayer()
         {
             string player = Path.Combine(RegistryManager.Instance.InstallDir, "BrilaLix.exe");
             Logger.Info("Launching {0}", player);
