@@ -124,7 +124,7 @@ namespace BrilaLix.renviNo.Installer
             dpi.ReleaseHdc(desktopDc);
             dpi.Dispose();
 
-            float screenScalingFactorY = (float)dpiValueY / (float)realValueY;
+            float screenScalingFactorY = (float)dpiValueY / realValueY;
             sDpi = (int)(sDpi * screenScalingFactorY);
             sScaleMultiplier = sDpi / 96.0f;
             Logger.Info("sDpi: {0}", sDpi);

@@ -36,7 +36,7 @@ namespace BrilaLix.renviNo.Uninstaller
 
         private int RearrangePixel(int pixel)
         {
-            return (int)((float)pixel * scaleMultiplier);
+            return (int)(pixel * scaleMultiplier);
         }
 
         public enum DeviceCap
