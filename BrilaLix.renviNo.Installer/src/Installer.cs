@@ -117,9 +117,9 @@ namespace BrilaLix.renviNo.Installer
 					return false;
 				}
 			}
-			catch (Exception arg)
+			catch (Exception ex)
 			{
-				Logger.Error("Exception in checking if IsValidDrive: {0}, error: {1}", path, arg);
+				Logger.Error("Exception in checking if IsValidDrive: {0}, error: {1}", path, ex);
 				return false;
 			}
 			return true;
